@@ -1,0 +1,18 @@
+/*
+ * Asset holding a title, an icon and headed text sections, each with link text and a URL.
+ */
+using UnityEngine;
+
+public class Readme : ScriptableObject
+{
+    public Texture2D icon;
+    public string title;
+    public Section[] sections;
+    public bool loadedLayout;
+
+    [System.Serializable]
+    public class Section
+    {
+        public string heading, text, linkText, url;
+    }
+}
