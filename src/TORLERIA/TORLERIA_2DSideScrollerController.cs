@@ -1106,7 +1106,7 @@ namespace TORLERIA
 
         public bool TryEnterLadderFromContact(TORLERIA_Ladder2D ladder)
         {
-            if (ladder == null || ladder.EntryProfile != TORLERIA_LadderEntryProfile.Automatic ||
+            if (ladder == null || ladder.EntryProfile != TORLERIA_LadderEntryProfile.AuContact ||
                 Time.time < ladderReentryAllowedTime)
             {
                 return false;
@@ -1180,7 +1180,7 @@ namespace TORLERIA
             previousLadderAnchor = GetLadderControllerPosition(attachedPosition);
             hasPreviousLadderAnchor = true;
             currentLadderVelocity = Vector2.zero;
-            facingDirection = ladder.View == TORLERIA_LadderView.Side
+            facingDirection = ladder.View == TORLERIA_Ladder2DView.DeProfil
                 ? new Vector2(-ladderAwayDirection, 0f)
                 : new Vector2(ladderEntryDirection, 0f);
             ApplyRootFacing();
@@ -1205,7 +1205,7 @@ namespace TORLERIA
             }
 
             Vector2 move = inputReader != null ? inputReader.ReadMove() : Vector2.zero;
-            float direction = currentLadder.View == TORLERIA_LadderView.Side
+            float direction = currentLadder.View == TORLERIA_Ladder2DView.DeProfil
                 ? ladderAwayDirection
                 : ladderEntryDirection;
             float awaySpeed = ladderJumpAwaySpeed;
@@ -1233,7 +1233,7 @@ namespace TORLERIA
 
             Vector2 offset = ladderControllerOffset;
 
-            if (currentLadder.View == TORLERIA_LadderView.Side)
+            if (currentLadder.View == TORLERIA_Ladder2DView.DeProfil)
             {
                 // On side-view ladders the horizontal offset is mirrored toward the away side, so
                 // the player stays on the same side of the ladder they hang from.
@@ -1304,7 +1304,7 @@ namespace TORLERIA
             Vector2 contactPoint,
             Vector2 contactNormal)
         {
-            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.Automatic)
+            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact)
             {
                 return false;
             }

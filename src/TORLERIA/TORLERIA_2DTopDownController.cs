@@ -397,7 +397,7 @@ namespace TORLERIA
 
         public bool TryEnterSpiderGFromContact(TORLERIA_SpiderGSurface2D surface, Vector2 contactPoint, Vector2 contactNormal)
         {
-            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AutomaticPhysics)
+            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact)
                 return false;
 
             // Automatic entry uses the contact directly, without the candidate cache or its

@@ -299,7 +299,7 @@ namespace TORLERIA
             RecalibrerPlanDeDeplacement();
             MovementModeChanged += HandleMovementModeChanged;
 
-            var turnTowardVelocity = GetComponentInChildren<global::TORLERIA.TORLERIA_TurnTowardControllerVelocity>(true);
+            var turnTowardVelocity = GetComponentInChildren<global::TORLERIA.TORLERIA_TurnControllerVisual>(true);
             if (turnTowardVelocity != null)
             {
                 // Orientation is handled here, so the child that turns toward velocity is turned
@@ -1228,7 +1228,7 @@ namespace TORLERIA
             if (controlledBody == null
                 || spiderGAttachment == null
                 || surface == null
-                || surface.EntryProfile != global::TORLERIA.TORLERIA_SpiderGEntryProfile.ParContact
+                || surface.EntryProfile != global::TORLERIA.TORLERIA_SpiderGEntryProfile.AuContact
                 || CurrentMovementMode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
                 || IsSpiderGSurfaceTemporarilyBlocked(surface))
             {
@@ -1423,7 +1423,7 @@ namespace TORLERIA
         public bool TryEnterLadderFromContact(global::TORLERIA.TORLERIA_Ladder ladder)
         {
             if (ladder == null
-                || ladder.EntryProfile != global::TORLERIA.TORLERIA_LadderEntryProfile.ParContact
+                || ladder.EntryProfile != global::TORLERIA.TORLERIA_LadderEntryProfile.AuContact
                 || Time.time < ladderReentryAllowedTime)
             {
                 return false;

@@ -619,7 +619,7 @@ namespace TORLERIA
             Vector3 contactPoint,
             Vector3 contactNormal)
         {
-            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.Collision)
+            if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact)
                 return false;
 
             // Collision entry builds its own candidate from the contact, so it does not rely on a

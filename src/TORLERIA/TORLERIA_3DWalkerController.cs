@@ -44,7 +44,7 @@ namespace TORLERIA
 		public float slopeLimit = 80f;
 
 		[Header("Movement Mode")]
-		[SerializeField] private TORLERIA_3DMovementMode movementMode = TORLERIA_3DMovementMode.Grounded;
+		[SerializeField] private TORLERIA_3DMovementMode movementMode = TORLERIA_3DMovementMode.StandardG;
 		/// <summary>
 		/// When true, the momentum field holds local-space values, so every method that touches it
 		/// converts to world space first and back at the end.
@@ -141,7 +141,7 @@ namespace TORLERIA
 				return;
 			}
 
-			if (movementMode != TORLERIA_3DMovementMode.Grounded)
+			if (movementMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				return;
 			}
@@ -287,7 +287,7 @@ namespace TORLERIA
 			Collider groundCollider = mover.GetGroundCollider();
 			TORLERIA_SpiderGSurface surface = groundCollider != null ? groundCollider.GetComponent<TORLERIA_SpiderGSurface>() : null;
 			if (surface == null ||
-				surface.EntryProfile != TORLERIA_SpiderGEntryProfile.NormalRule ||
+				surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact ||
 				spiderController.CurrentSpiderGSurface != null)
 			{
 				return false;
@@ -827,7 +827,7 @@ namespace TORLERIA
 		public Vector3 GetMomentum()
 		{
 			// Outside grounded mode, the free-floating velocity is reported as momentum.
-			if (movementMode != TORLERIA_3DMovementMode.Grounded)
+			if (movementMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				return zeroGravityVelocity;
 			}
@@ -847,7 +847,7 @@ namespace TORLERIA
 		/// </summary>
 		public override bool IsGrounded()
 		{
-			if (movementMode != TORLERIA_3DMovementMode.Grounded)
+			if (movementMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				return false;
 			}
@@ -857,13 +857,13 @@ namespace TORLERIA
 
 		public bool IsSliding()
 		{
-			return movementMode == TORLERIA_3DMovementMode.Grounded && currentControllerState == ControllerState.Sliding;
+			return movementMode == TORLERIA_3DMovementMode.StandardG && currentControllerState == ControllerState.Sliding;
 		}
 
 		public virtual void AddMomentum(Vector3 addedMomentum)
 		{
 			// Outside grounded mode, the added momentum is capped at zeroGravityMaxSpeed.
-			if (movementMode != TORLERIA_3DMovementMode.Grounded)
+			if (movementMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				zeroGravityVelocity = Vector3.ClampMagnitude(
 					zeroGravityVelocity + addedMomentum,
@@ -886,7 +886,7 @@ namespace TORLERIA
 
 		public virtual void SetMomentum(Vector3 newMomentum)
 		{
-			if (movementMode != TORLERIA_3DMovementMode.Grounded)
+			if (movementMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				zeroGravityVelocity = Vector3.ClampMagnitude(newMomentum, zeroGravityMaxSpeed);
 				return;
@@ -920,7 +920,7 @@ namespace TORLERIA
 
 			// Entering a free mode carries the last velocity, capped at zeroGravityMaxSpeed, so
 			// motion continues without a jolt.
-			if (newMode != TORLERIA_3DMovementMode.Grounded)
+			if (newMode != TORLERIA_3DMovementMode.StandardG)
 			{
 				zeroGravityVelocity = Vector3.ClampMagnitude(GetVelocity(), zeroGravityMaxSpeed);
 				momentum = Vector3.zero;
@@ -957,7 +957,7 @@ namespace TORLERIA
 		{
 			SetMovementMode(enabled ?
 				TORLERIA_3DMovementMode.ZeroG :
-				TORLERIA_3DMovementMode.Grounded);
+				TORLERIA_3DMovementMode.StandardG);
 		}
 
 		protected Vector3 GetUpDirection()

@@ -1698,7 +1698,7 @@ namespace TORLERIA
             if ((playerAction.stateChanges == null || playerAction.stateChanges.Count <= 0)
                 && playerAction.avatarMovementModeChange == TORLERIA_AvatarMovementModeChange.None
                 && playerAction.feedbacks == null
-                && playerAction.targetSource == TORLERIA_AvatarRuleTargetSource.None)
+                && playerAction.targetSource == TORLERIA_AvatarRuleTargetSource.NoTarget)
             {
                 return false;
             }
@@ -1901,7 +1901,7 @@ namespace TORLERIA
             for (int i = 0; i < playerAction.stateChanges.Count; i++)
             {
                 PlayerActionStateChange stateChange = playerAction.stateChanges[i];
-                if (stateChange != null && stateChange.target == PlayerActionStateTarget.AvatarState)
+                if (stateChange != null && stateChange.target == PlayerActionStateTarget.Avatar)
                 {
                     return true;
                 }
@@ -2046,7 +2046,7 @@ namespace TORLERIA
 
             playerAction.feedbacks?.Invoke();
 
-            if (playerAction.targetSource == TORLERIA_AvatarRuleTargetSource.None)
+            if (playerAction.targetSource == TORLERIA_AvatarRuleTargetSource.NoTarget)
             {
                 return;
             }

@@ -70,7 +70,7 @@ namespace TORLERIA
                 // found.
                 rule.feedbacks?.Invoke();
 
-                if (rule.targetSource == TORLERIA_AvatarRuleTargetSource.None)
+                if (rule.targetSource == TORLERIA_AvatarRuleTargetSource.NoTarget)
                 {
                     continue;
                 }

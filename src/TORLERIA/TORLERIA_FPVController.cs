@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using TORLERIA.Player;
 
 namespace TORLERIA
 {
@@ -651,7 +650,7 @@ namespace TORLERIA
             if (controlledBody == null ||
                 spiderGAttachment == null ||
                 surface == null ||
-                surface.EntryProfile != TORLERIA_SpiderGEntryProfile.FromCollider ||
+                surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact ||
                 CurrentMovementMode == TORLERIA_MovementMode.SpiderG ||
                 IsSpiderGSurfaceTemporarilyBlocked(surface))
             {
@@ -866,7 +865,7 @@ namespace TORLERIA
 
         public bool TryEnterLadderFromContact(TORLERIA_Ladder ladder)
         {
-            if (ladder == null || ladder.EntryProfile != TORLERIA_LadderEntryProfile.FromCollider || Time.time < ladderReentryAllowedTime)
+            if (ladder == null || ladder.EntryProfile != TORLERIA_LadderEntryProfile.AuContact || Time.time < ladderReentryAllowedTime)
             {
                 return false;
             }

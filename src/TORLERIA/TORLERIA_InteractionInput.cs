@@ -34,7 +34,7 @@ namespace TORLERIA
         public Sprite GetIcon(TORLERIA_InputDevice inputDevice, bool pressed)
         {
             TORLERIA_InteractionInputIcon inputIcon = FindIcon(inputDevice);
-            if (inputIcon == null && inputDevice != TORLERIA_InputDevice.Keyboard)
+            if (inputIcon == null && inputDevice != TORLERIA_InputDevice.KeyboardMouse)
             {
                 inputIcon = FindIcon(TORLERIA_InputDevice.GenericGamepad);
             }

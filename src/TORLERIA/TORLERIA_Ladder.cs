@@ -90,7 +90,7 @@ namespace TORLERIA
 
             Vector3 front = GetFront();
             float depth = Vector3.Dot(avatarPosition - bottom.position, front);
-            if (!ignoreAccessRestriction && accessMode == TORLERIA_LadderAccessMode.BottomOnly && depth < 0f)
+            if (!ignoreAccessRestriction && accessMode == TORLERIA_LadderAccessMode.FrontOnly && depth < 0f)
             {
                 return false;
             }
@@ -146,7 +146,7 @@ namespace TORLERIA
         {
             // Only ParContact ladders react here, and only to the locally controlled avatar during
             // active gameplay.
-            if (entryProfile != TORLERIA_LadderEntryProfile.ParContact
+            if (entryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || !TORLERIA_GameManager.IsGameplayActiveInScene())
             {
                 return;

@@ -96,7 +96,7 @@ namespace TORLERIA
         {
             // Only a locally controlled avatar entering a ParContact ladder during active gameplay
             // is passed on.
-            if (entryProfile != TORLERIA_LadderEntryProfile.ParContact
+            if (entryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || !TORLERIA_GameManager.IsGameplayActiveInScene())
             {
                 return;

@@ -13,7 +13,7 @@ namespace TORLERIA
         [SerializeField, Min(0f)] private float maximumSpeed = 3f;
         [SerializeField, Min(0.01f)] private float acceleration = 5f;
         [SerializeField, Min(0.01f)] private float deceleration = 5f;
-        [SerializeField] private TORLERIA_PatrolMovementMode movementMode = TORLERIA_PatrolMovementMode.HolonomicTranslation;
+        [SerializeField] private TORLERIA_PatrolMovementMode movementMode = TORLERIA_PatrolMovementMode.DirectToWaypoint;
         [SerializeField] private TORLERIA_PatrolSpeedMode speedMode = TORLERIA_PatrolSpeedMode.Constant;
         [SerializeField] private TORLERIA_PatrolOrientationMode orientationMode = TORLERIA_PatrolOrientationMode.FaceMovement;
         [SerializeField, Min(0f)] private float rotationSpeed = 360f;
@@ -95,7 +95,7 @@ namespace TORLERIA
 
             // Only straight translation is sure to land exactly on the point. Steering stops
             // through the agent's arrival tolerance instead.
-            if (movementMode == TORLERIA_PatrolMovementMode.HolonomicTranslation && distanceToMove >= remainingDistance)
+            if (movementMode == TORLERIA_PatrolMovementMode.DirectToWaypoint && distanceToMove >= remainingDistance)
             {
                 StopMovement();
             }

@@ -17,10 +17,10 @@ namespace TORLERIA
     public sealed class TORLERIA_SpiderGSurface : MonoBehaviour
     {
         [SerializeField]
-        private TORLERIA_SpiderGEntryProfile entryProfile = TORLERIA_SpiderGEntryProfile.Direct;
+        private TORLERIA_SpiderGEntryProfile entryProfile = TORLERIA_SpiderGEntryProfile.AuContact;
 
         [SerializeField]
-        private TORLERIA_SpiderGTraversalMode traversalMode = TORLERIA_SpiderGTraversalMode.SurfaceToutes;
+        private TORLERIA_SpiderGTraversalMode traversalMode = TORLERIA_SpiderGTraversalMode.SurfaceEntiere;
 
         [SerializeField]
         private Vector3 allowedLocalNormal = Vector3.up;
@@ -159,7 +159,7 @@ namespace TORLERIA
         public bool IsNormalAllowed(Vector3 worldNormal)
         {
             // With SurfaceToutes any face counts, including a zero normal.
-            if (traversalMode == TORLERIA_SpiderGTraversalMode.SurfaceToutes) return true;
+            if (traversalMode == TORLERIA_SpiderGTraversalMode.SurfaceEntiere) return true;
             if (worldNormal.sqrMagnitude < 1e-4f) return false;
 
             // Falls back to local up if the serialized normal was left near zero, mirroring

@@ -15,10 +15,10 @@ namespace TORLERIA
     public sealed class TORLERIA_SpiderGSurface2D : MonoBehaviour
     {
         [SerializeField]
-        private TORLERIA_SpiderGEntryProfile entryProfile = TORLERIA_SpiderGEntryProfile.Direct;
+        private TORLERIA_SpiderGEntryProfile entryProfile = TORLERIA_SpiderGEntryProfile.AuContact;
 
         [SerializeField]
-        private TORLERIA_SpiderGTraversalMode traversalMode = TORLERIA_SpiderGTraversalMode.SurfaceToutes;
+        private TORLERIA_SpiderGTraversalMode traversalMode = TORLERIA_SpiderGTraversalMode.SurfaceEntiere;
 
         [SerializeField]
         private Vector2 allowedLocalNormal = Vector2.right;
@@ -116,7 +116,7 @@ namespace TORLERIA
                 candidateReceiver?.RegisterSpiderGContactCandidate(this, contact.point, contactNormal);
                 // Entry is attempted even when the controller already has a surface; the 2D
                 // controller alone decides whether to switch.
-                if (entryProfile == TORLERIA_SpiderGEntryProfile.Direct &&
+                if (entryProfile == TORLERIA_SpiderGEntryProfile.AuContact &&
                     spiderG.TryEnterSpiderGFromContact(this, contact.point, contactNormal))
                     return;
             }
@@ -124,7 +124,7 @@ namespace TORLERIA
 
         public bool IsNormalAllowed(Vector2 worldNormal)
         {
-            if (traversalMode == TORLERIA_SpiderGTraversalMode.SurfaceToutes) return true;
+            if (traversalMode == TORLERIA_SpiderGTraversalMode.SurfaceEntiere) return true;
             if (worldNormal.sqrMagnitude < 1e-4f) return false;
 
             Vector2 localAllowed = allowedLocalNormal.sqrMagnitude < 1e-4f ? Vector2.right : allowedLocalNormal.normalized;

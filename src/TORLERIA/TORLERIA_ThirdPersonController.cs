@@ -1164,7 +1164,7 @@ namespace TORLERIA
             Vector3 contactNormal)
         {
             if (controlledBody == null || spiderGAttachment == null || surface == null
-                || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.ParContact
+                || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact
                 || CurrentMovementMode == TORLERIA_MovementMode.SpiderG
                 || IsSpiderGSurfaceTemporarilyBlocked(surface))
             {
@@ -1481,7 +1481,7 @@ namespace TORLERIA
         public bool TryEnterLadderFromContact(TORLERIA_Ladder ladder)
         {
             if (ladder == null
-                || ladder.EntryProfile != TORLERIA_LadderEntryProfile.ParContact
+                || ladder.EntryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || Time.time < ladderReentryAllowedTime)
             {
                 return false;
@@ -1908,8 +1908,8 @@ namespace TORLERIA
                 visualTurner.SetCameraController(cameraController);
                 visualTurner.SetFacingTarget(facingTarget);
                 visualTurner.SetFacingMode(thirdPersonMode == TORLERIA_ThirdPersonMode.CameraDirection
-                    ? TORLERIA_VisualFacingMode.CameraReference
-                    : TORLERIA_VisualFacingMode.VelocityReference);
+                    ? TORLERIA_VisualFacingMode.CameraDirection
+                    : TORLERIA_VisualFacingMode.MovementVelocity);
             }
 
             // movementReference is replaced only if it is unset or was set by this controller. A
@@ -2237,7 +2237,7 @@ namespace TORLERIA
                                                 || currentMode == TORLERIA_3DMovementMode.Ladder)
                                                && currentMode != previousMode
                                                && cameraController != null;
-                var preservedCameraRotation = targetUsesCameraSteering
+                var preservedFreeModeCameraRotation = targetUsesCameraSteering
                     ? cameraController.transform.rotation
                     : Quaternion.identity;
                 // Throttle restarts at zero whenever Flying is entered, so the character never
@@ -2262,7 +2262,7 @@ namespace TORLERIA
                 }
 
                 if (targetUsesCameraSteering)
-                    cameraController.transform.rotation = preservedCameraRotation;
+                    cameraController.transform.rotation = preservedFreeModeCameraRotation;
 
                 // This must run after AlignRootToVisualForFreeMovement. That method does nothing
                 // once the visual state is stored, because the visual's rotation would already

@@ -530,7 +530,7 @@ namespace TORLERIA
             }
 
             // Without a device manager, mouse and keyboard icons are shown.
-            TORLERIA_InputDevice device = TORLERIA_DeviceManager.instance != null ? TORLERIA_DeviceManager.instance.CurrentInputDevice : TORLERIA_InputDevice.MouseKeyboard;
+            TORLERIA_InputDevice device = TORLERIA_DeviceManager.instance != null ? TORLERIA_DeviceManager.instance.CurrentInputDevice : TORLERIA_InputDevice.KeyboardMouse;
             bool pressed = Time.unscaledTime < interactionInputPressedUntil;
             SetInteractionInputDisplay(currentInteractionInput.GetIcon(device, pressed), currentInteractionInput.DisplayText, true);
         }
