@@ -132,9 +132,11 @@ public class OrbManager : MonoBehaviour
         {
             return;
         }
+        lastFireTime = fireCooldown;
 
         orbFireMuzzle.Play();
         orbFireSFX.Post(gameObject);
+        Instantiate(orbProjectile, fireTransform.position, fireTransform.rotation);
         WarpManager.instance.StartWarping();
     }
 

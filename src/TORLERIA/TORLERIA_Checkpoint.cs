@@ -37,7 +37,7 @@ namespace TORLERIA
             if (respawnAnchor == null)
             {
                 // An anchor added here first records the player's current transform.
-                // SetRespawnTransform then overwrites it, and its own Start would capture again.
+                // SetRespawnTransform then overwrites it, and its own Start keeps it.
                 respawnAnchor = playerRoot.gameObject.AddComponent<TORLERIA_RespawnAnchor>();
                 respawnAnchor.CaptureStartTransform();
             }

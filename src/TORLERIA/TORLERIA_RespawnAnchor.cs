@@ -13,12 +13,15 @@ namespace TORLERIA
         private bool hasStartTransform;
 
         /// <summary>
-        /// Start recaptures the current pose, which can overwrite a checkpoint set in the same
-        /// frame the component was added.
+        /// Start captures the current pose unless a pose was already set, so a checkpoint set in
+        /// the same frame the component was added is kept.
         /// </summary>
         private void Start()
         {
-            CaptureStartTransform();
+            if (!hasStartTransform)
+            {
+                CaptureStartTransform();
+            }
         }
 
         public void CaptureStartTransform()

@@ -1,3 +1,4 @@
+using RichTextSubstringHelper;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Serialization;
@@ -243,7 +244,7 @@ namespace TORLERIA
                 runtime.visibleCharacters += speed * Time.unscaledDeltaTime;
                 ApplyVisibleCharacters(ui, runtime);
 
-                if (runtime.visibleCharacters >= runtime.fullText.Length)
+                if (runtime.visibleCharacters >= runtime.fullText.RichTextLength())
                 {
                     CompleteTyping(runtime, ui);
                 }

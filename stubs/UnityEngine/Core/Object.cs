@@ -91,6 +91,7 @@ namespace UnityEngine
             {
                 if (c is Transform) continue;
                 Component copy = go.AttachNew(c.GetType());
+                UnityHost.Added(copy, false);
                 if (c is Behaviour b) ((Behaviour)copy).enabledFlag = b.enabledFlag;
                 map[c] = copy;
             }

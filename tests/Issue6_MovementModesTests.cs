@@ -1,0 +1,449 @@
+// Issue 6: third person and the 3D movement modes, on avatars built as a scene holds them.
+using System.Collections.Generic;
+using TORLERIA;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+static class ModesScene
+{
+    public static BoxCollider Box(string name, Vector3 center, Vector3 size, bool trigger = false)
+    {
+        var box = new GameObject(name).AddComponent<BoxCollider>();
+        box.transform.position = center;
+        box.size = size;
+        box.isTrigger = trigger;
+        return box;
+    }
+
+    /// <summary>A 1x2x1 avatar standing on y=0 at (x, z): body, collider, input, mover and T, a camera child
+    /// (orbit camera and visual for the third person, pitch pivot for the FPV).</summary>
+    /// <summary>With managed, an avatar manager whose role holds the states "Marche", "Echelle" and "Araignee"
+    /// (all on the Exploration map), the controller's ladder and SpiderG states naming the last two.</summary>
+    public static T Avatar<T>(Vector3 feet, bool managed = false, System.Action<GameObject> extra = null) where T : TORLERIA_3DWalkerController
+    {
+        T controller = null;
+        UnityHost.Build(() =>
+        {
+            var avatar = new GameObject("Avatar");
+            avatar.transform.position = feet + Vector3.up;
+            avatar.AddComponent<Rigidbody>();
+            avatar.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+            var input = avatar.AddComponent<PlayerInput>();
+            var actions = new TORLERIA_InputActions().asset;
+            UnityHost.Set(input, "m_Actions", actions);
+            UnityHost.Set(input, "m_DefaultActionMap", "Exploration");
+            if (managed)
+            {
+                var set = ScriptableObject.CreateInstance<TORLERIA_AvatarStateSet>();
+                UnityHost.Set(set, "states", new List<PlayerStateConfiguration>
+                {
+                    new PlayerStateConfiguration { stateName = "Marche", linkedActionMapName = "Exploration" },
+                    new PlayerStateConfiguration { stateName = "Echelle", linkedActionMapName = "Exploration" },
+                    new PlayerStateConfiguration { stateName = "Araignee", linkedActionMapName = "Exploration" },
+                });
+                set.AssignInputActions(actions);
+                var role = ScriptableObject.CreateInstance<TORLERIA_AvatarRole>();
+                role.AssignStateSet(set);
+                UnityHost.Set(avatar.AddComponent<TORLERIA_AvatarManager>(), "avatarRole", role);
+            }
+            extra?.Invoke(avatar);
+            controller = avatar.AddComponent<T>();
+            UnityHost.Set(controller, "ladderAvatarStateName", "Echelle");
+            UnityHost.Set(controller, "spiderGAvatarStateName", "Araignee");
+            var rig = Scenes.Child(avatar, "CameraRig");
+            rig.transform.localPosition = new Vector3(0f, 0.8f, 0f);
+            if (controller is TORLERIA_ThirdPersonController)
+            {
+                rig.AddComponent<TORLERIA_ThirdPersonCameraController>();
+                Scenes.Child(avatar, "Visual").AddComponent<TORLERIA_TurnControllerVisual>();
+            }
+            else
+                rig.AddComponent<TORLERIA_FPVCameraController>();
+        });
+        UnityHost.Frame();
+        return controller;
+    }
+
+    public static void Hold(string key, int frames)
+    {
+        InputStandIn.Set(key, 1f);
+        UnityHost.Frames(frames);
+        InputStandIn.Release(key);
+    }
+}
+
+public class ModesThirdPersonTests : EngineTest
+{
+    [Fact]
+    public void ThirdPersonWalksRunsJumpsAndOrbitsTheCamera()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
+        var camera = player.CameraController.transform;
+        var visual = player.VisualTurner.transform;
+        UnityHost.Frames(5);
+        Assert.True(player.IsGrounded());
+
+        // The orbit camera turns a quarter right: W now walks along +x and the visual turns to face it.
+        InputStandIn.Set("<Mouse>/delta", new Vector2(900f, 0f));
+        UnityHost.Frame();
+        Assert.Equal(90f, camera.eulerAngles.y, 1);
+        Vector3 start = player.transform.position;
+        ModesScene.Hold("<Keyboard>/w", 30);
+        Vector3 walked = player.transform.position - start;
+        Assert.True(walked.x > 2f && Mathf.Abs(walked.z) < 0.2f, walked.ToString());
+        Assert.True(Vector3.Angle(visual.forward, Vector3.right) < 2f, visual.forward.ToString());
+
+        // Sprint runs faster than the walk.
+        start = player.transform.position;
+        InputStandIn.Set("<Keyboard>/leftShift", 1f);
+        ModesScene.Hold("<Keyboard>/w", 30);
+        InputStandIn.Release("<Keyboard>/leftShift");
+        Assert.True((player.transform.position - start).x > walked.x * 1.3f);
+
+        // Jump leaves the ground and lands again.
+        UnityHost.Frames(20);
+        var events = new List<string>();
+        player.OnJump += v => events.Add("jump");
+        player.OnLand += v => events.Add("land");
+        float groundY = player.transform.position.y;
+        ModesScene.Hold("<Keyboard>/space", 5);
+        UnityHost.Frames(5);
+        Assert.True(player.transform.position.y > groundY + 0.5f);
+        UnityHost.Frames(80);
+        Assert.Equal(new[] { "jump", "land" }, events);
+        Assert.Equal(groundY, player.transform.position.y, 1);
+        Assert.True(player.IsGrounded());
+    }
+
+    [Fact]
+    public void OrbitPitchIsClampedBothWays()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
+        var camera = player.CameraController.transform;
+        InputStandIn.Set("<Mouse>/delta", new Vector2(0f, -5000f));
+        UnityHost.Frame();
+        Assert.Equal(60f, camera.localEulerAngles.x, 1);
+        InputStandIn.Set("<Mouse>/delta", new Vector2(0f, 5000f));
+        UnityHost.Frame();
+        Assert.Equal(300f, camera.localEulerAngles.x, 1);
+    }
+}
+
+public class ModesSwitchTests : EngineTest
+{
+    void SwitchesToZeroGAndBack<T>() where T : TORLERIA_3DWalkerController, IVE3_MovementController
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var player = ModesScene.Avatar<T>(Vector3.zero);
+        var body = player.GetComponent<Rigidbody>();
+        var changes = new List<(TORLERIA_3DMovementMode, TORLERIA_3DMovementMode)>();
+        player.MovementModeChanged += (a, b) => changes.Add((a, b));
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.Frames(20);
+        Vector3 walking = body.linearVelocity;
+        Assert.True(walking.magnitude > 3f);
+
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.ZeroG));
+        Assert.Equal(TORLERIA_MovementMode.ZeroG, player.CurrentMovementMode);
+        Assert.Equal((TORLERIA_3DMovementMode.StandardG, TORLERIA_3DMovementMode.ZeroG), changes[0]);
+        Assert.Equal(RigidbodyConstraints.None, body.constraints);
+        Assert.False(body.useGravity);
+        Assert.True((walking - player.GetMomentum()).magnitude < 0.1f, "velocity handed over");
+        InputStandIn.Release("<Keyboard>/w");
+        UnityHost.Frames(5);
+        Assert.True(player.transform.position.y > 0.99f, "no gravity in ZeroG");
+
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.StandardG));
+        Assert.Equal((TORLERIA_3DMovementMode.ZeroG, TORLERIA_3DMovementMode.StandardG), changes[1]);
+        Assert.Equal(RigidbodyConstraints.FreezeRotation, body.constraints);
+        // Modes that need a ladder or a surface are refused without one.
+        Assert.False(player.TrySetMovementMode(TORLERIA_MovementMode.Ladder));
+        Assert.False(player.TrySetMovementMode(TORLERIA_MovementMode.SpiderG));
+        Assert.Equal(2, changes.Count);
+    }
+
+    [Fact] public void ThirdPersonSwitchesToZeroGAndBack() => SwitchesToZeroGAndBack<TORLERIA_ThirdPersonController>();
+    [Fact] public void FirstPersonSwitchesToZeroGAndBack() => SwitchesToZeroGAndBack<TORLERIA_FPVController>();
+
+    [Fact]
+    public void CapabilitiesTableMatchesTheActionRules()
+    {
+        var caps = new TORLERIA_MovementModeCapabilities(TORLERIA_MovementMode.ZeroG,
+            TORLERIA_MovementAction.Move | TORLERIA_MovementAction.Ascend);
+        Assert.True(caps.Supports(TORLERIA_MovementAction.Move | TORLERIA_MovementAction.Ascend));
+        Assert.False(caps.Supports(TORLERIA_MovementAction.Move | TORLERIA_MovementAction.Jump));
+        Assert.False(caps.Supports(TORLERIA_MovementAction.None));
+
+        var tpv = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
+        foreach (IVE3_MovementController c in new IVE3_MovementController[] { tpv, ModesScene.Avatar<TORLERIA_FPVController>(new Vector3(5f, 0f, 0f)) })
+        {
+            Assert.Same(c, TORLERIA_MovementControllerUtility.FindIn(((Component)c).gameObject));
+            foreach (var mode in c.ImplementedMovementModes)
+                foreach (TORLERIA_MovementAction action in System.Enum.GetValues(typeof(TORLERIA_MovementAction)))
+                    Assert.Equal(mode.Supports(action), c.SupportsMovementAction(mode.Mode, action));
+        }
+        // Swimming on the third person needs a volume.
+        Assert.False(tpv.CanEnterMovementMode(TORLERIA_MovementMode.Swimming));
+        Assert.Null(TORLERIA_MovementControllerUtility.FindIn(null));
+    }
+}
+
+public class ModesFreeTests : EngineTest
+{
+    void FloatsInZeroG<T>() where T : TORLERIA_3DWalkerController, IVE3_MovementController
+    {
+        var player = ModesScene.Avatar<T>(new Vector3(0f, 5f, 0f));
+        var body = player.GetComponent<Rigidbody>();
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.ZeroG));
+        Vector3 start = player.transform.position;
+        ModesScene.Hold("<Keyboard>/w", 10);
+        Assert.True(body.linearVelocity.z > 1f, body.linearVelocity.ToString());
+        // Above the speed limit, speed bleeds off at the deceleration rate down to the limit.
+        body.linearVelocity = new Vector3(0f, 0f, 10f);
+        UnityHost.Frames(25);
+        Assert.Equal(8f, body.linearVelocity.z, 1);
+        UnityHost.Frames(50);
+        Assert.Equal(player.ZeroGravityMaxSpeed, body.linearVelocity.z, 2);
+        ModesScene.Hold("<Keyboard>/space", 10);
+        Assert.True(body.linearVelocity.y > 1f);
+        ModesScene.Hold("<Keyboard>/leftCtrl", 40);
+        Assert.True(body.linearVelocity.y < -1f);
+        // Released, the drift goes on above the stabilisation threshold.
+        UnityHost.Frames(5);
+        Assert.True(body.linearVelocity.magnitude > 1f);
+        body.linearVelocity = new Vector3(0.3f, 0f, 0f);
+        UnityHost.Frames(10);
+        Assert.Equal(Vector3.zero, body.linearVelocity);
+        Assert.True(player.transform.position.z > start.z + 5f);
+    }
+
+    [Fact] public void ThirdPersonFloatsInZeroG() => FloatsInZeroG<TORLERIA_ThirdPersonController>();
+    [Fact] public void FirstPersonFloatsInZeroG() => FloatsInZeroG<TORLERIA_FPVController>();
+
+    [Fact]
+    public void ZeroGRollingTurnsTheBody()
+    {
+        var fpv = ModesScene.Avatar<TORLERIA_FPVController>(new Vector3(0f, 5f, 0f));
+        var tpv = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(10f, 5f, 0f));
+        fpv.TrySetMovementMode(TORLERIA_MovementMode.ZeroG);
+        tpv.TrySetMovementMode(TORLERIA_MovementMode.ZeroG);
+        ModesScene.Hold("<Keyboard>/e", 60);
+        Assert.True(Vector3.Angle(fpv.transform.up, Vector3.up) > 10f, "FPV rolls");
+        Assert.True(Vector3.Angle(tpv.transform.up, Vector3.up) > 10f, "third person rolls with its camera");
+        Assert.True(Vector3.Angle(tpv.transform.forward, Vector3.forward) < 5f);
+    }
+
+    [Fact]
+    public void ThirdPersonFliesWithThrottleSteerRudderAndBooster()
+    {
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(0f, 20f, 0f));
+        var body = player.GetComponent<Rigidbody>();
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Flying));
+        ModesScene.Hold("<Keyboard>/w", 50);
+        Assert.Equal(0.5f, player.FlyingThrottle, 2);
+        UnityHost.Frames(100);
+        Assert.Equal(10f, body.linearVelocity.z, 1);
+        InputStandIn.Set("<Keyboard>/f", 1f);
+        UnityHost.Frames(100);
+        Assert.Equal(15f, body.linearVelocity.z, 1);
+        InputStandIn.Release("<Keyboard>/f");
+        // Rudder yaws right, Steer pitches and rolls.
+        ModesScene.Hold("<Keyboard>/d", 20);
+        Assert.Equal(22f, player.transform.eulerAngles.y, 0);
+        ModesScene.Hold("<Keyboard>/upArrow", 10);
+        Assert.True(player.transform.forward.y < -0.2f);
+        ModesScene.Hold("<Keyboard>/rightArrow", 10);
+        Assert.True(player.transform.right.y < -0.2f);
+        ModesScene.Hold("<Keyboard>/s", 100);
+        Assert.Equal(0f, player.FlyingThrottle);
+    }
+
+    [Fact]
+    public void FirstPersonFliesWithMoveAscendAndBooster()
+    {
+        var player = ModesScene.Avatar<TORLERIA_FPVController>(new Vector3(0f, 20f, 0f));
+        var body = player.GetComponent<Rigidbody>();
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Flying));
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.Frames(100);
+        float cruise = body.linearVelocity.z;
+        InputStandIn.Set("<Keyboard>/f", 1f);
+        UnityHost.Frames(100);
+        Assert.True(body.linearVelocity.z > cruise * 1.2f);
+        InputStandIn.Release("<Keyboard>/f");
+        InputStandIn.Release("<Keyboard>/w");
+        ModesScene.Hold("<Keyboard>/space", 30);
+        Assert.True(body.linearVelocity.y > 1f);
+    }
+}
+
+public class ModesSwimmingTests : EngineTest
+{
+    [Fact]
+    public void ThirdPersonSwimsInAWaterVolumeAndLeavesIt()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        UnityHost.Build(() => ModesScene.Box("Water", new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f), true).gameObject.AddComponent<TORLERIA_WaterVolume>());
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero, true,
+            a =>
+            {
+                // The gravity controller sets the walker upright again after the swim.
+                a.AddComponent<TORLERIA_GravityController>();
+                Scenes.Child(a, "Head").AddComponent<BoxCollider>().transform.localPosition = new Vector3(0f, 1.5f, 0f);
+            });
+        var body = player.GetComponent<Rigidbody>();
+        var modes = new List<TORLERIA_3DMovementMode>();
+        player.MovementModeChanged += (a, b) => modes.Add(b);
+
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100);
+        UnityHost.Frames(20);
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.True(player.transform.position.z > 6f);
+        Assert.True(player.transform.position.y < 1.5f, "swimming holds under the surface");
+
+        // Ascend rises to the surface line (top 4 - immersion 0.8) and holds there, the head out of the water.
+        ModesScene.Hold("<Keyboard>/space", 80);
+        UnityHost.Frames(20);
+        Assert.Equal(3.2f, body.position.y, 1);
+        Assert.Equal(TORLERIA_MovementMode.Swimming, player.CurrentMovementMode);
+
+        // A stroke (Jump) at the surface jumps out; re-entry waits until the volume is left.
+        ModesScene.Hold("<Keyboard>/space", 2);
+        Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
+        Assert.True(body.linearVelocity.y > 3f);
+        UnityHost.Frames(60);
+        Assert.False(player.EnterSwimmingVolume(GameObject.FindObjectOfType<TORLERIA_WaterVolume>().WaterCollider));
+
+        // Walking out of the far side and back in swims again: one enter per avatar for its two colliders.
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.RunUntil(() => player.transform.position.z > 26f, 300);
+        InputStandIn.Release("<Keyboard>/w");
+        InputStandIn.Set("<Keyboard>/s", 1f);
+        UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100);
+        InputStandIn.Release("<Keyboard>/s");
+        Assert.Equal(new[] { TORLERIA_3DMovementMode.Swimming, TORLERIA_3DMovementMode.StandardG, TORLERIA_3DMovementMode.Swimming }, modes);
+    }
+}
+
+public class ModesLadderTests : EngineTest
+{
+    static TORLERIA_Ladder Ladder(TORLERIA_LadderEntryProfile profile)
+    {
+        TORLERIA_Ladder ladder = null;
+        UnityHost.Build(() =>
+        {
+            var box = ModesScene.Box("Ladder", new Vector3(0f, 2f, 3f), new Vector3(1f, 4f, 0.2f));
+            box.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
+            ladder = box.gameObject.AddComponent<TORLERIA_Ladder>();
+            var bottom = Scenes.Child(box.gameObject, "Bottom").transform;
+            bottom.position = new Vector3(0f, 0f, 3f);
+            var top = Scenes.Child(box.gameObject, "Top").transform;
+            top.position = new Vector3(0f, 4f, 3f);
+            UnityHost.Set(ladder, "bottom", bottom);
+            UnityHost.Set(ladder, "top", top);
+            UnityHost.Set(ladder, "entryProfile", profile);
+        });
+        return ladder;
+    }
+
+    void ClimbsByContact<T>() where T : TORLERIA_3DWalkerController, IVE3_LadderController
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var ladder = Ladder(TORLERIA_LadderEntryProfile.AuContact);
+        var player = ModesScene.Avatar<T>(Vector3.zero, true);
+        var manager = player.GetComponent<TORLERIA_AvatarManager>();
+        Assert.Equal("Marche", manager.CurrentPlayerStateName);
+
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.RunUntil(() => player.CurrentLadder == ladder, 100);
+        Assert.Equal("Echelle", manager.CurrentPlayerStateName);
+        UnityHost.Frames(20);
+        Assert.True(player.transform.position.y > 1.5f);
+        Assert.True(Mathf.Abs(player.transform.position.z - 2.45f) < 0.1f, player.transform.position.ToString());
+        InputStandIn.Release("<Keyboard>/w");
+
+        // Jump leaves with the jump-off speed up and away from the ladder; the state comes back.
+        ModesScene.Hold("<Keyboard>/space", 1);
+        UnityHost.Frame();
+        Assert.Null(player.CurrentLadder);
+        Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
+        Assert.Equal("Marche", manager.CurrentPlayerStateName);
+        var body = player.GetComponent<Rigidbody>();
+        Assert.True(body.linearVelocity.y > 2f && body.linearVelocity.z < -2f, body.linearVelocity.ToString());
+        UnityHost.Frames(60);
+
+        // Back on, it climbs out at the top.
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.RunUntil(() => player.CurrentLadder == ladder, 200);
+        UnityHost.RunUntil(() => player.CurrentLadder == null, 200);
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.True(player.transform.position.y > 3.5f);
+        Assert.Equal("Marche", manager.CurrentPlayerStateName);
+    }
+
+    [Fact] public void ThirdPersonClimbsALadderByContact() => ClimbsByContact<TORLERIA_ThirdPersonController>();
+    [Fact] public void FirstPersonClimbsALadderByContact() => ClimbsByContact<TORLERIA_FPVController>();
+}
+
+public class ModesJetpackTests : EngineTest
+{
+    void ThrustsUpCapped<T>() where T : TORLERIA_3DWalkerController, IVE3_MovementController
+    {
+        var player = ModesScene.Avatar<T>(new Vector3(0f, 10f, 0f));
+        var body = player.GetComponent<Rigidbody>();
+        var input = ScriptableObject.CreateInstance<TORLERIA_InteractionInput>();
+        UnityHost.Set(input, "action", InputActionReference.Create(player.GetComponent<PlayerInput>().actions.FindAction("Booster")));
+        var settings = (TORLERIA_JetpackModifierSettings)typeof(T).GetProperty("JetpackSettings").GetValue(player);
+        UnityHost.Set(settings, "input", input);
+
+        UnityHost.Frames(10);
+        Assert.True(body.linearVelocity.y < -1f, "falls");
+        InputStandIn.Set("<Keyboard>/f", 1f);
+        UnityHost.Frames(100);
+        Assert.Equal(settings.StandardGMaximumSpeed, body.linearVelocity.y, 1);
+
+        // Switched off, it thrusts no more; on again, it thrusts; in ZeroG it pushes along up.
+        typeof(T).GetMethod("DesactiverJetpack").Invoke(player, null);
+        UnityHost.Frames(30);
+        Assert.True(body.linearVelocity.y < 0f);
+        typeof(T).GetMethod("ActiverJetpack").Invoke(player, null);
+        float falling = body.linearVelocity.y;
+        UnityHost.Frames(60);
+        Assert.True(body.linearVelocity.y > falling + 3f);
+        player.TrySetMovementMode(TORLERIA_MovementMode.ZeroG);
+        body.linearVelocity = Vector3.zero;
+        UnityHost.Frames(100);
+        InputStandIn.Release("<Keyboard>/f");
+        Assert.True(Vector3.Angle(body.linearVelocity, player.transform.up) < 5f);
+        Assert.True(body.linearVelocity.magnitude > 5f && body.linearVelocity.magnitude <= settings.ZeroGMaximumSpeed + 0.01f);
+    }
+
+    [Fact] public void ThirdPersonJetpackThrustsUp() => ThrustsUpCapped<TORLERIA_ThirdPersonController>();
+    [Fact] public void FirstPersonJetpackThrustsUp() => ThrustsUpCapped<TORLERIA_FPVController>();
+}
+
+public class ModesGravityTests : EngineTest
+{
+    [Fact]
+    public void AvatarTurnsToANewGravityAndSnapsOnDemand()
+    {
+        TORLERIA_GravityController gravity = null;
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(0f, 10f, 0f), false,
+            a => gravity = a.AddComponent<TORLERIA_GravityController>());
+        gravity.SetRuntimeGravityDirection(Vector3.right * 3f);
+        Vector3 start = player.transform.position;
+        UnityHost.Frames(40);
+        Assert.True(Vector3.Angle(player.transform.up, -Vector3.right) < 1f, player.transform.up.ToString());
+        Assert.True(player.transform.position.x > start.x + 1f, "falls along the new gravity");
+
+        gravity.SetAlignToGravity(false);
+        gravity.SetRuntimeGravityDirection(Vector3.forward);
+        gravity.AlignImmediatelyToGravity(Vector3.up);
+        Assert.True(Vector3.Angle(player.transform.up, -Vector3.forward) < 0.01f);
+        Assert.True(Vector3.Angle(player.transform.forward, Vector3.up) < 0.01f);
+    }
+}
