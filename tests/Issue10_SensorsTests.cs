@@ -1,3 +1,4 @@
+// Issue 10: sensors (proximity, gaze caster, directional gaze, cursor hover, vision), patrols and the spawner.
 using System.Collections.Generic;
 using TORLERIA;
 using UnityEngine;
@@ -34,11 +35,8 @@ public class PatrolTests : EngineTest
             UnityHost.Set(agent, "path", path);
             UnityHost.Set(agent, "motor", motor);
             UnityHost.Set(agent, "playOnStart", true);
-            foreach (string e in new[] { "started", "completed", "stopped" })
-            {
-                string field = e == "started" ? "onPatrolStarted" : e == "completed" ? "onPathCompleted" : "onPatrolStopped";
+            foreach (var (field, e) in new[] { ("onPatrolStarted", "started"), ("onPathCompleted", "completed"), ("onPatrolStopped", "stopped") })
                 UnityHost.Get<UnityEvent>(agent, field).AddListener(() => log.Add(e));
-            }
         });
         return agent;
     }
@@ -66,7 +64,7 @@ public class PatrolTests : EngineTest
         UnityHost.Set(motor, "speedMode", speed);
         Assert.True(UnityHost.RunUntil(() => log.Count == 6, 800));
         Assert.Equal("started w0 w1 w2 w1 w0", string.Join(" ", log));
-        Assert.InRange((agent.transform.position - Vector3.zero).magnitude, 0f, 0.1f);
+        Assert.InRange(agent.transform.position.magnitude, 0f, 0.1f);
     }
 
     [Theory]

@@ -118,7 +118,7 @@ public class ModesThirdPersonTests : EngineTest
     }
 
     [Fact]
-    public void OrbitPitchIsClampedBothWays()
+    public void OrbitPitchIsClampedAndTheVisualCanFaceTheCamera()
     {
         ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
@@ -129,6 +129,14 @@ public class ModesThirdPersonTests : EngineTest
         InputStandIn.Set("<Mouse>/delta", new Vector2(0f, 5000f));
         UnityHost.Frame();
         Assert.Equal(300f, camera.localEulerAngles.x, 1);
+
+        // Standing still, the visual keeps its facing, unless the mode faces the camera.
+        InputStandIn.Set("<Mouse>/delta", new Vector2(-900f, 0f));
+        UnityHost.Frames(10);
+        Assert.Equal(Vector3.forward, player.VisualTurner.transform.forward);
+        UnityHost.Set(player, "thirdPersonMode", TORLERIA_ThirdPersonMode.CameraDirection);
+        UnityHost.Frames(10);
+        Assert.True(Vector3.Angle(player.VisualTurner.transform.forward, -Vector3.right) < 1f, player.VisualTurner.transform.forward.ToString());
     }
 }
 
@@ -163,6 +171,19 @@ public class ModesSwitchTests : EngineTest
         Assert.False(player.TrySetMovementMode(TORLERIA_MovementMode.Ladder));
         Assert.False(player.TrySetMovementMode(TORLERIA_MovementMode.SpiderG));
         Assert.Equal(2, changes.Count);
+    }
+
+    [Fact]
+    public void ARuleSwitchesTheAvatarToZeroG()
+    {
+        var player = ModesScene.Avatar<TORLERIA_FPVController>(Vector3.zero, true);
+        var manager = player.GetComponent<TORLERIA_AvatarManager>();
+        TORLERIA_RuleExecutor executor = null;
+        UnityHost.Build(() => executor = new GameObject("Zone").AddComponent<TORLERIA_RuleExecutor>());
+        executor.GetComponent<TORLERIA_Rules>().RulesList.Add(new Rule
+            { triggerRole = manager.AvatarRole, actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG });
+        Assert.True(executor.TryExecuteTrigger(RuleActor.Avatar, TriggerKind.SApproche, "", manager));
+        Assert.Equal(TORLERIA_MovementMode.ZeroG, player.CurrentMovementMode);
     }
 
     [Fact] public void ThirdPersonSwitchesToZeroGAndBack() => SwitchesToZeroGAndBack<TORLERIA_ThirdPersonController>();
@@ -331,7 +352,7 @@ public class ModesSwimmingTests : EngineTest
 
 public class ModesLadderTests : EngineTest
 {
-    static TORLERIA_Ladder Ladder(TORLERIA_LadderEntryProfile profile)
+    static TORLERIA_Ladder Ladder(TORLERIA_LadderEntryProfile profile, System.Action<GameObject> extra = null)
     {
         TORLERIA_Ladder ladder = null;
         UnityHost.Build(() =>
@@ -346,6 +367,7 @@ public class ModesLadderTests : EngineTest
             UnityHost.Set(ladder, "bottom", bottom);
             UnityHost.Set(ladder, "top", top);
             UnityHost.Set(ladder, "entryProfile", profile);
+            extra?.Invoke(box.gameObject);
         });
         return ladder;
     }
@@ -383,6 +405,57 @@ public class ModesLadderTests : EngineTest
         InputStandIn.Release("<Keyboard>/w");
         Assert.True(player.transform.position.y > 3.5f);
         Assert.Equal("Marche", manager.CurrentPlayerStateName);
+    }
+
+    [Fact]
+    public void ThirdPersonEntersAnActionLadderFromItsAccessZone()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero, true);
+        var manager = player.GetComponent<TORLERIA_AvatarManager>();
+        var attach = ScriptableObject.CreateInstance<TORLERIA_InteractionInput>();
+        UnityHost.Set(attach, "action", InputActionReference.Create(player.GetComponent<PlayerInput>().actions.FindAction("Attach")));
+        manager.PlayerActions.Add(new PlayerAction { input = attach, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.Ladder, targetSource = TORLERIA_AvatarRuleTargetSource.ProximityTarget });
+        TORLERIA_InteractiveState state = null;
+        var ladder = Ladder(TORLERIA_LadderEntryProfile.ParAction, go =>
+        {
+            state = go.AddComponent<TORLERIA_InteractiveState>();
+            UnityHost.Set(state, "reactingInteractionInput", attach);
+            go.AddComponent<TORLERIA_RuleExecutor>().GetComponent<TORLERIA_Rules>().RulesList.Add(new Rule
+                { triggerRole = manager.AvatarRole, actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, targetState = InteractiveElementStates.Reacting });
+            var access = Scenes.Child(go, "Access").AddComponent<BoxCollider>();
+            access.isTrigger = true;
+            access.size = new Vector3(2f, 2f, 10f);
+            access.gameObject.AddComponent<TORLERIA_LadderAccessTrigger>();
+        });
+
+        // Contact alone does not enter an action ladder; the access zone offers it and the action enters.
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.Frames(40);
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.Null(player.CurrentLadder);
+        Assert.Same(state, manager.ProximityInteractiveElement);
+        ModesScene.Hold("<Keyboard>/r", 2);
+        Assert.Same(ladder, player.CurrentLadder);
+
+        // Down past the bottom leaves the ladder.
+        ModesScene.Hold("<Keyboard>/s", 40);
+        Assert.Null(player.CurrentLadder);
+        Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
+        UnityHost.Frames(30);
+        ModesScene.Hold("<Keyboard>/r", 2);
+        Assert.Same(ladder, player.CurrentLadder);
+        // Crouch drops off with the climb velocity (none here); from behind a front-only ladder refuses the action entry.
+        ModesScene.Hold("<Keyboard>/leftCtrl", 2);
+        Assert.Null(player.CurrentLadder);
+        UnityHost.Frames(30);
+        player.transform.position = new Vector3(0f, 1f, 4f);
+        Assert.False(player.TryEnterLadder(ladder));
+        Assert.False(player.TryEnterLadderFromContact(ladder));
+        UnityHost.Set(ladder, "accessMode", TORLERIA_LadderAccessMode.BothSides);
+        Assert.True(player.TryEnterLadder(ladder));
+        UnityHost.Frames(20);
+        Assert.True(player.transform.position.z > 3.3f, "behind the ladder");
     }
 
     [Fact] public void ThirdPersonClimbsALadderByContact() => ClimbsByContact<TORLERIA_ThirdPersonController>();
@@ -445,5 +518,83 @@ public class ModesGravityTests : EngineTest
         gravity.AlignImmediatelyToGravity(Vector3.up);
         Assert.True(Vector3.Angle(player.transform.up, -Vector3.forward) < 0.01f);
         Assert.True(Vector3.Angle(player.transform.forward, Vector3.up) < 0.01f);
+    }
+}
+
+public class ModesSpiderGTests : EngineTest
+{
+    static TORLERIA_SpiderGSurface Surface(string name, Vector3 center, Vector3 size, TORLERIA_SpiderGEntryProfile profile)
+    {
+        TORLERIA_SpiderGSurface surface = null;
+        UnityHost.Build(() =>
+        {
+            var box = ModesScene.Box(name, center, size);
+            surface = box.gameObject.AddComponent<TORLERIA_SpiderGSurface>();
+            UnityHost.Set(surface, "surfaceCollider", box);
+            UnityHost.Set(surface, "entryProfile", profile);
+        });
+        return surface;
+    }
+
+    void CrawlsUpAWallAndOverItsEdge<T>() where T : TORLERIA_3DWalkerController, IVE3_SpiderGController
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var wall = Surface("Wall", new Vector3(0f, 2f, 5f), new Vector3(4f, 4f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
+        var player = ModesScene.Avatar<T>(Vector3.zero, true);
+        var manager = player.GetComponent<TORLERIA_AvatarManager>();
+        var body = player.GetComponent<Rigidbody>();
+
+        // Walking into the wall attaches by contact, up along the wall's normal.
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        UnityHost.RunUntil(() => player.CurrentSpiderGSurface == wall, 100);
+        Assert.Equal("Araignee", manager.CurrentPlayerStateName);
+        Assert.True(body.isKinematic);
+        UnityHost.Frames(10);
+        Assert.Equal(2.55f, player.transform.position.z, 2);
+        Assert.True(player.transform.position.y > 1f, "climbs");
+        Assert.True(Vector3.Angle(player.transform.up, -Vector3.forward) < 5f || Vector3.Angle(player.transform.forward, Vector3.forward) < 5f);
+
+        // Up and round the top edge onto the top face.
+        UnityHost.RunUntil(() => player.transform.position.y > 4.2f && player.transform.position.z > 3.5f, 200);
+        InputStandIn.Release("<Keyboard>/w");
+        UnityHost.Frames(20);
+        Assert.Equal(TORLERIA_3DMovementMode.SpiderG, player.MovementMode);
+        Assert.Equal(4.45f, player.transform.position.y, 1);
+
+        // Jump detaches with the impulse along the top face's normal; the state comes back.
+        ModesScene.Hold("<Keyboard>/space", 1);
+        UnityHost.Frame();
+        Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
+        Assert.Equal("Marche", manager.CurrentPlayerStateName);
+        Assert.False(body.isKinematic);
+        Assert.True(body.linearVelocity.y > 3f, body.linearVelocity.ToString());
+        // The surface just left is blocked for the re-entry delay.
+        Assert.False(player.TryEnterSpiderGFromContact(wall, new Vector3(0f, 4f, 5f), Vector3.up));
+    }
+
+    [Fact] public void ThirdPersonCrawlsUpAWallAndOverItsEdge() => CrawlsUpAWallAndOverItsEdge<TORLERIA_ThirdPersonController>();
+    [Fact] public void FirstPersonCrawlsUpAWallAndOverItsEdge() => CrawlsUpAWallAndOverItsEdge<TORLERIA_FPVController>();
+
+    [Fact]
+    public void EntryFollowsTheSurfaceProfile()
+    {
+        // The ground check attaches to a contact surface underfoot (no avatar manager: no state needed).
+        var floor = Surface("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(20f, 1f, 20f), TORLERIA_SpiderGEntryProfile.AuContact);
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
+        UnityHost.Frames(3);
+        Assert.Same(floor, player.CurrentSpiderGSurface);
+        ModesScene.Hold("<Keyboard>/space", 1);
+        Assert.Null(player.CurrentSpiderGSurface);
+
+        // An action surface is entered only by the aim ray, a contact surface only by contact.
+        var target = Surface("Target", new Vector3(0f, 2f, 8f), new Vector3(4f, 4f, 1f), TORLERIA_SpiderGEntryProfile.ParAction);
+        Assert.False(player.TryEnterSpiderGFromContact(target, new Vector3(0f, 1f, 7.5f), -Vector3.forward));
+        Assert.False(player.TryEnterSpiderG(floor));
+        player.CameraController.transform.rotation = Quaternion.identity;
+        Assert.True(player.CanAttachToSpiderG(target));
+        Assert.True(player.TryEnterSpiderG(target));
+        UnityHost.Frames(10);
+        Assert.Same(target, player.CurrentSpiderGSurface);
+        Assert.Equal(7.05f, player.transform.position.z, 1);
     }
 }

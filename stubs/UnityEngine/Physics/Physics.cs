@@ -95,7 +95,10 @@ namespace UnityEngine
                 hit = new RaycastHit { point = Vector3.zero, normal = -d, distance = 0f, collider = c };
                 return true;
             }
-            hit = new RaycastHit { point = b.Closest(origin + d * t), normal = n, distance = t, collider = c };
+            Vector3 centre = origin + d * t, point = b.Closest(centre);
+            // A sphere touching an edge or a corner has its normal from the touched point to its centre.
+            if (radius > 0f && (centre - point).sqrMagnitude > 1e-8f) n = (centre - point).normalized;
+            hit = new RaycastHit { point = point, normal = n, distance = t, collider = c };
             return true;
         }
     }
