@@ -350,6 +350,23 @@ public class ModesSwimmingTests : EngineTest
     }
 }
 
+public class ModesFirstPersonSwimmingTests : EngineTest
+{
+    [Fact]
+    public void FirstPersonSwimsWithMoveAndStrokesWithJump()
+    {
+        var player = ModesScene.Avatar<TORLERIA_FPVController>(new Vector3(0f, 5f, 0f));
+        var body = player.GetComponent<Rigidbody>();
+        Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Swimming));
+        ModesScene.Hold("<Keyboard>/w", 50);
+        Assert.Equal(5f, body.linearVelocity.z, 1);
+        Assert.Equal(0f, body.linearVelocity.y, 2);
+        ModesScene.Hold("<Keyboard>/space", 1);
+        UnityHost.Frame();
+        Assert.Equal(6f, body.linearVelocity.y, 1);
+    }
+}
+
 public class ModesLadderTests : EngineTest
 {
     static TORLERIA_Ladder Ladder(TORLERIA_LadderEntryProfile profile, System.Action<GameObject> extra = null)

@@ -259,7 +259,7 @@ public class AvatarActionTests : EngineTest
     }
 
     [Fact]
-    public void ADirectionalActionChangesTheHitElementLeavesItsImpactAndExitsOnRelease()
+    public void ADirectionalActionChangesTheHitElementAndTheMovementModeLeavesItsImpactAndExitsOnRelease()
     {
         TORLERIA_InteractiveState target = null;
         UnityHost.Build(() =>
@@ -274,18 +274,21 @@ public class AvatarActionTests : EngineTest
         {
             input = AvatarScene.Input(avatar, "TirerAvecOrbe"), exitMode = PlayerInputTransitionExitMode.AuRelachement,
             targetSource = TORLERIA_AvatarRuleTargetSource.DirectionalAction, targetState = InteractiveElementStates.Completed, maxDistance = 10f,
+            avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG,
             instantiateAtImpact = true, impactPrefab = UnityHost.Prefab(new GameObject("Impact")), impactSurfaceOffset = 0.05f,
             stateChanges = { Change(PlayerActionStateTarget.Avatar, "Discussion", "Exploration") },
         };
         action.feedbacks.AddListener(() => feedbacks++);
         action.onExitState.AddListener(() => exits++);
         avatar.PlayerActions.Add(action);
+        var walker = avatar.gameObject.AddComponent<TORLERIA_3DWalkerController>();
 
         InputStandIn.Set("<Mouse>/leftButton", 1f);
         UnityHost.Frame();
         Assert.Equal("Discussion", avatar.CurrentPlayerStateName);
         Assert.Equal(InteractiveElementStates.Completed, target.CurrentState);
         Assert.Equal(1, feedbacks);
+        Assert.Equal(TORLERIA_3DMovementMode.ZeroG, walker.MovementMode);
         Assert.Equal(new Vector3(0f, 0f, 2.45f), Scenes.Find("Impact(Clone)").transform.position);
         Assert.Equal(0, exits);
 
@@ -327,7 +330,7 @@ public class AvatarActionTests : EngineTest
     }
 
     [Fact]
-    public void ALadderEntryOutOfReachIsRefusedAndConsumesThePress()
+    public void ALadderEntryWithNoLadderInReachIsRefusedAndConsumesThePress()
     {
         var agir = AvatarScene.Input(avatar, "Agir");
         TORLERIA_InteractiveState door = Door(agir);
