@@ -16,7 +16,7 @@ static class ModesScene
         return box;
     }
 
-    /// <summary>A 1x2x1 avatar standing on y=0 at (x, z): body, collider, input, mover and T, a camera child
+    /// <summary>A 1x2x1 avatar with its feet at the given point: body, collider, input, mover and T, a camera child
     /// (orbit camera and visual for the third person, pitch pivot for the FPV).</summary>
     /// <summary>With managed, an avatar manager whose role holds the states "Marche", "Echelle" and "Araignee"
     /// (all on the Exploration map), the controller's ladder and SpiderG states naming the last two.</summary>
@@ -174,7 +174,7 @@ public class ModesSwitchTests : EngineTest
     }
 
     [Fact]
-    public void ARuleSwitchesTheAvatarToZeroG()
+    public void ARuleAndAnActionSwitchTheMode()
     {
         var player = ModesScene.Avatar<TORLERIA_FPVController>(Vector3.zero, true);
         var manager = player.GetComponent<TORLERIA_AvatarManager>();
@@ -184,6 +184,13 @@ public class ModesSwitchTests : EngineTest
             { triggerRole = manager.AvatarRole, actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG });
         Assert.True(executor.TryExecuteTrigger(RuleActor.Avatar, TriggerKind.SApproche, "", manager));
         Assert.Equal(TORLERIA_MovementMode.ZeroG, player.CurrentMovementMode);
+
+        // An avatar action on a key brings it back.
+        var input = ScriptableObject.CreateInstance<TORLERIA_InteractionInput>();
+        UnityHost.Set(input, "action", InputActionReference.Create(player.GetComponent<PlayerInput>().actions.FindAction("Detach")));
+        manager.PlayerActions.Add(new PlayerAction { input = input, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.StandardG });
+        ModesScene.Hold("<Keyboard>/x", 2);
+        Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
     }
 
     [Fact] public void ThirdPersonSwitchesToZeroGAndBack() => SwitchesToZeroGAndBack<TORLERIA_ThirdPersonController>();
