@@ -273,7 +273,7 @@ namespace TORLERIA
 
 		/// <summary>
 		/// Only applies when this instance also implements IVE3_SpiderGController and is not
-		/// already on a surface; the ground collider must carry a surface with the NormalRule entry
+		/// already on a surface; the ground collider must carry a surface with the AuContact entry
 		/// profile whose rule accepts the contact normal. The spider controller then makes the
 		/// final decision.
 		/// </summary>

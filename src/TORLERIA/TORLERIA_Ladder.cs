@@ -3,7 +3,7 @@
  * onto it as a height from 0 to 1 plus a side (+1 in front, -1 behind). A ladder controller found
  * on the avatar uses TryGetAttachment or TryGetContactAttachment to latch on, then places and
  * turns the avatar with GetAvatarPosition and GetAvatarRotation. Contact alone starts a climb when
- * the entry profile is ParContact. OnValidate keeps the child access triggers in step with the
+ * the entry profile is AuContact. OnValidate keeps the child access triggers in step with the
  * profile.
  */
 using UnityEngine;
@@ -68,7 +68,7 @@ namespace TORLERIA
         }
 
         /// <summary>
-        /// Depth is the signed distance along GetFront from the bottom point. Under BottomOnly, a
+        /// Depth is the signed distance along GetFront from the bottom point. Under FrontOnly, a
         /// negative depth rejects the approach unless the restriction is ignored. Side becomes -1
         /// only when the avatar is behind and either both sides are allowed or the restriction is
         /// ignored. Height example: bottom at y=0, top at y=4 and an avatar at y=1 give 1/4 = 0.25,
@@ -144,7 +144,7 @@ namespace TORLERIA
 
         private void OnCollisionEnter(Collision collision)
         {
-            // Only ParContact ladders react here, and only to the locally controlled avatar during
+            // Only AuContact ladders react here, and only to the locally controlled avatar during
             // active gameplay.
             if (entryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || !TORLERIA_GameManager.IsGameplayActiveInScene())

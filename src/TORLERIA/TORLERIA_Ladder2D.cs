@@ -2,7 +2,7 @@
  * Works as the 2D counterpart of the ladder. It projects a 2D position onto the bottom-to-top
  * segment and picks the approach side from the horizontal offset alone, with no access-mode
  * restriction. Its BoxCollider2D is forced to be a trigger, so OnTriggerEnter2D can hand a
- * ParContact ladder to the 2D ladder controller found on the local avatar.
+ * AuContact ladder to the 2D ladder controller found on the local avatar.
  */
 using UnityEngine;
 
@@ -94,7 +94,7 @@ namespace TORLERIA
 
         private void OnTriggerEnter2D(Collider2D other)
         {
-            // Only a locally controlled avatar entering a ParContact ladder during active gameplay
+            // Only a locally controlled avatar entering a AuContact ladder during active gameplay
             // is passed on.
             if (entryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || !TORLERIA_GameManager.IsGameplayActiveInScene())

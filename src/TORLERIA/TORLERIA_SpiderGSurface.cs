@@ -158,7 +158,7 @@ namespace TORLERIA
         // rotates with the sembox).
         public bool IsNormalAllowed(Vector3 worldNormal)
         {
-            // With SurfaceToutes any face counts, including a zero normal.
+            // With SurfaceEntiere any face counts, including a zero normal.
             if (traversalMode == TORLERIA_SpiderGTraversalMode.SurfaceEntiere) return true;
             if (worldNormal.sqrMagnitude < 1e-4f) return false;
 

@@ -112,7 +112,7 @@ namespace TORLERIA
                     continue;
 
                 // Unlike the 3D surface, every allowed contact is registered as a candidate
-                // whatever the profile, and Direct additionally tries to enter.
+                // whatever the profile, and AuContact additionally tries to enter.
                 candidateReceiver?.RegisterSpiderGContactCandidate(this, contact.point, contactNormal);
                 // Entry is attempted even when the controller already has a surface; the 2D
                 // controller alone decides whether to switch.

@@ -1155,7 +1155,7 @@ namespace TORLERIA
         }
 
         /// <summary>
-        /// Contact entry is for surfaces with the ParContact profile. Action entry is for
+        /// Contact entry is for surfaces with the AuContact profile. Action entry is for
         /// ParAction. Each path refuses the other profile.
         /// </summary>
         public bool TryEnterSpiderGFromContact(
