@@ -17,10 +17,7 @@ namespace UnityEngine.InputSystem
             readonly int phase;
             internal CallbackContext(InputAction action, int phase) { this.action = action; this.phase = phase; }
             public InputAction action { get; }
-            public bool started => phase == Started;
             public bool performed => phase == Performed;
-            public bool canceled => phase == Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => action.ReadValue<TValue>();
         }
 
         internal sealed class Binding

@@ -21,7 +21,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
         public Camera camera { get => m_Camera; set => m_Camera = value; }
         public bool inputIsActive => m_CurrentActionMap != null && m_CurrentActionMap.enabled;
 

@@ -15,8 +15,6 @@ namespace UnityEngine
             UnityHost.LogWriter?.WriteLine($"Animator {gameObject.name}: trigger {name}");
         }
 
-        public void ResetTrigger(string name) => triggers.Remove(name);
-
         /// <summary>Stand-in only: whether the trigger is set (no state machine consumes it here).</summary>
         public bool GetTrigger(string name) => triggers.Contains(name);
 

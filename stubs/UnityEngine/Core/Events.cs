@@ -6,9 +6,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
     public abstract class UnityEventBase
@@ -16,7 +14,6 @@ namespace UnityEngine.Events
         internal List<Delegate> calls = new List<Delegate>();
         protected void Add(Delegate d) => calls.Add(d);
         protected void Remove(Delegate d) => calls.Remove(d);
-        public void RemoveAllListeners() => calls.Clear();
         protected void Fire(params object[] args)
         {
             foreach (var d in calls.ToArray())
@@ -32,16 +29,7 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() => Fire();
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
-        public void Invoke(T0 arg0) => Fire(arg0);
     }
 
     [Serializable]

@@ -14,7 +14,6 @@ namespace UnityEngine
         internal Scene ownScene;
         readonly Transform tr;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
         internal GameObject(string name, bool active)
         {
@@ -69,7 +68,6 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -94,13 +92,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = tr; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.components.OfType<T>());
-            return found.ToArray();
-        }
     }
 
     public class Component : Object
@@ -111,8 +102,6 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public bool CompareTag(string tag) => owner.CompareTag(tag);
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public Component[] GetComponents(Type type) => owner.GetComponents(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
@@ -121,7 +110,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component

@@ -69,7 +69,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;

@@ -12,10 +12,8 @@ namespace UnityEngine
         internal bool awoken, started, enableSent;
         public Coroutine StartCoroutine(IEnumerator routine) => UnityHost.StartRoutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-        public void StopAllCoroutines() => UnityHost.StopRoutines(this);
         public void Invoke(string methodName, float time) => UnityHost.AddInvoke(this, methodName, time);
         public void CancelInvoke() => UnityHost.CancelInvokes(this, null);
-        public void CancelInvoke(string methodName) => UnityHost.CancelInvokes(this, methodName);
         public static void print(object message) => Debug.Log(message);
     }
 
@@ -71,8 +69,6 @@ namespace UnityEngine
                     if (mi.Name == name && mi.GetParameters().Length <= 1 && !mi.ContainsGenericParameters) { m = mi; break; }
             return cache[(type, name)] = m;
         }
-
-        internal static bool Has(object target, string name) => Find(target.GetType(), name) != null;
 
         internal static void Call(object target, string name, object arg = null)
         {

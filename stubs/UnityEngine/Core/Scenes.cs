@@ -16,7 +16,6 @@ namespace UnityEngine.SceneManagement
         public string path { get; internal set; }
         public int buildIndex { get; internal set; }
         public bool IsValid() => handle != 0;
-        public bool isLoaded => handle != 0;
         public bool Equals(Scene other) => handle == other.handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => handle;
@@ -46,7 +45,6 @@ namespace UnityEngine.SceneManagement
             => buildList.FindIndex(s => s.name == nameOrPath || PathOf(buildList.IndexOf(s)) == nameOrPath);
         static string PathOf(int index) => "Assets/Scenes/" + buildList[index].name + ".unity";
 
-        public static int sceneCountInBuildSettings => buildList.Count;
         public static Scene GetActiveScene() => active;
 
         public static void LoadScene(int sceneBuildIndex)

@@ -11,7 +11,6 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
         public static float unscaledTime => unscaledFrameTime;
         public static float unscaledDeltaTime => unscaledFrameDelta;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static int frameCount { get; internal set; }
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             Vector3 p = position; Quaternion r = rotation; Vector3 s = lossyScale;
@@ -85,14 +84,12 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
         public Matrix4x4 localToWorldMatrix
             => parentTr == null ? Matrix4x4.TRS(localPos, localRot, localScl) : parentTr.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void Rotate(Vector3 eulers) => localRotation = localRot * Quaternion.Euler(eulers);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
         static Quaternion Normalize(Quaternion q)
         {
