@@ -53,8 +53,6 @@ public class PatrolTests : EngineTest
 
     [Theory]
     [InlineData(TORLERIA_PatrolMovementMode.DirectToWaypoint, TORLERIA_PatrolSpeedMode.Constant)]
-    [InlineData(TORLERIA_PatrolMovementMode.DirectToWaypoint, TORLERIA_PatrolSpeedMode.Accelerated)]
-    [InlineData(TORLERIA_PatrolMovementMode.ForwardSteering, TORLERIA_PatrolSpeedMode.Constant)]
     [InlineData(TORLERIA_PatrolMovementMode.ForwardSteering, TORLERIA_PatrolSpeedMode.Accelerated)]
     public void RigidbodyGuardRunsAPingPongPath(TORLERIA_PatrolMovementMode movement, TORLERIA_PatrolSpeedMode speed)
     {

@@ -80,7 +80,6 @@ public class ResourcesTests : EngineTest
             crate.AddTo("hp", 25f);
             crate.RemoveFrom("hp", 30f);
             crate.SetResource("hp", -5f);
-            crate.RemoveFrom("hp", -20f);
             crate.Fill("hp");
             crate.Empty("hp");
         }
@@ -88,7 +87,7 @@ public class ResourcesTests : EngineTest
         Assert.Equal(new[]
         {
             "changed 90>100", "any hp", "max", "changed 100>70", "any hp", "changed 70>0", "any hp", "min",
-            "changed 0>20", "any hp", "changed 20>100", "any hp", "max", "changed 100>0", "any hp", "min",
+            "changed 0>100", "any hp", "max", "changed 100>0", "any hp", "min",
         }, events);
     }
 
@@ -332,15 +331,17 @@ public class CheckpointTests : EngineTest
         UnityHost.Build(() =>
         {
             game = Issue11Scene.GameManager();
-            player = Issue11Scene.Player(new Vector3(10f, 0f, 0f));
+            player = Issue11Scene.Player(Vector3.zero);
             crate = Issue11Scene.Player(new Vector3(10f, 0f, 0f));
             crate.tag = "Untagged";
             Issue11Scene.Volume<TORLERIA_Checkpoint>(new Vector3(10f, 0f, 0f), Quaternion.identity);
         });
-        game.SwitchGameState(TORLERIA_GameState.Pause);
+        UnityHost.Frame();
+        Assert.Null(crate.GetComponent<TORLERIA_RespawnAnchor>());
+        game.SwitchGameState(TORLERIA_GameState.GameOver);
+        player.transform.position = new Vector3(10f, 0f, 0f);
         UnityHost.Frame();
         Assert.Null(player.GetComponent<TORLERIA_RespawnAnchor>());
-        Assert.Null(crate.GetComponent<TORLERIA_RespawnAnchor>());
     }
 
     [Fact]

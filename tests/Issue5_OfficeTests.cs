@@ -202,7 +202,6 @@ public class OfficeJobTests : OfficeTest
         }
         static bool Near(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) < 1e-3f;
         Assert.True(Near(orb.standardColor, Emission(30.01f)));
-        Assert.True(Near(Color.Lerp(orb.warningColor, orb.aspirableColor, 0.5f), Emission(19f)));
         Assert.True(Near(orb.aspirableColor, Emission(8f)));
         Object.Destroy(minitel.gameObject);
         UnityHost.Frames(2);

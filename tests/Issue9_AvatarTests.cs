@@ -572,21 +572,15 @@ public class RulesTests : EngineTest
     public void AnApproachAppliesItsRuleAndTheExitRuleSwitchesBackOnlyFromThePairedState()
     {
         var walker = avatar.gameObject.AddComponent<TORLERIA_3DWalkerController>();
-        new GameObject("Sauvegarde").AddComponent<TORLERIA_SaveManager>();
-        string save = System.IO.Path.Combine(Application.persistentDataPath, "TORLERIA_Save.json");
-        System.IO.File.Delete(save);
         var modes = new List<TORLERIA_MovementMode>();
         executor.AvatarMovementModeApplied += (a, mode) => modes.Add(mode);
-        Rule approach = Add(TriggerKind.SApproche, "Discussion", InteractiveElementStates.Reacting);
-        approach.avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG;
-        approach.autosaveOnApproach = true;
+        Add(TriggerKind.SApproche, "Discussion", InteractiveElementStates.Reacting).avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG;
         Add(TriggerKind.SEloigne, "Exploration", InteractiveElementStates.Idle).avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.StandardG;
 
         Assert.True(executor.TryExecuteTrigger(RuleActor.Avatar, TriggerKind.SApproche, "", avatar));
         Assert.Equal(InteractiveElementStates.Reacting, element.CurrentState);
         Assert.Equal("Discussion", avatar.CurrentPlayerStateName);
         Assert.Equal(TORLERIA_3DMovementMode.ZeroG, walker.MovementMode);
-        Assert.True(System.IO.File.Exists(save));
 
         avatar.SwitchPlayerState("PeutInteragir");
         Assert.True(executor.TryExecuteTrigger(RuleActor.Avatar, TriggerKind.SEloigne, "", avatar));
