@@ -52,9 +52,11 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && !req.IsAbstract && req.Name != "Collider" && req.Name != "Collider2D" && GetComponent(req) == null)
-                        AddComponent(req);
+            {
+                Type req = rc.m_Type0;
+                if (!req.IsAbstract && req.Name != "Collider" && req.Name != "Collider2D" && GetComponent(req) == null)
+                    AddComponent(req);
+            }
             Component c = AttachNew(type);
             UnityHost.Added(c);
             return c;

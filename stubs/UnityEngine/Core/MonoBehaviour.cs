@@ -13,7 +13,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => UnityHost.StartRoutine(this, routine);
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
         public void Invoke(string methodName, float time) => UnityHost.AddInvoke(this, methodName, time);
-        public void CancelInvoke() => UnityHost.CancelInvokes(this, null);
+        public void CancelInvoke() => UnityHost.CancelInvokes(this);
         public static void print(object message) => Debug.Log(message);
     }
 
