@@ -242,12 +242,14 @@ public class FirstPersonGroundTests : FirstPersonTest
         Assert.False(player.IsSliding());
         Assert.Equal(30f, Vector3.Angle(Mover.GetGroundNormal(), Vector3.up), 1);
         Assert.Equal("Ramp", Mover.GetGroundCollider().name);
-        Assert.Equal(2f, player.transform.position.y, 3);
+        // It comes down onto the ramp and rests there on its uphill edge, without sliding.
+        Assert.Equal(1.9f, player.transform.position.y, 2);
+        Assert.Equal(-0.06f, player.transform.position.z, 2);
 
         player.slopeLimit = 20f;
         UnityHost.Frames(5);
         Assert.True(player.IsSliding());
-        Assert.True(player.transform.position.z > 0.05f, "slides downhill");
+        Assert.True(player.transform.position.z > 0f, "slides downhill");
     }
 
     [Fact]

@@ -622,3 +622,38 @@ public class ModesSpiderGTests : EngineTest
         Assert.Equal(7.05f, player.transform.position.z, 1);
     }
 }
+
+public class ModesGroundTests : EngineTest
+{
+    [Fact]
+    public void AGroundedAvatarRestsOnTheFloorAfterALedgeWaterAndAGravityTurn()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        ModesScene.Box("Ledge", new Vector3(0f, 0.15f, 0f), new Vector3(4f, 0.3f, 4f));
+        UnityHost.Build(() => ModesScene.Box("Water", new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f), true).gameObject.AddComponent<TORLERIA_WaterVolume>());
+        TORLERIA_GravityController gravity = null;
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(0f, 0.3f, 0f), true, a => gravity = a.AddComponent<TORLERIA_GravityController>());
+        float Feet() => player.transform.position.y - 1f;
+
+        // Off a 0.3 m ledge, within the extended sensor range: the feet come down onto the floor.
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        Assert.True(UnityHost.RunUntil(() => player.transform.position.z > 3.5f, 100));
+        UnityHost.Frames(5);
+        Assert.Equal(0f, Feet(), 0.02f);
+
+        // Through the water and out onto the floor beyond it.
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
+        Assert.True(UnityHost.RunUntil(() => player.transform.position.z > 27f, 600));
+        UnityHost.Frames(10);
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
+        Assert.Equal(0f, Feet(), 0.02f);
+
+        // Gravity turned aside and back to down.
+        gravity.SetRuntimeGravityDirection(Vector3.right);
+        UnityHost.Frames(20);
+        gravity.SetRuntimeGravityDirection(Vector3.down);
+        UnityHost.Frames(100);
+        Assert.Equal(0f, Feet(), 0.02f);
+    }
+}

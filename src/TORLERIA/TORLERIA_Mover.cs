@@ -2,7 +2,9 @@
  * Ground sensor and velocity sink of a rigidbody avatar. CheckForGround casts a ray from the
  * collider centre along -up, half the collider height plus the sensor range long (the extended
  * range while the controller stands on ground), skipping triggers and the avatar's own colliders,
- * and keeps the nearest hit. SetVelocity writes the rigidbody's velocity at once.
+ * and keeps the nearest hit. SetVelocity writes the rigidbody's velocity at once; while grounded
+ * and not moving upward, it adds the gap between the collider and that hit's plane, closed along
+ * the ground normal over one physics step, so the body rests on the ground it found.
  */
 using UnityEngine;
 
@@ -26,6 +28,7 @@ namespace TORLERIA
 		private Vector3 groundNormal;
 		private Vector3 groundPoint;
 		private Collider groundCollider;
+		private float groundGap;
 
 		private void Awake()
 		{
@@ -61,6 +64,9 @@ namespace TORLERIA
 				groundNormal = hits[i].normal;
 				groundPoint = hits[i].point;
 				groundCollider = hits[i].collider;
+				// How far the collider's lowest point along the ground normal stands off the ground's plane.
+				Vector3 n = groundNormal;
+				groundGap = Vector3.Dot(origin - groundPoint, n) - (Mathf.Abs(n.x) * extents.x + Mathf.Abs(n.y) * extents.y + Mathf.Abs(n.z) * extents.z);
 			}
 		}
 
@@ -91,6 +97,11 @@ namespace TORLERIA
 
 		public void SetVelocity(Vector3 velocity)
 		{
+			if (isGrounded && Vector3.Dot(velocity, tr.up) <= 0f)
+			{
+				velocity -= groundNormal * (groundGap / Time.fixedDeltaTime);
+			}
+
 			rb.linearVelocity = velocity;
 		}
 
@@ -100,6 +111,7 @@ namespace TORLERIA
 			groundNormal = Vector3.zero;
 			groundPoint = Vector3.zero;
 			groundCollider = null;
+			groundGap = 0f;
 		}
 	}
 }
