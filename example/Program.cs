@@ -84,8 +84,9 @@ public static class Program
         Scenes.WarpClip();
         Show("8 warp", $"office shown {Scenes.Find("Bureau").activeSelf}");
         int posts = AkUnitySoundEngine.Log.Count;
+        Press("<Mouse>/leftButton");
         Scenes.FireClip();
-        Show("8 warp", $"a second shot at once: {AkUnitySoundEngine.Log.Count - posts} event(s), the cooldown holds");
+        Show("8 warp", $"a second left click at once: {AkUnitySoundEngine.Log.Count - posts} event(s), the cooldown holds");
 
         Walk(() => Distance(orb.transform, "Minitel") < 8f);
         Show("7 orb", $"Minitel {Distance(orb.transform, "Minitel"):F0} m away: emission {Emission()}");

@@ -33,6 +33,11 @@ public class ObjectAspiration : MonoBehaviour
         myInputs.Exploration.Aspirer.performed += OnPlayerRightClick;
     }
 
+    private void OnDestroy()
+    {
+        myInputs.Disable();
+    }
+
     void Start()
     {
     }

@@ -66,6 +66,12 @@ public class OrbManager : MonoBehaviour
         myInputs.Exploration.TirerAvecOrbe.performed += OnOrbFire;
     }
 
+    private void OnDestroy()
+    {
+        // A copy destroyed in Awake never reached Start.
+        myInputs?.Disable();
+    }
+
     void Update()
     {
         // lastFireTime counts down in seconds and is clamped at zero; OnOrbFireVFX is blocked

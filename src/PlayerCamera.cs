@@ -43,6 +43,11 @@ public class PlayerCamera : MonoBehaviour
         myInputs.PeutInteragir.Agir.performed += OnPlayerInteract;
     }
 
+    private void OnDestroy()
+    {
+        myInputs.Disable();
+    }
+
     void Start()
     {
     }

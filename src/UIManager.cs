@@ -119,6 +119,11 @@ public class UIManager : MonoBehaviour
         myInputs.Exploration.Log.performed += ToggleLog;
     }
 
+    private void OnDestroy()
+    {
+        myInputs.Disable();
+    }
+
     void Start()
     {
         // Each page starts on the entry at index 3 of its consequences, the same index

@@ -54,11 +54,16 @@ public class WarpManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Requires the player to be at a portal, as currentWarpPortal is dereferenced; currentLDIdx
-    /// must then be a valid level index.
+    /// Warps through the portal the player stands at; currentLDIdx must then be a valid level
+    /// index. A shot away from any portal (a wall, after a warp) only places its portal.
     /// </summary>
     public void StartWarping()
     {
+        if (currentWarpPortal == null)
+        {
+            return;
+        }
+
         if (!currentWarpPortal.isPortalToOffice)
         {
             // Hides every past level, not the office, before showing only the target level.

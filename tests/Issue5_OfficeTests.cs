@@ -225,6 +225,7 @@ public class OfficeJobTests : OfficeTest
         Assert.NotNull(Object.FindObjectOfType<OrbProjectile>());
         Scenes.WarpClip();
         Assert.False(Shown("Bureau"));
+        Press("<Mouse>/leftButton");
         Scenes.FireClip();
         Assert.Single(AkUnitySoundEngine.Log);
 
@@ -240,6 +241,56 @@ public class OfficeJobTests : OfficeTest
         Assert.False(Get<Collider>("PortailRetour").enabled);
         Scenes.UnwarpClip();
         Assert.False(Shown("Passé"));
+    }
+
+    /// <summary>The shot into the warp portal, played up to the Warp clip.</summary>
+    void WarpToThePast()
+    {
+        Place(new Vector3(1.5f, 0, 9.3f));
+        Press("<Mouse>/leftButton");
+        Scenes.FireClip();
+        Scenes.WarpClip();
+    }
+
+    [Fact]
+    public void AShotAwayFromAnyPortalAfterAWarpOnlyPlacesItsPortal()
+    {
+        WarpToThePast();
+        Assert.True(UnityHost.RunUntil(() => Object.FindObjectOfType<OrbProjectile>() == null, 200));
+        var first = Scenes.Find("PortailVersBureau(Clone)");
+        UnityHost.Frames(40);
+        Place(new Vector3(-1.5f, 0, 40f));
+        Press("<Mouse>/leftButton");
+        Scenes.FireClip();
+        Assert.Equal(2, AkUnitySoundEngine.Log.Count);
+        Assert.True(UnityHost.RunUntil(() => Object.FindObjectOfType<OrbProjectile>() == null, 200));
+        UnityHost.Frame();
+        Assert.True(first == null);
+        Assert.Equal(-1.2f, Scenes.Find("PortailVersBureau(Clone)").transform.position.x, 2);
+        Assert.True(Shown("Passé"));
+        Assert.False(Shown("Bureau"));
+    }
+
+    [Fact]
+    public void AfterQuitAndPlayOnlyTheNewOfficeHearsTheInput()
+    {
+        WarpToThePast();
+        Press("<Keyboard>/escape");
+        Click("Quitter");
+        UnityHost.Frame();
+        Press("<Keyboard>/escape");
+        Press("<Mouse>/leftButton");
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        Click("Play");
+        UnityHost.Frames(2);
+
+        Press("<Mouse>/leftButton");
+        Assert.True(Get<Collider>("PortailTemporel").enabled);
+        Press("<Keyboard>/tab");
+        Assert.True(Shown("Carnet"));
+        Press("<Keyboard>/tab");
+        Press("<Keyboard>/escape");
+        Assert.True(Shown("Pause"));
     }
 
     [Fact]

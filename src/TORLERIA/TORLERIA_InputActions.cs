@@ -68,6 +68,7 @@ namespace TORLERIA
 		}
 
 		public void Enable() => asset.Enable();
+		public void Disable() => asset.Disable();
 
 		public readonly struct ExplorationActions
 		{

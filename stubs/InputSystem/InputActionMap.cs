@@ -39,6 +39,7 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputActionMap> maps = new List<InputActionMap>();
         public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(maps);
         public void Enable() { foreach (var m in maps) m.Enable(); }
+        public void Disable() { foreach (var m in maps) m.Disable(); }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) =>
             InputActionMap.Find(maps, nameOrId, m => m.name, m => m.id, throwIfNotFound);
