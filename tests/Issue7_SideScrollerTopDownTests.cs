@@ -548,6 +548,20 @@ public class TopDown3DJobTests : EngineTest
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.SpiderG, 200));
         InputStandIn.Release("<Keyboard>/d");
         Assert.True(body.position.x > 6.9f);
+
+        // Detached, it stays off the wall it still touches, walks away, and attaches again when it comes back.
+        Avatar7.Hold("<Keyboard>/x", 1);
+        for (int i = 0; i < 10; i++)
+        {
+            UnityHost.Frame();
+            Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
+        }
+        Avatar7.Hold("<Keyboard>/a", 30);
+        Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
+        Assert.True(body.position.x < 5f);
+        InputStandIn.Set("<Keyboard>/d", 1f);
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.SpiderG, 200));
+        InputStandIn.Release("<Keyboard>/d");
     }
 }
 

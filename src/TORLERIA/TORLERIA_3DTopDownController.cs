@@ -622,6 +622,11 @@ namespace TORLERIA
             if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact)
                 return false;
 
+            // Touching the surface exited last keeps its contact fresh, so its block lasts as long
+            // as the contact, as the ground sensor does for floors.
+            if (surface == blockedSpiderGSurface)
+                RegisterSpiderGContactCandidate(surface, contactPoint, contactNormal);
+
             // Collision entry builds its own candidate from the contact, so it does not rely on a
             // passive sensor having registered the surface earlier.
             return TryAttachToSpiderG(surface, new SpiderGContactCandidate
@@ -758,9 +763,12 @@ namespace TORLERIA
                 : Vector3.zero;
 
             // The surface stays blocked until its contact goes stale; see
-            // RefreshBlockedSpiderGSurface.
+            // RefreshBlockedSpiderGSurface. Its contact counts as fresh from the exit on.
             if (blockSurfaceUntilExit)
+            {
                 blockedSpiderGSurface = exitedSurface;
+                RegisterSpiderGContactCandidate(exitedSurface, transform.position, transform.up);
+            }
 
             SetMovementMode(TORLERIA_3DMovementMode.StandardG);
             AlignImmediatelyToStandard(exitForward);
