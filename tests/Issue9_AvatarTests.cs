@@ -777,3 +777,39 @@ public class GameStatesTests : EngineTest
         Assert.NotNull(withSave.GetComponent<TORLERIA_SaveManager>());
     }
 }
+
+public class AvatarSharedActionsTests : EngineTest
+{
+    [Fact]
+    public void TwoAvatarsFromOnePrefabEachMoveAndActOnlyWhileLocal()
+    {
+        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var first = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(-5f, 0f, 0f), true);
+        TORLERIA_ThirdPersonController second = null;
+        UnityHost.Build(() => second = Object.Instantiate(first, new Vector3(5f, 1f, 0f), Quaternion.identity));
+        TORLERIA_AvatarManager a = first.GetComponent<TORLERIA_AvatarManager>(), b = second.GetComponent<TORLERIA_AvatarManager>();
+        var acted = new List<string>();
+        a.InputActionPerformed += action => acted.Add("a " + action.name);
+        b.InputActionPerformed += action => acted.Add("b " + action.name);
+        b.SetLocallyControlled(false);
+        UnityHost.Frames(5);
+
+        void Turn(TORLERIA_AvatarManager local, TORLERIA_AvatarManager remote)
+        {
+            Vector3 localStart = local.transform.position, remoteStart = remote.transform.position;
+            acted.Clear();
+            ModesScene.Hold("<Keyboard>/w", 20);
+            ModesScene.Hold("<Keyboard>/space", 2);
+            Assert.True(Vector3.Distance(local.transform.position, localStart) > 1f);
+            Assert.True(Vector3.Distance(remote.transform.position, remoteStart) < 0.01f);
+            string who = local == a ? "a " : "b ";
+            Assert.Contains(who + "Jump", acted);
+            Assert.All(acted, name => Assert.StartsWith(who, name));
+            UnityHost.Frames(60);
+        }
+        Turn(a, b);
+        a.SetLocallyControlled(false);
+        b.SetLocallyControlled(true);
+        Turn(b, a);
+    }
+}

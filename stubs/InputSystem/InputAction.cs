@@ -40,10 +40,22 @@ namespace UnityEngine.InputSystem
         }
 
         public string name { get; }
-        public Guid id { get; } = Guid.NewGuid();
+        public Guid id { get; private set; } = Guid.NewGuid();
         public InputActionMap actionMap { get; internal set; }
         public bool enabled => InputStandIn.Enabled.Contains(this);
         public event Action<CallbackContext> started, performed, canceled;
+
+        internal InputAction CopyTo(InputActionMap map)
+        {
+            var copy = new InputAction(name, type) { actionMap = map, id = id };
+            foreach (var b in bindings)
+            {
+                var binding = new Binding { path = b.path, composite = b.composite };
+                binding.parts.AddRange(b.parts);
+                copy.bindings.Add(binding);
+            }
+            return copy;
+        }
 
         public void Enable()
         {

@@ -14,7 +14,7 @@ namespace UnityEngine.InputSystem
         public InputActionMap(string name = null) { this.name = name; }
 
         public string name { get; }
-        public Guid id { get; } = Guid.NewGuid();
+        public Guid id { get; internal set; } = Guid.NewGuid();
         public InputActionAsset asset { get; internal set; }
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(list);
         public bool enabled => list.Any(a => a.enabled);
@@ -40,6 +40,20 @@ namespace UnityEngine.InputSystem
         public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(maps);
         public void Enable() { foreach (var m in maps) m.Enable(); }
         public void Disable() { foreach (var m in maps) m.Disable(); }
+
+        /// <summary>The copy Object.Instantiate makes of an asset: its own maps, actions and bindings, names and ids kept.</summary>
+        internal InputActionAsset Copy()
+        {
+            var copy = CreateInstance<InputActionAsset>();
+            copy.name = name + "(Clone)";
+            foreach (var m in maps)
+            {
+                var map = copy.AddActionMap(m.name);
+                map.id = m.id;
+                foreach (var a in m.list) map.list.Add(a.CopyTo(map));
+            }
+            return copy;
+        }
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) =>
             InputActionMap.Find(maps, nameOrId, m => m.name, m => m.id, throwIfNotFound);

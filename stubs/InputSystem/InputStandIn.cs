@@ -34,7 +34,7 @@ namespace UnityEngine.InputSystem
 
         internal static void Reset()
         {
-            pending.Clear(); current.Clear(); previous.Clear(); Enabled.Clear();
+            pending.Clear(); current.Clear(); previous.Clear(); Enabled.Clear(); PlayerInput.EnabledPlayers.Clear();
             Keyboard.current = new Keyboard(); Mouse.current = new Mouse(); Gamepad.current = new Gamepad();
         }
 

@@ -1,9 +1,13 @@
 // Stand-in for Unity's Input System package (not the package itself): PlayerInput, which enables one
-// action map of its actions asset at a time (the default one when it is enabled).
+// action map of its actions asset at a time (the default one when it is enabled). A player enabled while
+// another enabled player uses the same asset takes its own copy of it, as the engine does.
+using System.Collections.Generic;
+
 namespace UnityEngine.InputSystem
 {
     public class PlayerInput : MonoBehaviour
     {
+        internal static readonly List<PlayerInput> EnabledPlayers = new List<PlayerInput>();
         [SerializeField] InputActionAsset m_Actions;
         [SerializeField] string m_DefaultActionMap;
         [SerializeField] Camera m_Camera;
@@ -51,7 +55,17 @@ namespace UnityEngine.InputSystem
 
         public void DeactivateInput() => m_CurrentActionMap?.Disable();
 
-        void OnEnable() => ActivateInput();
-        void OnDisable() => DeactivateInput();
+        void OnEnable()
+        {
+            if (m_Actions != null && EnabledPlayers.Exists(p => p.m_Actions == m_Actions)) m_Actions = m_Actions.Copy();
+            EnabledPlayers.Add(this);
+            ActivateInput();
+        }
+
+        void OnDisable()
+        {
+            EnabledPlayers.Remove(this);
+            DeactivateInput();
+        }
     }
 }
