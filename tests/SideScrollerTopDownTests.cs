@@ -1,36 +1,30 @@
-// Issue 7: the 3D side-scroller and 3D top-down controllers and their movement modes.
+// The 3D side-scroller and 3D top-down controllers and their movement modes.
 using TORLERIA;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
 /// <summary>Small scene builder: an avatar as a scene holds it, a ground box, a camera.</summary>
-static class Avatar7
+static class ScrollerTopDownScene
 {
-    static TORLERIA_AvatarRole role;
-
-    /// <summary>The test role, whose states are Explore (initial), Climb, Spider and Land.</summary>
-    public static TORLERIA_AvatarRole Role
+    /// <summary>A test role, whose states are Explore (initial), Climb, Spider and Land.</summary>
+    public static TORLERIA_AvatarRole NewRole()
     {
-        get
+        var states = ScriptableObject.CreateInstance<TORLERIA_AvatarStateSet>();
+        UnityHost.Set(states, "states", new System.Collections.Generic.List<PlayerStateConfiguration>
         {
-            if (role != null) return role;
-            var states = ScriptableObject.CreateInstance<TORLERIA_AvatarStateSet>();
-            UnityHost.Set(states, "states", new System.Collections.Generic.List<PlayerStateConfiguration>
-            {
-                new PlayerStateConfiguration { stateName = "Explore" },
-                new PlayerStateConfiguration { stateName = "Climb" },
-                new PlayerStateConfiguration { stateName = "Spider" },
-                new PlayerStateConfiguration { stateName = "Land" },
-            });
-            role = ScriptableObject.CreateInstance<TORLERIA_AvatarRole>();
-            UnityHost.Set(role, "stateSet", states);
-            return role;
-        }
+            new PlayerStateConfiguration { stateName = "Explore" },
+            new PlayerStateConfiguration { stateName = "Climb" },
+            new PlayerStateConfiguration { stateName = "Spider" },
+            new PlayerStateConfiguration { stateName = "Land" },
+        });
+        var role = ScriptableObject.CreateInstance<TORLERIA_AvatarRole>();
+        UnityHost.Set(role, "stateSet", states);
+        return role;
     }
 
-    /// <summary>With a manager: the role above, and one global player action per (key action, mode change).</summary>
-    public static T Build<T>(Vector3 position, bool manager = false, params (string action, TORLERIA_AvatarMovementModeChange mode)[] actions)
+    /// <summary>With a role: an avatar manager on it, and one global player action per (key action, mode change).</summary>
+    public static T Build<T>(Vector3 position, TORLERIA_AvatarRole role = null, params (string action, TORLERIA_AvatarMovementModeChange mode)[] actions)
         where T : TORLERIA_3DWalkerController
     {
         T controller = null;
@@ -40,17 +34,15 @@ static class Avatar7
             go.transform.position = position;
             go.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
             var asset = new TORLERIA_InputActions().asset;
-            if (manager)
+            if (role != null)
             {
                 var avatar = go.AddComponent<TORLERIA_AvatarManager>();
-                UnityHost.Set(avatar, "avatarRole", Role);
+                UnityHost.Set(avatar, "avatarRole", role);
                 foreach (var (action, mode) in actions)
                     avatar.PlayerActions.Add(new PlayerAction { input = Input(asset.FindAction(action)), avatarMovementModeChange = mode });
             }
             controller = go.AddComponent<T>();
-            var input = go.GetComponent<PlayerInput>();
-            UnityHost.Set(input, "m_Actions", asset);
-            UnityHost.Set(input, "m_DefaultActionMap", "Exploration");
+            TestScene.Input(go, asset);
         });
         return controller;
     }
@@ -62,24 +54,14 @@ static class Avatar7
         return input;
     }
 
-    /// <summary>A trigger zone with rules for the test role.</summary>
-    public static GameObject Zone(Vector3 position, Vector3 size, params Rule[] rules)
+    /// <summary>A trigger zone with rules for the role.</summary>
+    public static GameObject Zone(TORLERIA_AvatarRole role, Vector3 position, Vector3 size, params Rule[] rules)
     {
-        var zone = Box(position, size, trigger: true);
+        var zone = TestScene.Box("Zone", position, size, true).gameObject;
         zone.AddComponent<TORLERIA_ProximitySensor>();
-        foreach (var rule in rules) rule.triggerRole = Role;
+        foreach (var rule in rules) rule.triggerRole = role;
         UnityHost.Set(zone.AddComponent<TORLERIA_RuleExecutor>().GetComponent<TORLERIA_Rules>(), "rules", new System.Collections.Generic.List<Rule>(rules));
         return zone;
-    }
-
-    public static GameObject Box(Vector3 position, Vector3 size, Quaternion rotation = default, bool trigger = false)
-    {
-        var go = new GameObject("Box");
-        go.transform.SetPositionAndRotation(position, rotation == default ? Quaternion.identity : rotation);
-        var box = go.AddComponent<BoxCollider>();
-        box.size = size;
-        box.isTrigger = trigger;
-        return go;
     }
 
     public static Transform Camera(Quaternion rotation)
@@ -92,22 +74,23 @@ static class Avatar7
 
     public static GameObject Surface(Vector3 position, Vector3 size, TORLERIA_SpiderGEntryProfile profile)
     {
-        var wall = Box(position, size);
+        var wall = TestScene.Box("Wall", position, size).gameObject;
         var surface = wall.AddComponent<TORLERIA_SpiderGSurface>();
         UnityHost.Set(surface, "surfaceCollider", wall.GetComponent<Collider>());
         UnityHost.Set(surface, "entryProfile", profile);
         return wall;
     }
-
-    public static void Hold(string key, int frames)
-    {
-        InputStandIn.Set(key, 1f);
-        UnityHost.Frames(frames);
-        InputStandIn.Release(key);
-    }
 }
 
-public class Scroller3DJobTests : EngineTest
+/// <summary>Each test builds its own role.</summary>
+public abstract class ScrollerTopDownTest : EngineTest
+{
+    protected readonly TORLERIA_AvatarRole role;
+
+    protected ScrollerTopDownTest() => role = ScrollerTopDownScene.NewRole();
+}
+
+public class Scroller3DJobTests : ScrollerTopDownTest
 {
     [Fact]
     public void WalksSprintsJumpsAlongTheCameraPlaneAndFacesItsWay()
@@ -116,27 +99,27 @@ public class Scroller3DJobTests : EngineTest
         Vector3 right = Quaternion.Euler(0f, 30f, 0f) * Vector3.right;
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.Euler(0f, 30f, 0f));
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.Euler(0f, 30f, 0f));
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f));
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f));
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(10);
         Vector3 start = body.position;
 
-        Avatar7.Hold("<Keyboard>/d", 30);
+        TestScene.Hold("<Keyboard>/d", 30);
         Vector3 walked = body.position - start;
         Assert.InRange(Vector3.Dot(walked, right), 3f, 5f);
         Assert.True(Vector3.Dot(avatar.transform.forward, right) > 0.99f);
 
         InputStandIn.Set("<Keyboard>/leftShift", 1f);
-        Avatar7.Hold("<Keyboard>/a", 30);
+        TestScene.Hold("<Keyboard>/a", 30);
         InputStandIn.Release("<Keyboard>/leftShift");
         Vector3 sprinted = body.position - start - walked;
         Assert.InRange(-Vector3.Dot(sprinted, right), 5f, 7.5f);
         Assert.True(Vector3.Dot(avatar.transform.forward, right) < -0.99f);
 
-        Avatar7.Hold("<Keyboard>/space", 5);
+        TestScene.Hold("<Keyboard>/space", 5);
         Assert.True(body.position.y > 1.5f);
         UnityHost.Frames(60);
         Assert.InRange(body.position.y, 0.9f, 1.1f);
@@ -158,13 +141,13 @@ public class Scroller3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
-            Avatar7.Zone(new Vector3(4f, 1f, 0f), new Vector3(2f, 3f, 4f),
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
+            ScrollerTopDownScene.Zone(role, new Vector3(4f, 1f, 0f), new Vector3(2f, 3f, 4f),
                 new Rule { actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.ZeroG },
                 new Rule { actor = RuleActor.Avatar, triggerKind = TriggerKind.SEloigne, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.StandardG });
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), true,
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), role,
             ("Attach", TORLERIA_AvatarMovementModeChange.Flying), ("Detach", TORLERIA_AvatarMovementModeChange.StandardG));
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(5);
@@ -172,7 +155,7 @@ public class Scroller3DJobTests : EngineTest
         InputStandIn.Set("<Keyboard>/d", 1f);
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.ZeroG, 100));
         InputStandIn.Release("<Keyboard>/d");
-        Avatar7.Hold("<Keyboard>/w", 20);
+        TestScene.Hold("<Keyboard>/w", 20);
         Assert.True(body.position.y > 1.5f);
         // Floating up and out of the zone: the leave rule sets StandardG back.
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.StandardG, 200));
@@ -181,14 +164,14 @@ public class Scroller3DJobTests : EngineTest
         Assert.InRange(body.position.z, -0.01f, 0.01f);
 
         float x = body.position.x;
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.Flying, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/upArrow", 40);
-        Avatar7.Hold("<Keyboard>/leftArrow", 40);
+        TestScene.Hold("<Keyboard>/upArrow", 40);
+        TestScene.Hold("<Keyboard>/leftArrow", 40);
         Assert.True(body.position.y > 3f);
         Assert.True(body.position.x < x - 2f);
         Assert.InRange(body.position.z, -0.01f, 0.01f);
-        Avatar7.Hold("<Keyboard>/x", 1);
+        TestScene.Hold("<Keyboard>/x", 1);
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
         UnityHost.Frames(60);
         Assert.InRange(body.position.y, 0.9f, 1.1f);
@@ -199,11 +182,11 @@ public class Scroller3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -3f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
-            Avatar7.Box(new Vector3(0f, 0f, 0f), new Vector3(20f, 4f, 20f), trigger: true).AddComponent<TORLERIA_WaterVolume>();
+            TestScene.Box("Ground", new Vector3(0f, -3f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
+            TestScene.Water(new Vector3(0f, 0f, 0f), new Vector3(20f, 4f, 20f));
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 4f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 4f, 0f), role);
         var body = avatar.GetComponent<Rigidbody>();
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
 
@@ -216,16 +199,16 @@ public class Scroller3DJobTests : EngineTest
 
         // A stroke from the depths, then a jump in the surface zone leaves the water back to standard.
         Assert.True(body.position.y < 0.5f);
-        Avatar7.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         UnityHost.Frame();
         Assert.InRange(avatar.GetVelocity().y, 5.8f, 5.9f);
         int frame = 0;
         Assert.True(UnityHost.RunUntil(() =>
         {
-            if (frame++ % 10 == 0) Avatar7.Hold("<Keyboard>/space", 1);
+            if (frame++ % 10 == 0) TestScene.Hold("<Keyboard>/space", 1);
             return body.position.y > 1.3f;
         }, 200));
-        Avatar7.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.StandardG, 100));
         Assert.True(body.position.y > 2f);
     }
@@ -233,7 +216,7 @@ public class Scroller3DJobTests : EngineTest
     static TORLERIA_Ladder Ladder(float x, TORLERIA_LadderEntryProfile profile)
     {
         // Faces the avatar from x, bottom at the ground, top 4 m up.
-        var go = Avatar7.Box(new Vector3(x, 2f, 0f), new Vector3(0.2f, 4f, 1f), Quaternion.LookRotation(new Vector3(-Mathf.Sign(x), 0f, 0f)));
+        var go = TestScene.Box("Ladder", new Vector3(x, 2f, 0f), new Vector3(0.2f, 4f, 1f), rotation: Quaternion.LookRotation(new Vector3(-Mathf.Sign(x), 0f, 0f))).gameObject;
         var ladder = go.AddComponent<TORLERIA_Ladder>();
         var bottom = new GameObject("Bottom").transform;
         var top = new GameObject("Top").transform;
@@ -253,10 +236,10 @@ public class Scroller3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), true,
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), role,
             ("Attach", TORLERIA_AvatarMovementModeChange.Ladder));
         UnityHost.Set(avatar, "ladderAvatarStateName", "Climb");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
@@ -269,9 +252,9 @@ public class Scroller3DJobTests : EngineTest
             ladder.gameObject.AddComponent<TORLERIA_RuleExecutor>();
             UnityHost.Set(ladder.GetComponent<TORLERIA_Rules>(), "rules", new System.Collections.Generic.List<Rule>
             {
-                new Rule { triggerRole = Avatar7.Role, actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, targetState = InteractiveElementStates.Reacting }
+                new Rule { triggerRole = role, actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, targetState = InteractiveElementStates.Reacting }
             });
-            var access = Avatar7.Box(new Vector3(-2f, 1f, 0f), new Vector3(1.5f, 2f, 2f), trigger: true);
+            var access = TestScene.Box("Box", new Vector3(-2f, 1f, 0f), new Vector3(1.5f, 2f, 2f), true).gameObject;
             access.transform.SetParent(ladder.transform, true);
             access.AddComponent<TORLERIA_LadderAccessTrigger>();
         });
@@ -290,16 +273,16 @@ public class Scroller3DJobTests : EngineTest
         UnityHost.Frames(60);
 
         InputStandIn.Set("<Keyboard>/a", 1f);
-        UnityHost.RunUntil(() => body.position.x < -1.5f, 200);
+        Assert.True(UnityHost.RunUntil(() => body.position.x < -1.5f, 200));
         InputStandIn.Release("<Keyboard>/a");
         UnityHost.Frame();
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.Ladder, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/w", 20);
+        TestScene.Hold("<Keyboard>/w", 20);
         float y = body.position.y;
         Assert.True(y > 1.5f);
-        Avatar7.Hold("<Keyboard>/space", 2);
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
         UnityHost.Frames(3);
         Assert.True(body.position.y > y);
@@ -311,11 +294,11 @@ public class Scroller3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
-            Avatar7.Surface(new Vector3(3f, 5f, 0f), new Vector3(1f, 10f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
+            ScrollerTopDownScene.Surface(new Vector3(3f, 5f, 0f), new Vector3(1f, 10f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), role);
         UnityHost.Set(avatar, "spiderGAvatarStateName", "Spider");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
         var body = avatar.GetComponent<Rigidbody>();
@@ -331,7 +314,7 @@ public class Scroller3DJobTests : EngineTest
         Assert.True(body.position.y > y + 2f);
         Assert.InRange(body.position.x, 2f, 2.1f);
 
-        Avatar7.Hold("<Keyboard>/space", 2);
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
         Assert.Equal("Explore", manager.CurrentPlayerStateName);
         UnityHost.Frames(3);
@@ -343,12 +326,12 @@ public class Scroller3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Surface(new Vector3(10f, -0.5f, 0f), new Vector3(4f, 1.02f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
-            Avatar7.Camera(Quaternion.identity).position = new Vector3(0f, 1f, -10f);
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Surface(new Vector3(10f, -0.5f, 0f), new Vector3(4f, 1.02f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
+            ScrollerTopDownScene.Camera(Quaternion.identity).position = new Vector3(0f, 1f, -10f);
         });
         // Hovering just over the contact floor: the ground check enters before any collision.
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(10f, 1.06f, 0f), true,
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(10f, 1.06f, 0f), role,
             ("Attach", TORLERIA_AvatarMovementModeChange.SpiderG));
         UnityHost.Set(avatar, "spiderGAvatarStateName", "Spider");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
@@ -356,47 +339,47 @@ public class Scroller3DJobTests : EngineTest
         // By action: a zone makes the back wall Reacting; the camera's aim ray must reach the wall.
         UnityHost.Build(() =>
         {
-            var zone = Avatar7.Zone(new Vector3(0f, 1f, 0f), new Vector3(4f, 4f, 4f),
+            var zone = ScrollerTopDownScene.Zone(role, new Vector3(0f, 1f, 0f), new Vector3(4f, 4f, 4f),
                 new Rule { actor = RuleActor.Avatar, triggerKind = TriggerKind.SApproche, targetState = InteractiveElementStates.Reacting });
             UnityHost.Set(zone.AddComponent<TORLERIA_InteractiveState>(), "reactingInteractionInput", manager.PlayerActions[0].input);
-            Avatar7.Surface(new Vector3(0f, 5f, 3.5f), new Vector3(20f, 10f, 1f), TORLERIA_SpiderGEntryProfile.ParAction).transform.SetParent(zone.transform, true);
+            ScrollerTopDownScene.Surface(new Vector3(0f, 5f, 3.5f), new Vector3(20f, 10f, 1f), TORLERIA_SpiderGEntryProfile.ParAction).transform.SetParent(zone.transform, true);
         });
         UnityHost.Frame();
         Assert.Equal(TORLERIA_MovementMode.SpiderG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/space", 2);
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
 
         body.position = new Vector3(0f, 1f, 0f);
         avatar.RecalibrerPlanDeDeplacement();
         UnityHost.Frames(30);
         // Facing along the plane (the spawn faced the wall, which leaves no heading on it).
-        Avatar7.Hold("<Keyboard>/d", 5);
+        TestScene.Hold("<Keyboard>/d", 5);
         Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/d", 20);
+        TestScene.Hold("<Keyboard>/d", 20);
         Assert.True(body.position.x > 1.2f);
     }
 }
 
-public class Scroller3DRuleTests : EngineTest
+public class Scroller3DRuleTests : ScrollerTopDownTest
 {
     [Fact]
     public void TogglesAndTheModeTableDisableActions()
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
         });
-        var avatar = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f));
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f));
         UnityHost.Set(avatar, "allowJump", false);
         UnityHost.Set(avatar, "allowStandardGSprint", false);
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(5);
         InputStandIn.Set("<Keyboard>/leftShift", 1f);
         InputStandIn.Set("<Keyboard>/space", 1f);
-        Avatar7.Hold("<Keyboard>/d", 10);
+        TestScene.Hold("<Keyboard>/d", 10);
         Assert.InRange(avatar.GetVelocity().x, 6.9f, 7.1f);
         Assert.InRange(body.position.y, 0.99f, 1.01f);
         InputStandIn.Release("<Keyboard>/space");
@@ -406,9 +389,9 @@ public class Scroller3DRuleTests : EngineTest
         Assert.True(avatar.TrySetMovementMode(TORLERIA_MovementMode.Flying));
         UnityHost.Frames(40);
         float x = body.position.x;
-        Avatar7.Hold("<Keyboard>/d", 10);
+        TestScene.Hold("<Keyboard>/d", 10);
         Assert.InRange(body.position.x - x, -0.01f, 0.01f);
-        Avatar7.Hold("<Keyboard>/rightArrow", 10);
+        TestScene.Hold("<Keyboard>/rightArrow", 10);
         Assert.True(body.position.x - x > 0.1f);
         // Entry needing context is refused without it.
         Assert.False(avatar.TrySetMovementMode(TORLERIA_MovementMode.Swimming));
@@ -417,7 +400,7 @@ public class Scroller3DRuleTests : EngineTest
     }
 }
 
-public class TopDown3DJobTests : EngineTest
+public class TopDown3DJobTests : ScrollerTopDownTest
 {
     [Fact]
     public void WalksAndSprintsInEightDirectionsOnTheSlopeTurningTowardMovement()
@@ -426,11 +409,11 @@ public class TopDown3DJobTests : EngineTest
         UnityHost.Build(() =>
         {
             // An 8 degree slope rising toward +z.
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f), Quaternion.Euler(-8f, 0f, 0f));
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f), rotation: Quaternion.Euler(-8f, 0f, 0f));
             reference = new GameObject("Reference").transform;
             reference.rotation = Quaternion.Euler(0f, 90f, 0f);
         });
-        var avatar = Avatar7.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1.2f, 0f));
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1.2f, 0f));
         avatar.movementReference = reference;
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(10);
@@ -456,12 +439,12 @@ public class TopDown3DJobTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -3f, 0f), new Vector3(40f, 1f, 40f));
-            Avatar7.Camera(Quaternion.Euler(90f, 0f, 0f));
-            Avatar7.Box(Vector3.zero, new Vector3(40f, 4f, 40f), trigger: true).AddComponent<TORLERIA_WaterVolume>();
-            Avatar7.Box(new Vector3(0f, 1.5f, 10f), new Vector3(40f, 3f, 4f)).layer = 8;
+            TestScene.Box("Ground", new Vector3(0f, -3f, 0f), new Vector3(40f, 1f, 40f));
+            ScrollerTopDownScene.Camera(Quaternion.Euler(90f, 0f, 0f));
+            TestScene.Water(Vector3.zero, new Vector3(40f, 4f, 40f));
+            TestScene.Box("Box", new Vector3(0f, 1.5f, 10f), new Vector3(40f, 3f, 4f)).gameObject.layer = 8;
         });
-        var avatar = Avatar7.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 3.5f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 3.5f, 0f), role);
         UnityHost.Set(avatar, "swimmingExitLayers", (LayerMask)(1 << 8));
         UnityHost.Set(avatar, "swimmingExitCinematicStateName", "Climb");
         UnityHost.Set(avatar, "swimmingExitTargetStateName", "Land");
@@ -476,14 +459,14 @@ public class TopDown3DJobTests : EngineTest
         Assert.InRange(avatar.GetVelocity().x, 4.99f, 5.01f);
 
         // A dash lasts 0.2 s; another press within the 0.5 s cooldown is dropped.
-        Avatar7.Hold("<Keyboard>/leftAlt", 1);
+        TestScene.Hold("<Keyboard>/leftAlt", 1);
         Assert.InRange(avatar.GetVelocity().x, 9.99f, 10.01f);
         UnityHost.Frames(12);
         Assert.InRange(avatar.GetVelocity().x, 4.99f, 5.01f);
-        Avatar7.Hold("<Keyboard>/leftAlt", 1);
+        TestScene.Hold("<Keyboard>/leftAlt", 1);
         Assert.InRange(avatar.GetVelocity().x, 4.99f, 5.01f);
         UnityHost.Frames(15);
-        Avatar7.Hold("<Keyboard>/leftAlt", 1);
+        TestScene.Hold("<Keyboard>/leftAlt", 1);
         Assert.InRange(avatar.GetVelocity().x, 9.99f, 10.01f);
         InputStandIn.Release("<Keyboard>/d");
 
@@ -507,41 +490,41 @@ public class TopDown3DJobTests : EngineTest
         UnityHost.Build(() =>
         {
             // Plain ground on both sides of a ParAction floor, and a contact wall further right.
-            Avatar7.Box(new Vector3(-27f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
-            Avatar7.Box(new Vector3(27f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
-            Avatar7.Surface(new Vector3(0f, -0.5f, 0f), new Vector3(4f, 1f, 50f), TORLERIA_SpiderGEntryProfile.ParAction);
-            Avatar7.Surface(new Vector3(8f, 5f, 0f), new Vector3(1f, 10f, 10f), TORLERIA_SpiderGEntryProfile.AuContact);
-            Avatar7.Camera(Quaternion.Euler(90f, 0f, 0f));
+            TestScene.Box("Box", new Vector3(-27f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
+            TestScene.Box("Box", new Vector3(27f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
+            ScrollerTopDownScene.Surface(new Vector3(0f, -0.5f, 0f), new Vector3(4f, 1f, 50f), TORLERIA_SpiderGEntryProfile.ParAction);
+            ScrollerTopDownScene.Surface(new Vector3(8f, 5f, 0f), new Vector3(1f, 10f, 10f), TORLERIA_SpiderGEntryProfile.AuContact);
+            ScrollerTopDownScene.Camera(Quaternion.Euler(90f, 0f, 0f));
         });
-        var avatar = Avatar7.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1f, 0f), role);
         UnityHost.Set(avatar, "spiderGAvatarStateName", "Spider");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(5);
 
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, avatar.CurrentMovementMode);
         Assert.Equal("Spider", manager.CurrentPlayerStateName);
         // W crawls toward screen up (+z), on the surface.
-        Avatar7.Hold("<Keyboard>/w", 30);
+        TestScene.Hold("<Keyboard>/w", 30);
         Assert.True(body.position.z > 2f);
         Assert.InRange(body.position.y, 0.4f, 0.5f);
 
-        Avatar7.Hold("<Keyboard>/x", 1);
+        TestScene.Hold("<Keyboard>/x", 1);
         Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
         Assert.Equal("Explore", manager.CurrentPlayerStateName);
         UnityHost.Frames(10);
         // Still standing on it: the surface stays blocked.
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
 
         // Off it, its contact goes stale and lifts the block.
-        Avatar7.Hold("<Keyboard>/a", 40);
-        Avatar7.Hold("<Keyboard>/d", 30);
+        TestScene.Hold("<Keyboard>/a", 40);
+        TestScene.Hold("<Keyboard>/d", 30);
         Assert.InRange(body.position.x, -1f, 1.5f);
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/x", 1);
+        TestScene.Hold("<Keyboard>/x", 1);
 
         // The contact wall is entered on touch.
         InputStandIn.Set("<Keyboard>/d", 1f);
@@ -550,13 +533,13 @@ public class TopDown3DJobTests : EngineTest
         Assert.True(body.position.x > 6.9f);
 
         // Detached, it stays off the wall it still touches, walks away, and attaches again when it comes back.
-        Avatar7.Hold("<Keyboard>/x", 1);
+        TestScene.Hold("<Keyboard>/x", 1);
         for (int i = 0; i < 10; i++)
         {
             UnityHost.Frame();
             Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
         }
-        Avatar7.Hold("<Keyboard>/a", 30);
+        TestScene.Hold("<Keyboard>/a", 30);
         Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
         Assert.True(body.position.x < 5f);
         InputStandIn.Set("<Keyboard>/d", 1f);
@@ -565,40 +548,40 @@ public class TopDown3DJobTests : EngineTest
     }
 }
 
-public class TopDown3DRuleTests : EngineTest
+public class TopDown3DRuleTests : ScrollerTopDownTest
 {
     [Fact]
     public void DashIsDisabledByItsToggleAndStaleCandidatesAreNotAttached()
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.Euler(90f, 0f, 0f));
-            Avatar7.Surface(new Vector3(3f, 5f, 0f), new Vector3(1f, 10f, 10f), TORLERIA_SpiderGEntryProfile.ParAction);
-            Avatar7.Box(new Vector3(0f, 0f, 20f), new Vector3(10f, 4f, 10f), trigger: true).AddComponent<TORLERIA_WaterVolume>();
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.Euler(90f, 0f, 0f));
+            ScrollerTopDownScene.Surface(new Vector3(3f, 5f, 0f), new Vector3(1f, 10f, 10f), TORLERIA_SpiderGEntryProfile.ParAction);
+            TestScene.Water(new Vector3(0f, 0f, 20f), new Vector3(10f, 4f, 10f));
         });
-        var avatar = Avatar7.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1f, 0f), role);
         UnityHost.Set(avatar, "allowSwimmingDash", false);
         UnityHost.Set(avatar, "spiderGAvatarStateName", "Spider");
         var body = avatar.GetComponent<Rigidbody>();
         UnityHost.Frames(5);
 
         // The wall stays a candidate while touched only: stepped away from, Attach is refused.
-        Avatar7.Hold("<Keyboard>/d", 40);
-        Avatar7.Hold("<Keyboard>/a", 5);
+        TestScene.Hold("<Keyboard>/d", 40);
+        TestScene.Hold("<Keyboard>/a", 5);
         UnityHost.Frames(5);
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.Standard, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/d", 20);
-        Avatar7.Hold("<Keyboard>/r", 1);
+        TestScene.Hold("<Keyboard>/d", 20);
+        TestScene.Hold("<Keyboard>/r", 1);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, avatar.CurrentMovementMode);
-        Avatar7.Hold("<Keyboard>/x", 1);
+        TestScene.Hold("<Keyboard>/x", 1);
 
         body.position = new Vector3(0f, 1f, 20f);
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 10));
         InputStandIn.Set("<Keyboard>/d", 1f);
         UnityHost.Frames(3);
-        Avatar7.Hold("<Keyboard>/leftAlt", 1);
+        TestScene.Hold("<Keyboard>/leftAlt", 1);
         Assert.InRange(avatar.GetVelocity().x, 4.99f, 5.01f);
     }
 
@@ -607,12 +590,12 @@ public class TopDown3DRuleTests : EngineTest
     {
         UnityHost.Build(() =>
         {
-            Avatar7.Camera(Quaternion.Euler(90f, 0f, 0f));
-            Avatar7.Box(Vector3.zero, new Vector3(40f, 4f, 40f), trigger: true).AddComponent<TORLERIA_WaterVolume>();
-            Avatar7.Box(new Vector3(0f, 5f, 5f), new Vector3(40f, 20f, 4f)).layer = 8;
-            Avatar7.Box(new Vector3(0f, 1.5f, -5f), new Vector3(40f, 3f, 4f)).layer = 8;
+            ScrollerTopDownScene.Camera(Quaternion.Euler(90f, 0f, 0f));
+            TestScene.Water(Vector3.zero, new Vector3(40f, 4f, 40f));
+            TestScene.Box("Box", new Vector3(0f, 5f, 5f), new Vector3(40f, 20f, 4f)).gameObject.layer = 8;
+            TestScene.Box("Box", new Vector3(0f, 1.5f, -5f), new Vector3(40f, 3f, 4f)).gameObject.layer = 8;
         });
-        var avatar = Avatar7.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1.5f, 0f), true);
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 1.5f, 0f), role);
         UnityHost.Set(avatar, "swimmingExitLayers", (LayerMask)(1 << 8));
         UnityHost.Set(avatar, "swimmingExitCinematicStateName", "Climb");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
@@ -622,11 +605,11 @@ public class TopDown3DRuleTests : EngineTest
 
         // A bank taller than the search height: nothing to stand on.
         UnityHost.Set(avatar, "swimmingExitTargetStateName", "Land");
-        Avatar7.Hold("<Keyboard>/w", 60);
+        TestScene.Hold("<Keyboard>/w", 60);
         Assert.True(body.position.z > 2f);
         // A low bank, but no target state configured: a warning, and the swimmer stays.
         UnityHost.Set(avatar, "swimmingExitTargetStateName", "");
-        Avatar7.Hold("<Keyboard>/s", 100);
+        TestScene.Hold("<Keyboard>/s", 100);
         Assert.True(body.position.z < -2f);
         Assert.Equal(TORLERIA_MovementMode.Swimming, avatar.CurrentMovementMode);
         Assert.Equal("Explore", manager.CurrentPlayerStateName);

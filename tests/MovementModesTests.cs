@@ -1,4 +1,4 @@
-// Issue 6: third person and the 3D movement modes, on avatars built as a scene holds them.
+// Third person and the 3D movement modes, on avatars built as a scene holds them.
 using System.Collections.Generic;
 using TORLERIA;
 using UnityEngine;
@@ -7,18 +7,8 @@ using Xunit;
 
 static class ModesScene
 {
-    public static BoxCollider Box(string name, Vector3 center, Vector3 size, bool trigger = false)
-    {
-        var box = new GameObject(name).AddComponent<BoxCollider>();
-        box.transform.position = center;
-        box.size = size;
-        box.isTrigger = trigger;
-        return box;
-    }
-
     /// <summary>A 1x2x1 avatar with its feet at the given point: body, collider, input, mover and T, a camera child
-    /// (orbit camera and visual for the third person, pitch pivot for the FPV).</summary>
-    /// <summary>With managed, an avatar manager whose role holds the states "Marche", "Echelle" and "Araignee"
+    /// (orbit camera and visual for the third person, pitch pivot for the FPV). With managed, an avatar manager whose role holds the states "Marche", "Echelle" and "Araignee"
     /// (all on the Exploration map), the controller's ladder and SpiderG states naming the last two.</summary>
     public static T Avatar<T>(Vector3 feet, bool managed = false, System.Action<GameObject> extra = null) where T : TORLERIA_3DWalkerController
     {
@@ -29,10 +19,7 @@ static class ModesScene
             avatar.transform.position = feet + Vector3.up;
             avatar.AddComponent<Rigidbody>();
             avatar.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
-            var input = avatar.AddComponent<PlayerInput>();
-            var actions = new TORLERIA_InputActions().asset;
-            UnityHost.Set(input, "m_Actions", actions);
-            UnityHost.Set(input, "m_DefaultActionMap", "Exploration");
+            var actions = TestScene.Input(avatar);
             if (managed)
             {
                 var set = ScriptableObject.CreateInstance<TORLERIA_AvatarStateSet>();
@@ -64,13 +51,6 @@ static class ModesScene
         UnityHost.Frame();
         return controller;
     }
-
-    public static void Hold(string key, int frames)
-    {
-        InputStandIn.Set(key, 1f);
-        UnityHost.Frames(frames);
-        InputStandIn.Release(key);
-    }
 }
 
 public class ModesThirdPersonTests : EngineTest
@@ -78,7 +58,7 @@ public class ModesThirdPersonTests : EngineTest
     [Fact]
     public void ThirdPersonWalksRunsJumpsAndOrbitsTheCamera()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
         var camera = player.CameraController.transform;
         var visual = player.VisualTurner.transform;
@@ -90,7 +70,7 @@ public class ModesThirdPersonTests : EngineTest
         UnityHost.Frame();
         Assert.Equal(90f, camera.eulerAngles.y, 1);
         Vector3 start = player.transform.position;
-        ModesScene.Hold("<Keyboard>/w", 30);
+        TestScene.Hold("<Keyboard>/w", 30);
         Vector3 walked = player.transform.position - start;
         Assert.True(walked.x > 2f && Mathf.Abs(walked.z) < 0.2f, walked.ToString());
         Assert.True(Vector3.Angle(visual.forward, Vector3.right) < 2f, visual.forward.ToString());
@@ -98,7 +78,7 @@ public class ModesThirdPersonTests : EngineTest
         // Sprint runs faster than the walk.
         start = player.transform.position;
         InputStandIn.Set("<Keyboard>/leftShift", 1f);
-        ModesScene.Hold("<Keyboard>/w", 30);
+        TestScene.Hold("<Keyboard>/w", 30);
         InputStandIn.Release("<Keyboard>/leftShift");
         Assert.True((player.transform.position - start).x > walked.x * 1.3f);
 
@@ -108,7 +88,7 @@ public class ModesThirdPersonTests : EngineTest
         player.OnJump += v => events.Add("jump");
         player.OnLand += v => events.Add("land");
         float groundY = player.transform.position.y;
-        ModesScene.Hold("<Keyboard>/space", 5);
+        TestScene.Hold("<Keyboard>/space", 5);
         UnityHost.Frames(5);
         Assert.True(player.transform.position.y > groundY + 0.5f);
         UnityHost.Frames(80);
@@ -120,7 +100,7 @@ public class ModesThirdPersonTests : EngineTest
     [Fact]
     public void OrbitPitchIsClampedAndTheVisualCanFaceTheCamera()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
         var camera = player.CameraController.transform;
         InputStandIn.Set("<Mouse>/delta", new Vector2(0f, -5000f));
@@ -144,7 +124,7 @@ public class ModesSwitchTests : EngineTest
 {
     void SwitchesToZeroGAndBack<T>() where T : TORLERIA_3DWalkerController, IVE3_MovementController
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var player = ModesScene.Avatar<T>(Vector3.zero);
         var body = player.GetComponent<Rigidbody>();
         var changes = new List<(TORLERIA_3DMovementMode, TORLERIA_3DMovementMode)>();
@@ -189,7 +169,7 @@ public class ModesSwitchTests : EngineTest
         var input = ScriptableObject.CreateInstance<TORLERIA_InteractionInput>();
         UnityHost.Set(input, "action", InputActionReference.Create(player.GetComponent<PlayerInput>().actions.FindAction("Detach")));
         manager.PlayerActions.Add(new PlayerAction { input = input, avatarMovementModeChange = TORLERIA_AvatarMovementModeChange.StandardG });
-        ModesScene.Hold("<Keyboard>/x", 2);
+        TestScene.Hold("<Keyboard>/x", 2);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
     }
 
@@ -227,7 +207,7 @@ public class ModesFreeTests : EngineTest
         var body = player.GetComponent<Rigidbody>();
         Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.ZeroG));
         Vector3 start = player.transform.position;
-        ModesScene.Hold("<Keyboard>/w", 10);
+        TestScene.Hold("<Keyboard>/w", 10);
         Assert.True(body.linearVelocity.z > 1f, body.linearVelocity.ToString());
         // Above the speed limit, speed bleeds off at the deceleration rate down to the limit.
         body.linearVelocity = new Vector3(0f, 0f, 10f);
@@ -235,9 +215,9 @@ public class ModesFreeTests : EngineTest
         Assert.Equal(8f, body.linearVelocity.z, 1);
         UnityHost.Frames(50);
         Assert.Equal(player.ZeroGravityMaxSpeed, body.linearVelocity.z, 2);
-        ModesScene.Hold("<Keyboard>/space", 10);
+        TestScene.Hold("<Keyboard>/space", 10);
         Assert.True(body.linearVelocity.y > 1f);
-        ModesScene.Hold("<Keyboard>/leftCtrl", 40);
+        TestScene.Hold("<Keyboard>/leftCtrl", 40);
         Assert.True(body.linearVelocity.y < -1f);
         // Released, the drift goes on above the stabilisation threshold.
         UnityHost.Frames(5);
@@ -258,7 +238,7 @@ public class ModesFreeTests : EngineTest
         var tpv = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(10f, 5f, 0f));
         fpv.TrySetMovementMode(TORLERIA_MovementMode.ZeroG);
         tpv.TrySetMovementMode(TORLERIA_MovementMode.ZeroG);
-        ModesScene.Hold("<Keyboard>/e", 60);
+        TestScene.Hold("<Keyboard>/e", 60);
         Assert.True(Vector3.Angle(fpv.transform.up, Vector3.up) > 10f, "FPV rolls");
         Assert.True(Vector3.Angle(tpv.transform.up, Vector3.up) > 10f, "third person rolls with its camera");
         Assert.True(Vector3.Angle(tpv.transform.forward, Vector3.forward) < 5f);
@@ -270,7 +250,7 @@ public class ModesFreeTests : EngineTest
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(0f, 20f, 0f));
         var body = player.GetComponent<Rigidbody>();
         Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Flying));
-        ModesScene.Hold("<Keyboard>/w", 50);
+        TestScene.Hold("<Keyboard>/w", 50);
         Assert.Equal(0.5f, player.FlyingThrottle, 2);
         UnityHost.Frames(100);
         Assert.Equal(10f, body.linearVelocity.z, 1);
@@ -279,13 +259,13 @@ public class ModesFreeTests : EngineTest
         Assert.Equal(15f, body.linearVelocity.z, 1);
         InputStandIn.Release("<Keyboard>/f");
         // Rudder yaws right, Steer pitches and rolls.
-        ModesScene.Hold("<Keyboard>/d", 20);
+        TestScene.Hold("<Keyboard>/d", 20);
         Assert.Equal(22f, player.transform.eulerAngles.y, 0);
-        ModesScene.Hold("<Keyboard>/upArrow", 10);
+        TestScene.Hold("<Keyboard>/upArrow", 10);
         Assert.True(player.transform.forward.y < -0.2f);
-        ModesScene.Hold("<Keyboard>/rightArrow", 10);
+        TestScene.Hold("<Keyboard>/rightArrow", 10);
         Assert.True(player.transform.right.y < -0.2f);
-        ModesScene.Hold("<Keyboard>/s", 100);
+        TestScene.Hold("<Keyboard>/s", 100);
         Assert.Equal(0f, player.FlyingThrottle);
     }
 
@@ -303,7 +283,7 @@ public class ModesFreeTests : EngineTest
         Assert.True(body.linearVelocity.z > cruise * 1.2f);
         InputStandIn.Release("<Keyboard>/f");
         InputStandIn.Release("<Keyboard>/w");
-        ModesScene.Hold("<Keyboard>/space", 30);
+        TestScene.Hold("<Keyboard>/space", 30);
         Assert.True(body.linearVelocity.y > 1f);
     }
 }
@@ -313,8 +293,8 @@ public class ModesSwimmingTests : EngineTest
     [Fact]
     public void ThirdPersonSwimsInAWaterVolumeAndLeavesIt()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-        UnityHost.Build(() => ModesScene.Box("Water", new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f), true).gameObject.AddComponent<TORLERIA_WaterVolume>());
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        UnityHost.Build(() => TestScene.Water(new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f)));
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero, true,
             a =>
             {
@@ -327,20 +307,20 @@ public class ModesSwimmingTests : EngineTest
         player.MovementModeChanged += (a, b) => modes.Add(b);
 
         InputStandIn.Set("<Keyboard>/w", 1f);
-        UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
         UnityHost.Frames(20);
         InputStandIn.Release("<Keyboard>/w");
         Assert.True(player.transform.position.z > 6f);
         Assert.True(player.transform.position.y < 1.5f, "swimming holds under the surface");
 
         // Ascend rises to the surface line (top 4 - immersion 0.8) and holds there, the head out of the water.
-        ModesScene.Hold("<Keyboard>/space", 80);
+        TestScene.Hold("<Keyboard>/space", 80);
         UnityHost.Frames(20);
         Assert.Equal(3.2f, body.position.y, 1);
         Assert.Equal(TORLERIA_MovementMode.Swimming, player.CurrentMovementMode);
 
         // A stroke (Jump) at the surface jumps out; re-entry waits until the volume is left.
-        ModesScene.Hold("<Keyboard>/space", 2);
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.True(body.linearVelocity.y > 3f);
         UnityHost.Frames(60);
@@ -348,10 +328,10 @@ public class ModesSwimmingTests : EngineTest
 
         // Walking out of the far side and back in swims again: one enter per avatar for its two colliders.
         InputStandIn.Set("<Keyboard>/w", 1f);
-        UnityHost.RunUntil(() => player.transform.position.z > 26f, 300);
+        Assert.True(UnityHost.RunUntil(() => player.transform.position.z > 26f, 300));
         InputStandIn.Release("<Keyboard>/w");
         InputStandIn.Set("<Keyboard>/s", 1f);
-        UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
         InputStandIn.Release("<Keyboard>/s");
         Assert.Equal(new[] { TORLERIA_3DMovementMode.Swimming, TORLERIA_3DMovementMode.StandardG, TORLERIA_3DMovementMode.Swimming }, modes);
     }
@@ -365,10 +345,10 @@ public class ModesFirstPersonSwimmingTests : EngineTest
         var player = ModesScene.Avatar<TORLERIA_FPVController>(new Vector3(0f, 5f, 0f));
         var body = player.GetComponent<Rigidbody>();
         Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Swimming));
-        ModesScene.Hold("<Keyboard>/w", 50);
+        TestScene.Hold("<Keyboard>/w", 50);
         Assert.Equal(5f, body.linearVelocity.z, 1);
         Assert.Equal(0f, body.linearVelocity.y, 2);
-        ModesScene.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         UnityHost.Frame();
         Assert.Equal(6f, body.linearVelocity.y, 1);
     }
@@ -381,7 +361,7 @@ public class ModesLadderTests : EngineTest
         TORLERIA_Ladder ladder = null;
         UnityHost.Build(() =>
         {
-            var box = ModesScene.Box("Ladder", new Vector3(0f, 2f, 3f), new Vector3(1f, 4f, 0.2f));
+            var box = TestScene.Box("Ladder", new Vector3(0f, 2f, 3f), new Vector3(1f, 4f, 0.2f));
             box.transform.rotation = Quaternion.LookRotation(-Vector3.forward);
             ladder = box.gameObject.AddComponent<TORLERIA_Ladder>();
             var bottom = Scenes.Child(box.gameObject, "Bottom").transform;
@@ -398,14 +378,14 @@ public class ModesLadderTests : EngineTest
 
     void ClimbsByContact<T>() where T : TORLERIA_3DWalkerController, IVE3_LadderController
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var ladder = Ladder(TORLERIA_LadderEntryProfile.AuContact);
         var player = ModesScene.Avatar<T>(Vector3.zero, true);
         var manager = player.GetComponent<TORLERIA_AvatarManager>();
         Assert.Equal("Marche", manager.CurrentPlayerStateName);
 
         InputStandIn.Set("<Keyboard>/w", 1f);
-        UnityHost.RunUntil(() => player.CurrentLadder == ladder, 100);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentLadder == ladder, 100));
         Assert.Equal("Echelle", manager.CurrentPlayerStateName);
         UnityHost.Frames(20);
         Assert.True(player.transform.position.y > 1.5f);
@@ -413,7 +393,7 @@ public class ModesLadderTests : EngineTest
         InputStandIn.Release("<Keyboard>/w");
 
         // Jump leaves with the jump-off speed up and away from the ladder; the state comes back.
-        ModesScene.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         UnityHost.Frame();
         Assert.Null(player.CurrentLadder);
         Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
@@ -424,8 +404,8 @@ public class ModesLadderTests : EngineTest
 
         // Back on, it climbs out at the top.
         InputStandIn.Set("<Keyboard>/w", 1f);
-        UnityHost.RunUntil(() => player.CurrentLadder == ladder, 200);
-        UnityHost.RunUntil(() => player.CurrentLadder == null, 200);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentLadder == ladder, 200));
+        Assert.True(UnityHost.RunUntil(() => player.CurrentLadder == null, 200));
         InputStandIn.Release("<Keyboard>/w");
         Assert.True(player.transform.position.y > 3.5f);
         Assert.Equal("Marche", manager.CurrentPlayerStateName);
@@ -434,7 +414,7 @@ public class ModesLadderTests : EngineTest
     [Fact]
     public void ThirdPersonEntersAnActionLadderFromItsAccessZone()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero, true);
         var manager = player.GetComponent<TORLERIA_AvatarManager>();
         var attach = ScriptableObject.CreateInstance<TORLERIA_InteractionInput>();
@@ -459,18 +439,18 @@ public class ModesLadderTests : EngineTest
         InputStandIn.Release("<Keyboard>/w");
         Assert.Null(player.CurrentLadder);
         Assert.Same(state, manager.ProximityInteractiveElement);
-        ModesScene.Hold("<Keyboard>/r", 2);
+        TestScene.Hold("<Keyboard>/r", 2);
         Assert.Same(ladder, player.CurrentLadder);
 
         // Down past the bottom leaves the ladder.
-        ModesScene.Hold("<Keyboard>/s", 40);
+        TestScene.Hold("<Keyboard>/s", 40);
         Assert.Null(player.CurrentLadder);
         Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
         UnityHost.Frames(30);
-        ModesScene.Hold("<Keyboard>/r", 2);
+        TestScene.Hold("<Keyboard>/r", 2);
         Assert.Same(ladder, player.CurrentLadder);
         // Crouch drops off with the climb velocity (none here); from behind a front-only ladder refuses the action entry.
-        ModesScene.Hold("<Keyboard>/leftCtrl", 2);
+        TestScene.Hold("<Keyboard>/leftCtrl", 2);
         Assert.Null(player.CurrentLadder);
         UnityHost.Frames(30);
         player.transform.position = new Vector3(0f, 1f, 4f);
@@ -552,7 +532,7 @@ public class ModesSpiderGTests : EngineTest
         TORLERIA_SpiderGSurface surface = null;
         UnityHost.Build(() =>
         {
-            var box = ModesScene.Box(name, center, size);
+            var box = TestScene.Box(name, center, size);
             surface = box.gameObject.AddComponent<TORLERIA_SpiderGSurface>();
             UnityHost.Set(surface, "surfaceCollider", box);
             UnityHost.Set(surface, "entryProfile", profile);
@@ -562,7 +542,7 @@ public class ModesSpiderGTests : EngineTest
 
     void CrawlsUpAWallAndOverItsEdge<T>() where T : TORLERIA_3DWalkerController, IVE3_SpiderGController
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var wall = Surface("Wall", new Vector3(0f, 2f, 5f), new Vector3(4f, 4f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
         var player = ModesScene.Avatar<T>(Vector3.zero, true);
         var manager = player.GetComponent<TORLERIA_AvatarManager>();
@@ -570,7 +550,7 @@ public class ModesSpiderGTests : EngineTest
 
         // Walking into the wall attaches by contact, up along the wall's normal.
         InputStandIn.Set("<Keyboard>/w", 1f);
-        UnityHost.RunUntil(() => player.CurrentSpiderGSurface == wall, 100);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentSpiderGSurface == wall, 100));
         Assert.Equal("Araignee", manager.CurrentPlayerStateName);
         Assert.True(body.isKinematic);
         UnityHost.Frames(10);
@@ -579,14 +559,14 @@ public class ModesSpiderGTests : EngineTest
         Assert.True(Vector3.Angle(player.transform.up, -Vector3.forward) < 5f || Vector3.Angle(player.transform.forward, Vector3.forward) < 5f);
 
         // Up and round the top edge onto the top face.
-        UnityHost.RunUntil(() => player.transform.position.y > 4.2f && player.transform.position.z > 3.5f, 200);
+        Assert.True(UnityHost.RunUntil(() => player.transform.position.y > 4.2f && player.transform.position.z > 3.5f, 200));
         InputStandIn.Release("<Keyboard>/w");
         UnityHost.Frames(20);
         Assert.Equal(TORLERIA_3DMovementMode.SpiderG, player.MovementMode);
         Assert.Equal(4.45f, player.transform.position.y, 1);
 
         // Jump detaches with the impulse along the top face's normal; the state comes back.
-        ModesScene.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         UnityHost.Frame();
         Assert.Equal(TORLERIA_3DMovementMode.StandardG, player.MovementMode);
         Assert.Equal("Marche", manager.CurrentPlayerStateName);
@@ -607,7 +587,7 @@ public class ModesSpiderGTests : EngineTest
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero);
         UnityHost.Frames(3);
         Assert.Same(floor, player.CurrentSpiderGSurface);
-        ModesScene.Hold("<Keyboard>/space", 1);
+        TestScene.Hold("<Keyboard>/space", 1);
         Assert.Null(player.CurrentSpiderGSurface);
 
         // An action surface is entered only by the aim ray, a contact surface only by contact.
@@ -628,9 +608,9 @@ public class ModesGroundTests : EngineTest
     [Fact]
     public void AGroundedAvatarRestsOnTheFloorAfterALedgeWaterAndAGravityTurn()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-        ModesScene.Box("Ledge", new Vector3(0f, 0.15f, 0f), new Vector3(4f, 0.3f, 4f));
-        UnityHost.Build(() => ModesScene.Box("Water", new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f), true).gameObject.AddComponent<TORLERIA_WaterVolume>());
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ledge", new Vector3(0f, 0.15f, 0f), new Vector3(4f, 0.3f, 4f));
+        UnityHost.Build(() => TestScene.Water(new Vector3(0f, 2f, 15f), new Vector3(20f, 4f, 20f)));
         TORLERIA_GravityController gravity = null;
         var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(0f, 0.3f, 0f), true, a => gravity = a.AddComponent<TORLERIA_GravityController>());
         float Feet() => player.transform.position.y - 1f;

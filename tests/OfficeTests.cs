@@ -34,14 +34,6 @@ public abstract class OfficeTest : EngineTest
     protected bool Locked => !UnityHost.Get<bool>(player.GetComponent<TORLERIA_FPVController>(), "allowMove");
     protected string Prompt => Shown("PeutInteragir") ? Text("NomTouche") : null;
 
-    protected static void Press(string control)
-    {
-        InputStandIn.Set(control, 1f);
-        UnityHost.Frame();
-        InputStandIn.Release(control);
-        UnityHost.Frame();
-    }
-
     /// <summary>Puts the player at position, turned by yaw, and lets the camera and physics see it.</summary>
     protected void Place(Vector3 position, float yaw = 0f)
     {
@@ -74,17 +66,17 @@ public class OfficeJobTests : OfficeTest
     {
         Place(new Vector3(1.6f, 0, 0), 90);
         Assert.Equal("Parler", Prompt);
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Assert.Equal(new[] { "Post Play_Collegue_Bonjour on Collègue" }, AkUnitySoundEngine.Log);
         Assert.False(Shown("Remplacement"));
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Assert.True(Shown("Remplacement"));
         Assert.Single(AkUnitySoundEngine.Log);
         Click("Fermer");
 
         Place(new Vector3(1.6f, 0, 4.9f));
         Assert.Equal("Ouvrir", Prompt);
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Assert.True(Shown("Archives_A") && Shown("Archives_B"));
         Assert.False(Get<Collider>("Porte").enabled);
         Assert.True(Triggered("Porte", "Open"));
@@ -95,7 +87,7 @@ public class OfficeJobTests : OfficeTest
     {
         TechProp minitel = Prop("Minitel"), ordinateur = Prop("Ordinateur");
         ui.AddPropToInventory(minitel);
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Assert.True(Shown("Remplacement"));
         Assert.Equal("ORDINATEUR", Text("NomTech"));
         Assert.Same(minitel.icon, Get<Image>("Icône0").sprite);
@@ -122,7 +114,7 @@ public class OfficeJobTests : OfficeTest
     [Fact]
     public void LogBookOpensOnPageZeroAndTurnsPages()
     {
-        Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/tab");
         Assert.True(Shown("Carnet"));
         Assert.Equal("Ordinateur : standard", Text("Texte"));
         Assert.False(Clickable("Précédente"));
@@ -134,12 +126,12 @@ public class OfficeJobTests : OfficeTest
         Assert.False(Clickable("Suivante"));
         Click("Précédente");
         Assert.Equal("Ordinateur : standard", Text("Texte"));
-        Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/tab");
         Assert.False(Shown("Carnet"));
         Assert.False(Locked);
 
         ui.UpdateBookPage(Prop("Collègue"), 1);
-        Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/tab");
         Click("Suivante");
         Assert.Equal("Téléphone : chaotique", Text("Texte"));
         Assert.Equal("Téléphone chaotique", Get<Image>("Illustration").sprite.name);
@@ -148,20 +140,20 @@ public class OfficeJobTests : OfficeTest
     [Fact]
     public void PauseTogglesContinueResumesQuitLoadsTheMenu()
     {
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         Assert.True(Shown("Pause"));
         Assert.True(Cursor.visible);
         Assert.True(Locked);
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         Assert.False(Shown("Pause"));
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.False(Locked);
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         Click("Continuer");
         Assert.False(Shown("Pause"));
         Assert.False(Cursor.visible);
         Assert.False(Locked);
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         Click("Quitter");
         UnityHost.Frame();
         Assert.Equal(0, SceneManager.GetActiveScene().buildIndex);
@@ -176,7 +168,7 @@ public class OfficeJobTests : OfficeTest
         Assert.Equal("FALSE", Text("Debug"));
         var minitel = Scenes.Find("Minitel").transform;
         var zone = Get<Collider>("ZoneAspiration");
-        Press("<Mouse>/rightButton");
+        TestScene.Press("<Mouse>/rightButton");
         Assert.Null(Prompt);
         Assert.Equal(new[] { Prop("Minitel") }, Inventory);
         Assert.False(zone.enabled);
@@ -214,7 +206,7 @@ public class OfficeJobTests : OfficeTest
         var toPast = Get<Collider>("PortailTemporel");
         Place(new Vector3(1.5f, 0, 9.3f));
         Assert.Equal("Voyager", Prompt);
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Assert.True(Triggered("Orbe", "Fire"));
         Assert.False(toPast.enabled);
         Assert.False(Get<ParticleSystem>("PortailTemporel").isPlaying);
@@ -225,14 +217,14 @@ public class OfficeJobTests : OfficeTest
         Assert.NotNull(Object.FindObjectOfType<OrbProjectile>());
         Scenes.WarpClip();
         Assert.False(Shown("Bureau"));
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Scenes.FireClip();
         Assert.Single(AkUnitySoundEngine.Log);
 
         Place(new Vector3(1.2f, 0, 35.5f));
         Assert.Equal("Revenir", Prompt);
         UnityHost.Frames(30);
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Scenes.FireClip();
         Assert.Equal(2, AkUnitySoundEngine.Log.Count);
         Assert.True(Shown("Bureau"));
@@ -247,7 +239,7 @@ public class OfficeJobTests : OfficeTest
     void WarpToThePast()
     {
         Place(new Vector3(1.5f, 0, 9.3f));
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Scenes.FireClip();
         Scenes.WarpClip();
     }
@@ -260,7 +252,7 @@ public class OfficeJobTests : OfficeTest
         var first = Scenes.Find("PortailVersBureau(Clone)");
         UnityHost.Frames(40);
         Place(new Vector3(-1.5f, 0, 40f));
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Scenes.FireClip();
         Assert.Equal(2, AkUnitySoundEngine.Log.Count);
         Assert.True(UnityHost.RunUntil(() => Object.FindObjectOfType<OrbProjectile>() == null, 200));
@@ -275,21 +267,21 @@ public class OfficeJobTests : OfficeTest
     public void AfterQuitAndPlayOnlyTheNewOfficeHearsTheInput()
     {
         WarpToThePast();
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         Click("Quitter");
         UnityHost.Frame();
-        Press("<Keyboard>/escape");
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Keyboard>/escape");
+        TestScene.Press("<Mouse>/leftButton");
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Click("Play");
         UnityHost.Frames(2);
 
-        Press("<Mouse>/leftButton");
+        TestScene.Press("<Mouse>/leftButton");
         Assert.True(Get<Collider>("PortailTemporel").enabled);
-        Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/tab");
         Assert.True(Shown("Carnet"));
-        Press("<Keyboard>/tab");
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/escape");
         Assert.True(Shown("Pause"));
     }
 
@@ -324,7 +316,7 @@ public class OfficeJobTests : OfficeTest
     {
         var door = Get<GameDoor>("Porte");
         Place(new Vector3(1.6f, 0, 4.9f));
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Place(new Vector3(2.8f, 0, 7.2f));
         Scenes.OpenClip(door);
         Assert.False(Shown("Archives_A"));
@@ -387,7 +379,7 @@ public class OfficeRuleTests : OfficeTest
     [Fact]
     public void BookPagesStayWithinBounds()
     {
-        Press("<Keyboard>/tab");
+        TestScene.Press("<Keyboard>/tab");
         ui.OnClickPreviousPage();
         Assert.Equal("Ordinateur : standard", Text("Texte"));
         ui.OnClickNextPage();

@@ -14,9 +14,8 @@ public class InputReadingTests : EngineTest
         UnityHost.Build(() =>
         {
             var player = new GameObject("Player");
-            playerInput = player.AddComponent<PlayerInput>();
-            UnityHost.Set(playerInput, "m_Actions", new TORLERIA_InputActions().asset);
-            UnityHost.Set(playerInput, "m_DefaultActionMap", "Exploration");
+            TestScene.Input(player);
+            playerInput = player.GetComponent<PlayerInput>();
             reader = player.AddComponent<TORLERIA_PlayerInputReader>();
         });
         UnityHost.Frame();
@@ -30,7 +29,7 @@ public class InputReadingTests : EngineTest
         InputStandIn.Set("<Keyboard>/space", 1f);
         UnityHost.Frame();
         Assert.Equal(new Vector2(0f, 1f), reader.ReadMove());
-        Assert.NotEqual(Vector2.zero, reader.ReadLook());
+        Assert.Equal(new Vector2(4f, -2f), reader.ReadLook());
         Assert.True(reader.WasJumpPressedThisFrame());
         UnityHost.Frame();
         Assert.False(reader.WasJumpPressedThisFrame());

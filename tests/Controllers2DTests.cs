@@ -1,4 +1,4 @@
-// Issue 8: the 2D controllers (side-scroller, top-down) with their ladders, water and SpiderG surfaces,
+// The 2D controllers (side-scroller, top-down) with their ladders, water and SpiderG surfaces,
 // on avatars built as a scene holds them and driven by device input.
 using System.Collections.Generic;
 using TORLERIA;
@@ -11,17 +11,6 @@ public abstract class Controllers2DTest : EngineTest
     protected const string Right = "<Keyboard>/d", Left = "<Keyboard>/a", Up = "<Keyboard>/w", Down = "<Keyboard>/s";
     protected const string Jump = "<Keyboard>/space", Sprint = "<Keyboard>/leftShift";
 
-    /// <summary>A solid box, or a trigger when asked.</summary>
-    protected static BoxCollider2D Box(string name, Vector2 center, Vector2 size, bool trigger = false)
-    {
-        var go = new GameObject(name);
-        go.transform.position = center;
-        var box = go.AddComponent<BoxCollider2D>();
-        box.size = size;
-        box.isTrigger = trigger;
-        return box;
-    }
-
     /// <summary>The avatar as its prefab holds it: PlayerInput on the project's actions, the avatar manager
     /// with its role's states (the first, Marche, is the initial one) and actions that change the movement
     /// mode, a 1x1 box and the controller with its Ladder and SpiderG states.</summary>
@@ -29,10 +18,7 @@ public abstract class Controllers2DTest : EngineTest
     {
         var go = new GameObject("Avatar");
         go.transform.position = position;
-        var input = go.AddComponent<PlayerInput>();
-        var asset = new TORLERIA_InputActions().asset;
-        UnityHost.Set(input, "m_Actions", asset);
-        UnityHost.Set(input, "m_DefaultActionMap", "Exploration");
+        var asset = TestScene.Input(go);
         var states = ScriptableObject.CreateInstance<TORLERIA_AvatarStateSet>();
         foreach (string state in new[] { "Marche", "Echelle", "Araignee", "Sortie", "Rive" }) states.AddState(state);
         var role = ScriptableObject.CreateInstance<TORLERIA_AvatarRole>();
@@ -53,10 +39,6 @@ public abstract class Controllers2DTest : EngineTest
         if (controller is TORLERIA_2DSideScrollerController) UnityHost.Set(controller, "ladderAvatarStateName", "Echelle");
         return controller;
     }
-
-    protected static void Hold(string key, int frames) { InputStandIn.Set(key, 1f); UnityHost.Frames(frames); InputStandIn.Release(key); }
-
-    protected static void Press(string key) { InputStandIn.Set(key, 1f); UnityHost.Frame(); InputStandIn.Release(key); UnityHost.Frame(); }
 
     protected static void Release(params string[] keys) { foreach (string key in keys) InputStandIn.Release(key); }
 
@@ -94,7 +76,7 @@ public class Controllers2DSideScrollerTests : Controllers2DTest
     {
         UnityHost.Build(() =>
         {
-            Box("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
+            TestScene.Box2D("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
             player = Avatar<TORLERIA_2DSideScrollerController>(new Vector2(0f, 0.5f),
                 ("Dash", TORLERIA_AvatarMovementModeChange.ZeroG), ("Attach", TORLERIA_AvatarMovementModeChange.Flying));
             UnityHost.Set(player, "allowFlyingBooster", true);
@@ -122,13 +104,13 @@ public class Controllers2DSideScrollerTests : Controllers2DTest
         player.OnLand += v => landings.Add(v);
         Assert.True(player.IsGrounded());
 
-        Hold(Right, 10);
+        TestScene.Hold(Right, 10);
         Assert.Equal(7f, player.GetVelocity2D().x, 3);
         Assert.InRange(player.transform.position.x, 1.2f, 1.5f);
         Assert.Equal(0.5f, player.transform.position.y, 2);
 
         InputStandIn.Set(Sprint, 1f);
-        Hold(Left, 5);
+        TestScene.Hold(Left, 5);
         InputStandIn.Release(Sprint);
         Assert.Equal(-10.5f, player.GetVelocity2D().x, 3);
         Assert.Equal(Vector2.left, player.GetFacingDirection2D());
@@ -145,20 +127,20 @@ public class Controllers2DSideScrollerTests : Controllers2DTest
     [Fact]
     public void ZeroGDriftsAndFlyingSteersWithBooster()
     {
-        Press("<Keyboard>/leftAlt");
+        TestScene.Press("<Keyboard>/leftAlt");
         Assert.Equal(TORLERIA_MovementMode.ZeroG, player.CurrentMovementMode);
-        Hold(Up, 40);
+        TestScene.Hold(Up, 40);
         Assert.Equal(7f, player.GetVelocity2D().y, 3);
         UnityHost.Frames(10);
         Assert.Equal(6.2f, player.GetVelocity2D().y, 2);
         Assert.True(player.transform.position.y > 3f);
 
-        Press("<Keyboard>/r");
+        TestScene.Press("<Keyboard>/r");
         Assert.Equal(TORLERIA_MovementMode.Flying, player.CurrentMovementMode);
-        Hold("<Keyboard>/rightArrow", 40);
+        TestScene.Hold("<Keyboard>/rightArrow", 40);
         Assert.Equal(new Vector2(8f, 0f), player.GetVelocity2D());
         InputStandIn.Set("<Keyboard>/f", 1f);
-        Hold("<Keyboard>/upArrow", 40);
+        TestScene.Hold("<Keyboard>/upArrow", 40);
         Assert.Equal(new Vector2(0f, 12f), player.GetVelocity2D());
         Assert.Equal(Vector2.right, player.GetFacingDirection2D());
     }
@@ -172,8 +154,8 @@ public class Controllers2DSwimmingTests : Controllers2DTest
         TORLERIA_2DSideScrollerController player = null;
         UnityHost.Build(() =>
         {
-            Box("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
-            Add<TORLERIA_WaterVolume2D>(Box("Water", new Vector2(0f, 2f), new Vector2(20f, 4f), true));
+            TestScene.Box2D("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
+            Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Water", new Vector2(0f, 2f), new Vector2(20f, 4f), true));
             player = Avatar<TORLERIA_2DSideScrollerController>(new Vector2(0f, 6f));
         });
         Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
@@ -183,18 +165,18 @@ public class Controllers2DSwimmingTests : Controllers2DTest
         Assert.Equal(0.5f, player.transform.position.y, 2);
 
         InputStandIn.Set(Sprint, 1f);
-        Hold(Right, 40);
+        TestScene.Hold(Right, 40);
         Assert.Equal(7.5f, player.GetVelocity2D().x, 3);
         Release(Sprint);
 
-        Press(Jump);
+        TestScene.Press(Jump);
         Assert.Equal(6f - 0.16f, player.GetVelocity2D().y, 3);
         Assert.True(UnityHost.RunUntil(() => player.GetVelocity2D().y < 0f && player.transform.position.y > 2f));
-        Press(Jump);
+        TestScene.Press(Jump);
         Assert.True(UnityHost.RunUntil(() => player.GetVelocity2D().y < 0f));
-        UnityHost.RunUntil(() => player.transform.position.y < 4f);
+        Assert.True(UnityHost.RunUntil(() => player.transform.position.y < 4f));
         Assert.InRange(player.transform.position.y, 3.2f, 4f);
-        Press(Jump);
+        TestScene.Press(Jump);
         Assert.Equal(8f - 0.16f, player.GetVelocity2D().y, 3);
         Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.StandardG, 20));
         Assert.True(player.transform.position.y > 4.5f);
@@ -209,10 +191,10 @@ public class Controllers2DWaterVolumeTests : Controllers2DTest
         TORLERIA_2DSideScrollerController player = null;
         UnityHost.Build(() =>
         {
-            Box("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
-            Add<TORLERIA_WaterVolume2D>(Box("Water", new Vector2(0f, 2f), new Vector2(20f, 4f), true));
+            TestScene.Box2D("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
+            Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Water", new Vector2(0f, 2f), new Vector2(20f, 4f), true));
             player = Avatar<TORLERIA_2DSideScrollerController>(new Vector2(8f, 0.5f));
-            Box("Tail", new Vector2(7f, 0.5f), new Vector2(1f, 1f)).transform.SetParent(player.transform, true);
+            TestScene.Box2D("Tail", new Vector2(7f, 0.5f), new Vector2(1f, 1f)).transform.SetParent(player.transform, true);
         });
         InputStandIn.Set(Right, 1f);
         Assert.True(UnityHost.RunUntil(() => player.transform.position.x > 11f, 200));
@@ -229,8 +211,8 @@ public class Controllers2DLadderTests : Controllers2DTest
 
     void Build(TORLERIA_LadderEntryProfile profile) => UnityHost.Build(() =>
     {
-        Box("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
-        BoxCollider2D box = Box("Ladder", new Vector2(3f, 2f), new Vector2(1f, 4f), true);
+        TestScene.Box2D("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
+        BoxCollider2D box = TestScene.Box2D("Ladder", new Vector2(3f, 2f), new Vector2(1f, 4f), true);
         ladder = Add<TORLERIA_Ladder2D>(box);
         UnityHost.Set(ladder, "bottom", Child(box, "Bottom", new Vector2(3f, 0.5f)));
         UnityHost.Set(ladder, "top", Child(box, "Top", new Vector2(3f, 4.5f)));
@@ -255,12 +237,12 @@ public class Controllers2DLadderTests : Controllers2DTest
         Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 50));
         Release(Right);
         Assert.Equal("Echelle", State(player));
-        Hold(Up, 40);
+        TestScene.Hold(Up, 40);
         Assert.Equal(3f, player.transform.position.x, 2);
         Assert.InRange(player.transform.position.y, 2.6f, 2.9f);
 
         InputStandIn.Set(Left, 1f);
-        Press(Jump);
+        TestScene.Press(Jump);
         Release(Left);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.Equal("Marche", State(player));
@@ -273,7 +255,7 @@ public class Controllers2DLadderTests : Controllers2DTest
     {
         Build(TORLERIA_LadderEntryProfile.AuContact);
         InputStandIn.Set(Right, 1f);
-        UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 50);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 50));
         Release(Right);
         InputStandIn.Set(Up, 1f);
         Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode != TORLERIA_MovementMode.Ladder, 200));
@@ -284,7 +266,7 @@ public class Controllers2DLadderTests : Controllers2DTest
         UnityHost.Frames(60);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.Equal(0.5f, player.transform.position.y, 2);
-        Hold(Left, 20);
+        TestScene.Hold(Left, 20);
         InputStandIn.Set(Right, 1f);
         Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 50));
     }
@@ -293,12 +275,12 @@ public class Controllers2DLadderTests : Controllers2DTest
     public void AnActionLadderIsGrabbedByTheActionOnly()
     {
         Build(TORLERIA_LadderEntryProfile.ParAction);
-        Hold(Right, 20);
+        TestScene.Hold(Right, 20);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.InRange(player.transform.position.x, 2.2f, 3.8f);
-        Press("<Keyboard>/r");
+        TestScene.Press("<Keyboard>/r");
         Assert.Equal(TORLERIA_MovementMode.Ladder, player.CurrentMovementMode);
-        Hold(Down, 5);
+        TestScene.Hold(Down, 5);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
     }
 }
@@ -310,12 +292,12 @@ public class Controllers2DSpiderGTests : Controllers2DTest
 
     void Build(TORLERIA_SpiderGEntryProfile profile = TORLERIA_SpiderGEntryProfile.AuContact, System.Action<TORLERIA_SpiderGSurface2D> configure = null) => UnityHost.Build(() =>
     {
-        Box("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
-        wall = Surface(Box("Wall", new Vector2(3f, 2f), new Vector2(1f, 4f)), profile);
+        TestScene.Box2D("Ground", new Vector2(0f, -0.5f), new Vector2(100f, 1f));
+        wall = Surface(TestScene.Box2D("Wall", new Vector2(3f, 2f), new Vector2(1f, 4f)), profile);
         configure?.Invoke(wall);
         player = Avatar<TORLERIA_2DSideScrollerController>(new Vector2(0f, 0.5f), ("Attach", TORLERIA_AvatarMovementModeChange.SpiderG));
         if (profile != TORLERIA_SpiderGEntryProfile.ParAction) return;
-        BoxCollider2D zone = Box("Zone", new Vector2(3f, 2f), new Vector2(2f, 5f), true);
+        BoxCollider2D zone = TestScene.Box2D("Zone", new Vector2(3f, 2f), new Vector2(2f, 5f), true);
         zone.transform.SetParent(wall.transform, true);
         OfferOnApproach(zone, player);
     });
@@ -339,7 +321,7 @@ public class Controllers2DSpiderGTests : Controllers2DTest
         Assert.Equal(4.5f, player.transform.position.y, 2);
         Assert.InRange(player.transform.position.x, 2.5f, 3.5f);
 
-        Press(Jump);
+        TestScene.Press(Jump);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.Equal("Marche", State(player));
         Assert.True(player.GetVelocity2D().y > 4f);
@@ -358,7 +340,7 @@ public class Controllers2DSpiderGTests : Controllers2DTest
         UnityHost.Frames(30);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.Equal(2f, player.transform.position.x, 2);
-        Press("<Keyboard>/r");
+        TestScene.Press("<Keyboard>/r");
         Assert.Equal(TORLERIA_MovementMode.SpiderG, player.CurrentMovementMode);
     }
 
@@ -370,7 +352,7 @@ public class Controllers2DSpiderGTests : Controllers2DTest
             UnityHost.Set(surface, "traversalMode", TORLERIA_SpiderGTraversalMode.FaceConfiguree);
             UnityHost.Set(surface, "allowedLocalNormal", Vector2.up);
         });
-        Hold(Right, 30);
+        TestScene.Hold(Right, 30);
         Assert.Equal(TORLERIA_MovementMode.StandardG, player.CurrentMovementMode);
         Assert.True(wall.IsNormalAllowed(new Vector2(0.1f, 1f)));
         Assert.False(wall.IsNormalAllowed(new Vector2(0.2f, 1f)));
@@ -417,29 +399,29 @@ public class Controllers2DTopDownSpiderGTests : Controllers2DTest
     {
         UnityHost.Build(() =>
         {
-            Surface(Box("Wall", new Vector2(3f, 0f), new Vector2(1f, 4f)), TORLERIA_SpiderGEntryProfile.ParAction);
+            Surface(TestScene.Box2D("Wall", new Vector2(3f, 0f), new Vector2(1f, 4f)), TORLERIA_SpiderGEntryProfile.ParAction);
             player = Avatar<TORLERIA_2DTopDownController>(Vector2.zero);
         });
         InputStandIn.Set(Right, 1f);
         UnityHost.Frames(30);
         Assert.Equal(2f, player.transform.position.x, 2);
-        Press(Attach);
+        TestScene.Press(Attach);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, player.CurrentMovementMode);
         Assert.Equal("Araignee", State(player));
         Release(Right);
 
-        Hold(Up, 10);
+        TestScene.Hold(Up, 10);
         Assert.Equal(1f, player.transform.position.y, 2);
         Assert.Equal(Vector2.right, player.GetFacingDirection2D());
 
         InputStandIn.Set(Right, 1f);
-        Press(Detach);
+        TestScene.Press(Detach);
         Assert.Equal(TORLERIA_MovementMode.Standard, player.CurrentMovementMode);
         Assert.Equal("Marche", State(player));
-        Press(Attach);
+        TestScene.Press(Attach);
         Assert.Equal(TORLERIA_MovementMode.Standard, player.CurrentMovementMode);
         UnityHost.Frames(10);
-        Press(Attach);
+        TestScene.Press(Attach);
         Assert.Equal(TORLERIA_MovementMode.SpiderG, player.CurrentMovementMode);
     }
 
@@ -448,8 +430,8 @@ public class Controllers2DTopDownSpiderGTests : Controllers2DTest
     {
         UnityHost.Build(() =>
         {
-            Add<TORLERIA_WaterVolume2D>(Box("Water", Vector2.zero, new Vector2(10f, 10f), true));
-            Box("Shore", new Vector2(6f, 0f), new Vector2(2f, 10f), true).gameObject.layer = 8;
+            Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Water", Vector2.zero, new Vector2(10f, 10f), true));
+            TestScene.Box2D("Shore", new Vector2(6f, 0f), new Vector2(2f, 10f), true).gameObject.layer = 8;
             player = Avatar<TORLERIA_2DTopDownController>(Vector2.zero);
             UnityHost.Set(player, "swimmingExitLayers", (LayerMask)(1 << 8));
             UnityHost.Set(player, "swimmingExitCinematicStateName", "Sortie");
@@ -460,7 +442,7 @@ public class Controllers2DTopDownSpiderGTests : Controllers2DTest
         InputStandIn.Set(Right, 1f);
         UnityHost.Frames(20);
         Assert.Equal(3.2f, player.GetVelocity2D().x, 3);
-        Press(Dash);
+        TestScene.Press(Dash);
         Assert.Equal(9f, player.GetVelocity2D().x, 3);
         UnityHost.Frames(10);
         Assert.InRange(player.GetVelocity2D().x, 4f, 8.9f);

@@ -1,4 +1,4 @@
-// Issue 9: the avatar manager, player states and actions, rules, interactive elements, UI and game states.
+// The avatar manager, player states and actions, rules, interactive elements, UI and game states.
 using System.Collections.Generic;
 using TORLERIA;
 using UnityEngine;
@@ -42,9 +42,7 @@ public static class AvatarScene
     public static TORLERIA_AvatarManager Avatar(TORLERIA_AvatarRole role, string defaultMap = "Exploration")
     {
         var go = new GameObject("Avatar");
-        var input = go.AddComponent<PlayerInput>();
-        UnityHost.Set(input, "m_Actions", role.StateSet.InputActions);
-        UnityHost.Set(input, "m_DefaultActionMap", defaultMap);
+        TestScene.Input(go, role.StateSet.InputActions, defaultMap);
         var avatar = go.AddComponent<TORLERIA_AvatarManager>();
         UnityHost.Set(avatar, "avatarRole", role);
         return avatar;
@@ -215,14 +213,6 @@ public class AvatarActionTests : EngineTest
         return door;
     }
 
-    static void Press(string control)
-    {
-        InputStandIn.Set(control, 1f);
-        UnityHost.Frame();
-        InputStandIn.Release(control);
-        UnityHost.Frame();
-    }
-
     [Fact]
     public void APressRunsTheFirstEligibleActionWhichReturnsAfterItsDelay()
     {
@@ -254,7 +244,7 @@ public class AvatarActionTests : EngineTest
         // During the first action's cooldown the next one on the same input runs.
         InputStandIn.Release("<Keyboard>/f");
         UnityHost.Frame();
-        Press("<Keyboard>/f");
+        TestScene.Press("<Keyboard>/f");
         Assert.Equal("PeutInteragir", avatar.CurrentPlayerStateName);
     }
 
@@ -338,7 +328,7 @@ public class AvatarActionTests : EngineTest
         avatar.PlayerActions.Add(new PlayerAction { input = agir, stateChanges = { Change(PlayerActionStateTarget.Avatar, "Discussion", "") } });
         door.GetComponent<TORLERIA_RuleExecutor>().TryExecuteTrigger(RuleActor.Avatar, TriggerKind.SApproche, "", avatar);
 
-        Press("<Keyboard>/e");
+        TestScene.Press("<Keyboard>/e");
         Assert.Equal(InteractiveElementStates.Reacting, door.CurrentState);
         Assert.Equal("PeutInteragir", avatar.CurrentPlayerStateName);
     }
@@ -783,7 +773,7 @@ public class AvatarSharedActionsTests : EngineTest
     [Fact]
     public void TwoAvatarsFromOnePrefabEachMoveAndActOnlyWhileLocal()
     {
-        ModesScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
         var first = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(-5f, 0f, 0f), true);
         TORLERIA_ThirdPersonController second = null;
         UnityHost.Build(() => second = Object.Instantiate(first, new Vector3(5f, 1f, 0f), Quaternion.identity));
@@ -798,8 +788,8 @@ public class AvatarSharedActionsTests : EngineTest
         {
             Vector3 localStart = local.transform.position, remoteStart = remote.transform.position;
             acted.Clear();
-            ModesScene.Hold("<Keyboard>/w", 20);
-            ModesScene.Hold("<Keyboard>/space", 2);
+            TestScene.Hold("<Keyboard>/w", 20);
+            TestScene.Hold("<Keyboard>/space", 2);
             Assert.True(Vector3.Distance(local.transform.position, localStart) > 1f);
             Assert.True(Vector3.Distance(remote.transform.position, remoteStart) < 0.01f);
             string who = local == a ? "a " : "b ";

@@ -1,4 +1,4 @@
-// Issue 11: resources, timers, dialogue, checkpoints and death, saving; each job from its start in
+// Resources, timers, dialogue, checkpoints and death, saving; each job from its start in
 // a scene built as its data would hold it.
 using System;
 using System.Collections.Generic;
@@ -442,13 +442,6 @@ public class DialogueTests : EngineTest
         avatar.SwitchPlayerState("Discussion");
     }
 
-    void Press(string path)
-    {
-        InputStandIn.Set(path, 1f);
-        UnityHost.Frame();
-        InputStandIn.Release(path);
-    }
-
     [Fact]
     public void LauncherPlaysTheSequenceLetterByLetterAndReturnsTheAvatarAtTheEnd()
     {
@@ -462,13 +455,13 @@ public class DialogueTests : EngineTest
         UnityHost.Frames(6);
         Assert.Equal("<b>Hi</b> there".Length, ui.bodyText.maxVisibleCharacters);
 
-        Press("<Keyboard>/space");
+        TestScene.Press("<Keyboard>/space");
         Assert.Same(nextPressed, ui.primaryPromptImage.sprite);
         UnityHost.Frames(7);
         Assert.Same(nextIcon, ui.primaryPromptImage.sprite);
         Assert.Equal(("Bye", false, false), (ui.bodyText.text, ui.speakerNameText.gameObject.activeSelf, ui.portraitImage.gameObject.activeSelf));
         UnityHost.Frames(3);
-        Press("<Keyboard>/space");
+        TestScene.Press("<Keyboard>/space");
         UnityHost.Frames(7);
         Assert.Equal(new[] { "started", "ended" }, events);
         Assert.Equal("Exploration", avatar.CurrentPlayerStateName);
@@ -480,12 +473,12 @@ public class DialogueTests : EngineTest
     {
         launcher.Play();
         UnityHost.Frame();
-        Press("<Keyboard>/space");
+        TestScene.Press("<Keyboard>/space");
         UnityHost.Frames(7);
         Assert.Equal("<b>Hi</b> there".Length, ui.bodyText.maxVisibleCharacters);
         Assert.Equal("<b>Hi</b> there", ui.bodyText.text);
 
-        Press("<Keyboard>/escape");
+        TestScene.Press("<Keyboard>/escape");
         UnityHost.Frames(7);
         Assert.Equal(new[] { "started", "skipped" }, events);
         Assert.Equal("Exploration", avatar.CurrentPlayerStateName);

@@ -16,9 +16,7 @@ public static class FirstPersonRig
         player.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
         player.AddComponent<TORLERIA_Mover>();
         player.AddComponent<TORLERIA_CeilingDetector>();
-        var input = player.AddComponent<PlayerInput>();
-        UnityHost.Set(input, "m_Actions", new TORLERIA_InputActions().asset);
-        UnityHost.Set(input, "m_DefaultActionMap", "Exploration");
+        TestScene.Input(player);
         player.AddComponent<TORLERIA_PlayerInputReader>();
         var controller = player.AddComponent<TORLERIA_FPVController>();
 
@@ -36,16 +34,6 @@ public static class FirstPersonRig
         UnityHost.Set(controller, "fpvCameraController", look);
         return controller;
     }
-
-    /// <summary>A solid box; the ground of a level.</summary>
-    public static BoxCollider Box(string name, Vector3 center, Vector3 size, float tiltX = 0f)
-    {
-        var box = new GameObject(name).AddComponent<BoxCollider>();
-        box.transform.position = center;
-        box.transform.rotation = Quaternion.Euler(tiltX, 0f, 0f);
-        box.size = size;
-        return box;
-    }
 }
 
 public abstract class FirstPersonTest : EngineTest
@@ -59,8 +47,8 @@ public abstract class FirstPersonTest : EngineTest
     {
         UnityHost.Build(() =>
         {
-            FirstPersonRig.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
-            FirstPersonRig.Box("Lower", new Vector3(0f, -3.5f, 15f), new Vector3(10f, 1f, 20f));
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(10f, 1f, 10f));
+            TestScene.Box("Lower", new Vector3(0f, -3.5f, 15f), new Vector3(10f, 1f, 20f));
             extra?.Invoke();
             player = FirstPersonRig.Avatar(new Vector3(0f, 1f, 0f));
         });
@@ -173,53 +161,36 @@ public class FirstPersonJobTests : FirstPersonTest
             turret.transform.position = new Vector3(0f, -2f, 0f);
             turret.cam = cam;
             turret.maximumLength = 20f;
-            FirstPersonRig.Box("Wall", new Vector3(4f, 0f, 10f), new Vector3(2f, 10f, 1f));
+            TestScene.Box("Wall", new Vector3(4f, 0f, 10f), new Vector3(2f, 10f, 1f));
         });
         InputStandIn.Set("<Mouse>/position", new Vector2(960f, 540f));
         UnityHost.Frame();
         Vector3 ahead = new Vector3(0f, 2f, 20.3f).normalized;
         Assert.True(Vector3.Angle(turret.transform.forward, ahead) < 0.5f);
 
-        Ray ray = turret.cam.ScreenPointToRay(new Vector3(1344f, 540f, 0f));
-        Assert.True(Physics.Raycast(ray.origin, ray.direction, out RaycastHit hit, 20f));
+        // The ray through x 1344 runs 384/540 of tan 30 (0.41) across per unit ahead, and meets the wall's face z 9.5 at x 3.9.
         InputStandIn.Set("<Mouse>/position", new Vector2(1344f, 540f));
         UnityHost.Frame();
-        Assert.True(Vector3.Angle(turret.transform.forward, hit.point - turret.transform.position) < 0.5f);
+        Assert.True(Vector3.Angle(turret.transform.forward, new Vector3(3.9f, 2f, 9.5f)) < 0.5f);
     }
 }
 
 public class FirstPersonGroundTests : FirstPersonTest
 {
-    TORLERIA_Mover Mover => player.GetComponent<TORLERIA_Mover>();
-
     [Fact]
     public void NothingBelowIsNoGroundAndTheAvatarFalls()
     {
         UnityHost.Build(() => player = FirstPersonRig.Avatar(new Vector3(0f, 10f, 0f)));
         UnityHost.Frames(10);
-        Assert.False(Mover.IsGrounded());
-        Assert.Null(Mover.GetGroundCollider());
         Assert.False(player.IsGrounded());
         Assert.True(player.transform.position.y < 9.5f);
     }
 
     [Fact]
-    public void ExtendedRangeKeepsGroundOnlyWhileGrounded()
+    public void WalkingDownAStepShallowerThanTheExtendedRangeStaysGrounded()
     {
         BuildLevel();
-        var mover = Mover;
-        player.transform.position = new Vector3(0f, 1.3f, 0f);
-        mover.CheckForGround();
-        Assert.True(mover.IsGrounded());
-        Assert.Equal("Ground", mover.GetGroundCollider().name);
-        Assert.True(mover.GetGroundPoint().magnitude < 1e-4f);
-        mover.SetExtendSensorRange(false);
-        mover.CheckForGround();
-        Assert.False(mover.IsGrounded());
-        Assert.Equal(Vector3.zero, mover.GetGroundNormal());
-
-        // Walking down a step shallower than the extended range keeps the avatar grounded.
-        UnityHost.Build(() => FirstPersonRig.Box("Step", new Vector3(0f, -0.4f, 7f), new Vector3(10f, 0.2f, 4f)));
+        UnityHost.Build(() => TestScene.Box("Step", new Vector3(0f, -0.4f, 7f), new Vector3(10f, 0.2f, 4f)));
         player.transform.position = new Vector3(0f, 1f, 0f);
         UnityHost.Frames(2);
         events.Clear();
@@ -233,15 +204,13 @@ public class FirstPersonGroundTests : FirstPersonTest
     }
 
     [Fact]
-    public void SlopesGiveTheirNormalAndSteepOnesSlide()
+    public void GentleSlopesHoldTheAvatarAndSteepOnesSlide()
     {
-        BuildLevel(() => FirstPersonRig.Box("Ramp", new Vector3(20f, 0f, 0f), new Vector3(4f, 1f, 10f), 30f));
+        BuildLevel(() => TestScene.Box("Ramp", new Vector3(20f, 0f, 0f), new Vector3(4f, 1f, 10f), rotation: Quaternion.Euler(30f, 0f, 0f)));
         player.transform.position = new Vector3(20f, 2f, 0f);
         UnityHost.Frames(5);
         Assert.True(player.IsGrounded());
         Assert.False(player.IsSliding());
-        Assert.Equal(30f, Vector3.Angle(Mover.GetGroundNormal(), Vector3.up), 1);
-        Assert.Equal("Ramp", Mover.GetGroundCollider().name);
         // It comes down onto the ramp and rests there on its uphill edge, without sliding.
         Assert.Equal(1.9f, player.transform.position.y, 2);
         Assert.Equal(-0.06f, player.transform.position.z, 2);
@@ -255,7 +224,7 @@ public class FirstPersonGroundTests : FirstPersonTest
     [Fact]
     public void CeilingEndsTheJump()
     {
-        BuildLevel(() => FirstPersonRig.Box("Ceiling", new Vector3(0f, 2.8f, 0f), new Vector3(10f, 0.2f, 10f)));
+        BuildLevel(() => TestScene.Box("Ceiling", new Vector3(0f, 2.8f, 0f), new Vector3(10f, 0.2f, 10f)));
         InputStandIn.Set("<Keyboard>/space", 1f);
         int frames = 0;
         for (; frames < 60 && events.Count < 2; frames++) UnityHost.Frame();

@@ -1,4 +1,4 @@
-// Issue 10: sensors (proximity, gaze caster, directional gaze, cursor hover, vision), patrols and the spawner.
+// Sensors (proximity, gaze caster, directional gaze, cursor hover, vision), patrols and the spawner.
 using System.Collections.Generic;
 using TORLERIA;
 using UnityEngine;
@@ -414,10 +414,11 @@ public class SensorsDirectionalGazeTests : SensorsTest
         Assert.Equal("Lever", avatar.GazeInteractiveElement?.name);
     }
 
+    /// <summary>The sign stands 0.1 off the line of sight: only the circle cast (radius 0.15) reaches it.</summary>
     [Theory]
-    [InlineData(TORLERIA_DirectionalGazeSensor.CastType.Raycast)]
-    [InlineData(TORLERIA_DirectionalGazeSensor.CastType.Spherecast)]
-    public void In2DItCastsAlongTheControllerFacing(TORLERIA_DirectionalGazeSensor.CastType cast)
+    [InlineData(TORLERIA_DirectionalGazeSensor.CastType.Raycast, "Chest:Regarde")]
+    [InlineData(TORLERIA_DirectionalGazeSensor.CastType.Spherecast, "Sign:Regarde Sign:DetourneLeRegard Chest:Regarde")]
+    public void In2DItCastsAlongTheControllerFacing(TORLERIA_DirectionalGazeSensor.CastType cast, string log)
     {
         UnityHost.Build(() =>
         {
@@ -425,14 +426,14 @@ public class SensorsDirectionalGazeTests : SensorsTest
             avatar.gameObject.AddComponent<TORLERIA_2DTopDownController>();
             sensor = avatar.gameObject.AddComponent<TORLERIA_DirectionalGazeSensor>();
             UnityHost.Set(sensor, "castType", cast);
-            Element("Sign", new Vector3(1f, 0f, 0f), twoD: true);
+            Element("Sign", new Vector3(1f, 0.6f, 0f), twoD: true);
             Element("Chest", new Vector3(0f, -1f, 0f), twoD: true);
         });
         Use2D();
         UnityHost.Frame();
         InputStandIn.Set("<Keyboard>/s", 1f);
         UnityHost.Frames(2);
-        Assert.Equal("Sign:Regarde Sign:DetourneLeRegard Chest:Regarde", Log);
+        Assert.Equal(log, Log);
     }
 }
 
@@ -554,8 +555,8 @@ public class SensorsGazeSpiderGTests : SensorsTest
         TORLERIA_InteractiveState wall = null, safe = null;
         UnityHost.Build(() =>
         {
-            Avatar7.Box(new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
-            Avatar7.Camera(Quaternion.identity);
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
             var eye = new GameObject("Eye");
             eye.transform.SetPositionAndRotation(new Vector3(0f, 4f, 0f), Quaternion.Euler(0f, 90f, 0f));
             eye.AddComponent<TORLERIA_GazeCasterSensor>();
@@ -564,7 +565,7 @@ public class SensorsGazeSpiderGTests : SensorsTest
             UnityHost.Set(wall.gameObject.AddComponent<TORLERIA_SpiderGSurface>(), "surfaceCollider", wall.GetComponent<Collider>());
             safe = Element("Safe", new Vector3(6f, 4f, 0f));
         });
-        var controller = Avatar7.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), true);
+        var controller = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), ScrollerTopDownScene.NewRole());
         UnityHost.Set(controller, "spiderGAvatarStateName", "Spider");
         avatar = controller.GetComponent<TORLERIA_AvatarManager>();
         UnityHost.Frames(5);
