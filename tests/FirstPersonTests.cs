@@ -71,13 +71,6 @@ public abstract class FirstPersonTest : EngineTest
         UnityHost.Frames(2);
         return player.transform.position.z - z;
     }
-
-    protected void Tap(string key)
-    {
-        InputStandIn.Set(key, 1f);
-        UnityHost.Frames(2);
-        InputStandIn.Release(key);
-    }
 }
 
 public class FirstPersonJobTests : FirstPersonTest
@@ -108,7 +101,7 @@ public class FirstPersonJobTests : FirstPersonTest
         InputStandIn.Set("<Mouse>/delta", new Vector2(900f, 0f));
         UnityHost.Frame();
 
-        Tap("<Keyboard>/space");
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(new[] { "jump" }, events);
         Assert.False(player.IsGrounded());
         float top = 0f;
@@ -136,7 +129,7 @@ public class FirstPersonJobTests : FirstPersonTest
         BuildLevel();
         player.LockPlayer();
         InputStandIn.Set("<Mouse>/delta", new Vector2(300f, 300f));
-        Tap("<Keyboard>/space");
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(0f, Walk(10), 3);
         Assert.Equal(Quaternion.identity, yaw.localRotation);
         Assert.Equal(Quaternion.identity, pitch.localRotation);
@@ -144,7 +137,7 @@ public class FirstPersonJobTests : FirstPersonTest
 
         player.UnlockPlayer();
         InputStandIn.Set("<Mouse>/delta", new Vector2(300f, 300f));
-        Tap("<Keyboard>/space");
+        TestScene.Hold("<Keyboard>/space", 2);
         Assert.Equal(new[] { "jump" }, events);
         Assert.NotEqual(Quaternion.identity, yaw.localRotation);
         Assert.NotEqual(Quaternion.identity, pitch.localRotation);
