@@ -15,7 +15,7 @@ namespace TORLERIA
 	public class TORLERIA_3DWalkerController : TORLERIA_ControllerBase
 	{
 		/// <summary>
-		/// Used only while movementMode is Grounded; Grounded and Sliding both count as on the
+		/// Used only while movementMode is StandardG; Grounded and Sliding both count as on the
 		/// ground for IsGrounded.
 		/// </summary>
 		protected enum ControllerState
@@ -65,7 +65,7 @@ namespace TORLERIA
 		protected TORLERIA_GravityController gravityController;
 
 		/// <summary>
-		/// Grounded-mode momentum only; the other modes move with zeroGravityVelocity instead.
+		/// StandardG momentum only; the other modes move with zeroGravityVelocity instead.
 		/// </summary>
 		protected Vector3 momentum = Vector3.zero;
 		protected Vector3 savedVelocity = Vector3.zero;

@@ -1,6 +1,7 @@
 /*
- * Flags a collision whose contact normal points against the body's up, that is a ceiling met
- * while moving upward. The controller reads HitCeiling each physics step, then calls ResetFlags.
+ * Flags a collision, on entering or staying, with a contact whose normal lies within
+ * ceilingAngleLimit degrees of the body's down, that is a surface above the body, whichever way the
+ * body moves. The controller reads HitCeiling each physics step, then calls ResetFlags.
  */
 using UnityEngine;
 

@@ -94,7 +94,7 @@ namespace TORLERIA
 
         private void OnTriggerEnter2D(Collider2D other)
         {
-            // Only a locally controlled avatar entering a AuContact ladder during active gameplay
+            // Only a locally controlled avatar entering an AuContact ladder during active gameplay
             // is passed on.
             if (entryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || !TORLERIA_GameManager.IsGameplayActiveInScene())
