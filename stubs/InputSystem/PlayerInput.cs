@@ -9,7 +9,7 @@ namespace UnityEngine.InputSystem
     {
         internal static readonly List<PlayerInput> EnabledPlayers = new List<PlayerInput>();
         [SerializeField] InputActionAsset m_Actions;
-        [SerializeField] string m_DefaultActionMap;
+        [SerializeField] string m_DefaultActionMap = null;
         [SerializeField] Camera m_Camera;
         InputActionMap m_CurrentActionMap;
 

@@ -40,7 +40,7 @@ namespace UnityEngine
                 for (Type t = type; t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        bool serialized = f.IsPublic ? !f.IsNotSerialized : f.IsDefined(typeof(SerializeField), false);
+                        bool serialized = f.IsPublic ? !f.IsDefined(typeof(NonSerializedAttribute)) : f.IsDefined(typeof(SerializeField), false);
                         if (!serialized || f.IsInitOnly || !Supported(f.FieldType)) continue;
                         var p = CreateProperty(f, memberSerialization);
                         p.Readable = p.Writable = true;

@@ -101,7 +101,7 @@ namespace UnityEngine
         }
 
         internal static bool IsSerialized(FieldInfo f)
-            => !f.IsStatic && !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
+            => !f.IsStatic && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && !typeof(Delegate).IsAssignableFrom(f.FieldType)
                && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
 
         internal static IEnumerable<FieldInfo> AllFields(Type t)

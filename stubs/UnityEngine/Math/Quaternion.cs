@@ -145,5 +145,7 @@ namespace UnityEngine
 
         public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+        public override bool Equals(object other) => other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     }
 }

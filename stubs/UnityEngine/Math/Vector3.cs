@@ -82,6 +82,8 @@ namespace UnityEngine
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
+        public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
 
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
