@@ -15,7 +15,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public Guid id { get; internal set; } = Guid.NewGuid();
-        public InputActionAsset asset { get; internal set; }
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(list);
         public bool enabled => list.Any(a => a.enabled);
         public void Enable() { foreach (var a in list) a.Enable(); }
@@ -88,7 +87,7 @@ namespace UnityEngine.InputSystem
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
-            var map = new InputActionMap(name) { asset = asset };
+            var map = new InputActionMap(name);
             asset.maps.Add(map);
             return map;
         }

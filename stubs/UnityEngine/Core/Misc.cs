@@ -19,7 +19,7 @@ namespace UnityEngine
     public static class Application
     {
         static string dataPath;
-        public static bool isPlaying => UnityHost.IsRunning;
+        public static bool isPlaying { get; internal set; }
         public static void Quit()
         {
             UnityHost.QuitRequested = true;

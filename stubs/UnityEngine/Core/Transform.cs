@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine's Transform (not Unity itself): a parent/child hierarchy of local
 // position, rotation and scale, with the world-space reads and writes computed through it.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTr;
@@ -18,7 +17,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parentTr == null ? 0 : parentTr.children.IndexOf(this);
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t.parentTr) if (t == parent) return true;

@@ -6,8 +6,7 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        const float NearClipPlane = 0.3f;
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
+        const float NearClipPlane = 0.3f, FieldOfView = 60f;
         [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
 
         /// <summary>The first enabled camera tagged "MainCamera" on an active object, else the first enabled camera.</summary>
@@ -33,7 +32,7 @@ namespace UnityEngine
         /// <summary>pos in 0..1 across the view, (0.5, 0.5) its centre.</summary>
         public Ray ViewportPointToRay(Vector3 pos)
         {
-            float tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), aspect = (float)UnityHost.ScreenWidth / UnityHost.ScreenHeight;
+            float tan = MathF.Tan(FieldOfView * 0.5f * Mathf.Deg2Rad), aspect = (float)UnityHost.ScreenWidth / UnityHost.ScreenHeight;
             Vector3 dir = transform.rotation * new Vector3((pos.x * 2f - 1f) * tan * aspect, (pos.y * 2f - 1f) * tan, 1f);
             return new Ray(transform.position + dir * NearClipPlane, dir);
         }

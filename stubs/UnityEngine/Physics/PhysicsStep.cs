@@ -21,7 +21,7 @@ namespace UnityEngine
             Physics.ignoredPairs.Clear();
         }
 
-        static float InverseMass(Rigidbody body) => body != null && !body.isKinematic ? 1f / body.mass : 0f;
+        static float InverseMass(Rigidbody body) => body != null && !body.isKinematic ? 1f : 0f;
 
         static partial void StepPhysics()
         {

@@ -1,5 +1,5 @@
 // Stand-in for Unity's 3D physics (not Unity itself): Rigidbody. Position and rotation are the transform's;
-// forces are gathered and applied, with gravity, at the next physics step (UnityHost.StepPhysics).
+// forces are gathered and applied, with gravity, at the next physics step (UnityHost.StepPhysics); every body has mass 1.
 
 namespace UnityEngine
 {
@@ -9,7 +9,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        [field: SerializeField] public float mass { get; set; } = 1f;
         [field: SerializeField] public bool useGravity { get; set; } = true;
         [field: SerializeField] public bool isKinematic { get; set; }
         [field: SerializeField] public RigidbodyConstraints constraints { get; set; }
@@ -31,13 +30,7 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
-            deltaV += mode switch
-            {
-                ForceMode.Force => force / mass * Time.fixedDeltaTime,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
+            deltaV += mode == ForceMode.Force || mode == ForceMode.Acceleration ? force * Time.fixedDeltaTime : force;
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
@@ -50,10 +43,7 @@ namespace UnityEngine
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             if (mode == ForceMode.Acceleration || mode == ForceMode.VelocityChange)
-            {
-                force *= mass;
                 mode = mode == ForceMode.Acceleration ? ForceMode.Force : ForceMode.Impulse;
-            }
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - CenterOfMass, force), mode);
         }
@@ -76,7 +66,7 @@ namespace UnityEngine
         Vector3 InverseInertia(Vector3 torque)
         {
             Vector3 s = MainBox is Box b ? new Vector3(b.e[0], b.e[1], b.e[2]) * 2f : Vector3.one;
-            Vector3 inertia = new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y) * (mass / 12f);
+            Vector3 inertia = new Vector3(s.y * s.y + s.z * s.z, s.x * s.x + s.z * s.z, s.x * s.x + s.y * s.y) * (1f / 12f);
             Quaternion r = transform.rotation;
             Vector3 l = Quaternion.Inverse(r) * torque;
             return r * new Vector3(Div(l.x, inertia.x), Div(l.y, inertia.y), Div(l.z, inertia.z));

@@ -26,14 +26,13 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         [field: SerializeField] public Vector2 size { get; set; } = new Vector2(1f, 1f);
-        [field: SerializeField] public Vector2 offset { get; set; }
 
         internal override Box2 Box
         {
             get
             {
                 Vector3 scale = transform.lossyScale;
-                return new Box2(transform.TransformPoint(offset), Box2.Axis(transform.eulerAngles.z),
+                return new Box2(transform.position, Box2.Axis(transform.eulerAngles.z),
                     new Vector2(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.y * scale.y)) * 0.5f);
             }
         }

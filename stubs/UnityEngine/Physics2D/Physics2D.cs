@@ -12,7 +12,7 @@ namespace UnityEngine
         internal static readonly HashSet<(Collider2D, Collider2D)> ignoredPairs = new HashSet<(Collider2D, Collider2D)>();
         internal static readonly bool[,] ignoredLayers = new bool[32, 32];
 
-        public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
+        public static Vector2 gravity { get; } = new Vector2(0f, -9.81f);
 
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore)
         {

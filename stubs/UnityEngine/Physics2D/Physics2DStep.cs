@@ -19,7 +19,6 @@ namespace UnityEngine
             contacts2D.Clear();
             Physics2D.ignoredPairs.Clear();
             Array.Clear(Physics2D.ignoredLayers);
-            Physics2D.gravity = new Vector2(0f, -9.81f);
         }
 
         static partial void StepPhysics2D()
