@@ -653,8 +653,9 @@ public class SaveTests : EngineTest
     [Serializable]
     class EnvelopeView
     {
-        public int version;
-        public string initializationVector, encryptedData, signature;
+        // Filled by JsonUtility.FromJson.
+        public int version = 0;
+        public string initializationVector = null, encryptedData = null, signature = null;
     }
 
     [Fact]
