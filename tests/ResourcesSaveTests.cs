@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-static class Issue11Scene
+static class ResourcesSaveScene
 {
     public static TORLERIA_ObjectResource Resource(string id, float min, float current, float max)
         => new TORLERIA_ObjectResource { resourceId = id, resourceName = id, min = min, current = current, max = max };
@@ -46,12 +46,7 @@ static class Issue11Scene
     }
 
     public static T Volume<T>(Vector3 position, Quaternion rotation) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.transform.SetPositionAndRotation(position, rotation);
-        go.AddComponent<BoxCollider>().isTrigger = true;
-        return go.AddComponent<T>();
-    }
+        => TestScene.Box(typeof(T).Name, position, Vector3.one, true, rotation).gameObject.AddComponent<T>();
 }
 
 public class ResourcesTests : EngineTest
@@ -62,8 +57,8 @@ public class ResourcesTests : EngineTest
 
     public ResourcesTests()
     {
-        health = Issue11Scene.Resource("hp", 0f, 90f, 100f);
-        UnityHost.Build(() => crate = Issue11Scene.Resources(new GameObject("Crate"), health));
+        health = ResourcesSaveScene.Resource("hp", 0f, 90f, 100f);
+        UnityHost.Build(() => crate = ResourcesSaveScene.Resources(new GameObject("Crate"), health));
         health.onResourceChanged.AddListener((from, to) => events.Add($"changed {from}>{to}"));
         health.onMinReached.AddListener(() => events.Add("min"));
         health.onMaxReached.AddListener(() => events.Add("max"));
@@ -111,9 +106,9 @@ public class ResourcesTests : EngineTest
         TORLERIA_ResourcesModifier pickup = null;
         UnityHost.Build(() =>
         {
-            var player = Issue11Scene.Player(new Vector3(0f, 0f, 0f));
-            Issue11Scene.Resources(player.gameObject, Issue11Scene.Resource("ammo", 0f, 3f, 10f));
-            pickup = Issue11Scene.Volume<TORLERIA_ResourcesModifier>(new Vector3(0.5f, 0f, 0f), Quaternion.identity);
+            var player = ResourcesSaveScene.Player(new Vector3(0f, 0f, 0f));
+            ResourcesSaveScene.Resources(player.gameObject, ResourcesSaveScene.Resource("ammo", 0f, 3f, 10f));
+            pickup = ResourcesSaveScene.Volume<TORLERIA_ResourcesModifier>(new Vector3(0.5f, 0f, 0f), Quaternion.identity);
             UnityHost.Set(pickup, "modificationMode", TORLERIA_ResourceModificationMode.Add);
             UnityHost.Set(pickup, "amount", 5f);
             pickup.SetResourceReference("ammo", "Ammo");
@@ -137,7 +132,7 @@ public class ResourcesTests : EngineTest
             owner.transform.position = new Vector3(5f, 0f, 0f);
             owner.AddComponent<BoxCollider2D>();
             owner.AddComponent<Rigidbody2D>().gravityScale = 0f;
-            target = Issue11Scene.Resources(owner, Issue11Scene.Resource("hp", 0f, 10f, 10f));
+            target = ResourcesSaveScene.Resources(owner, ResourcesSaveScene.Resource("hp", 0f, 10f, 10f));
             hazard = new GameObject("Spikes");
             hazard.transform.position = new Vector3(0.9f, 0f, 0f);
             hazard.AddComponent<BoxCollider2D>();
@@ -161,19 +156,19 @@ public class ResourcesTests : EngineTest
     [Fact]
     public void HudSlidersFillsAndTextsFollowTheResource()
     {
-        var mana = Issue11Scene.Resource("mana", 0f, 50f, 200f);
+        var mana = ResourcesSaveScene.Resource("mana", 0f, 50f, 200f);
         Slider slider = null;
         Image fill = null;
         TMP_Text slash = null, current = null, percent = null;
         UnityHost.Build(() =>
         {
-            var owner = Issue11Scene.Resources(new GameObject("Mage"), mana);
+            var owner = ResourcesSaveScene.Resources(new GameObject("Mage"), mana);
             var hud = new GameObject("Hud");
-            slider = Issue11Scene.Ui<Slider>(hud, "Slider");
-            fill = Issue11Scene.Ui<Image>(hud, "Fill");
-            slash = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Slash");
-            current = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Current");
-            percent = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Percent");
+            slider = ResourcesSaveScene.Ui<Slider>(hud, "Slider");
+            fill = ResourcesSaveScene.Ui<Image>(hud, "Fill");
+            slash = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Slash");
+            current = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Current");
+            percent = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Percent");
             var display = hud.AddComponent<TORLERIA_ResourcesDisplayManager>();
             TORLERIA_ResourceDisplayBinding Bind(TORLERIA_ResourceTextFormat format, TMP_Text text)
                 => new TORLERIA_ResourceDisplayBinding { targetResources = owner, resourceId = "mana", text = text, textFormat = format };
@@ -221,8 +216,8 @@ public class TimerTests : EngineTest
         {
             timer = Timer(new GameObject("Bomb"), TORLERIA_TimerMode.Countdown, 1, 0);
             var hud = new GameObject("Hud");
-            text = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Text");
-            gauge = Issue11Scene.Ui<Slider>(hud, "Gauge");
+            text = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Text");
+            gauge = ResourcesSaveScene.Ui<Slider>(hud, "Gauge");
             UnityHost.Set(hud.AddComponent<TORLERIA_TimersDisplayManager>(), "bindings", new List<TORLERIA_TimerDisplayBinding>
             {
                 new TORLERIA_TimerDisplayBinding { timer = timer, text = text, slider = gauge },
@@ -285,7 +280,7 @@ public class TimerTests : EngineTest
         UnityHost.Build(() =>
         {
             var hud = new GameObject("Hud");
-            text = binding.text = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Text");
+            text = binding.text = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Text");
             UnityHost.Set(hud.AddComponent<TORLERIA_TimersDisplayManager>(), "bindings", new List<TORLERIA_TimerDisplayBinding> { binding });
         });
         UnityHost.Frames(100);
@@ -307,9 +302,9 @@ public class CheckpointTests : EngineTest
         var facing = Quaternion.Euler(0f, 90f, 0f);
         UnityHost.Build(() =>
         {
-            player = Issue11Scene.Player(Vector3.zero);
-            Issue11Scene.Volume<TORLERIA_Checkpoint>(new Vector3(10f, 0f, 0f), facing).transform.localScale = new Vector3(4f, 4f, 4f);
-            Issue11Scene.Volume<TORLERIA_DeathRespawnTrigger>(new Vector3(30f, 0f, 0f), Quaternion.identity);
+            player = ResourcesSaveScene.Player(Vector3.zero);
+            ResourcesSaveScene.Volume<TORLERIA_Checkpoint>(new Vector3(10f, 0f, 0f), facing).transform.localScale = new Vector3(4f, 4f, 4f);
+            ResourcesSaveScene.Volume<TORLERIA_DeathRespawnTrigger>(new Vector3(30f, 0f, 0f), Quaternion.identity);
         });
         player.transform.position = new Vector3(8.5f, 0f, 0f);
         UnityHost.Frames(2);
@@ -330,11 +325,11 @@ public class CheckpointTests : EngineTest
         TORLERIA_GameManager game = null;
         UnityHost.Build(() =>
         {
-            game = Issue11Scene.GameManager();
-            player = Issue11Scene.Player(Vector3.zero);
-            crate = Issue11Scene.Player(new Vector3(10f, 0f, 0f));
+            game = ResourcesSaveScene.GameManager();
+            player = ResourcesSaveScene.Player(Vector3.zero);
+            crate = ResourcesSaveScene.Player(new Vector3(10f, 0f, 0f));
             crate.tag = "Untagged";
-            Issue11Scene.Volume<TORLERIA_Checkpoint>(new Vector3(10f, 0f, 0f), Quaternion.identity);
+            ResourcesSaveScene.Volume<TORLERIA_Checkpoint>(new Vector3(10f, 0f, 0f), Quaternion.identity);
         });
         UnityHost.Frame();
         Assert.Null(crate.GetComponent<TORLERIA_RespawnAnchor>());
@@ -348,12 +343,12 @@ public class CheckpointTests : EngineTest
     public void DeathReloadsTheActiveSceneThroughLoading()
     {
         var states = new List<TORLERIA_GameState>();
-        UnityHost.Build(() => Issue11Scene.GameManager());
+        UnityHost.Build(() => ResourcesSaveScene.GameManager());
         TORLERIA_GameManager.instance.GameStateChanged += (from, to) => states.Add(to);
         UnityHost.RegisterScene("Cliff", () =>
         {
-            Issue11Scene.Player(Vector3.zero);
-            Issue11Scene.Volume<TORLERIA_DeathReloadSceneTrigger>(new Vector3(0f, -20f, 0f), Quaternion.identity);
+            ResourcesSaveScene.Player(Vector3.zero);
+            ResourcesSaveScene.Volume<TORLERIA_DeathReloadSceneTrigger>(new Vector3(0f, -20f, 0f), Quaternion.identity);
         });
         SceneManager.LoadScene("Cliff");
         UnityHost.Frame();
@@ -371,9 +366,9 @@ public class CheckpointTests : EngineTest
         var states = new List<TORLERIA_GameState>();
         UnityHost.Build(() =>
         {
-            Issue11Scene.GameManager();
-            Issue11Scene.Player(Vector3.zero);
-            Issue11Scene.Volume<TORLERIA_DeathReloadSceneTrigger>(Vector3.zero, Quaternion.identity);
+            ResourcesSaveScene.GameManager();
+            ResourcesSaveScene.Player(Vector3.zero);
+            ResourcesSaveScene.Volume<TORLERIA_DeathReloadSceneTrigger>(Vector3.zero, Quaternion.identity);
         });
         TORLERIA_GameManager.instance.GameStateChanged += (from, to) => states.Add(to);
         UnityHost.Frame();
@@ -418,12 +413,12 @@ public class DialogueTests : EngineTest
         {
             avatar = AvatarScene.Build();
             var box = new GameObject("DialogueBox");
-            ui.speakerNameText = Issue11Scene.Ui<TextMeshProUGUI>(box, "Speaker");
-            ui.bodyText = Issue11Scene.Ui<TextMeshProUGUI>(box, "Body");
-            ui.portraitImage = Issue11Scene.Ui<Image>(box, "Portrait");
-            ui.primaryPromptImage = Issue11Scene.Ui<Image>(box, "PromptIcon");
-            ui.primaryPromptText = Issue11Scene.Ui<TextMeshProUGUI>(box, "PromptText");
-            ui.skipPromptText = Issue11Scene.Ui<TextMeshProUGUI>(box, "SkipText");
+            ui.speakerNameText = ResourcesSaveScene.Ui<TextMeshProUGUI>(box, "Speaker");
+            ui.bodyText = ResourcesSaveScene.Ui<TextMeshProUGUI>(box, "Body");
+            ui.portraitImage = ResourcesSaveScene.Ui<Image>(box, "Portrait");
+            ui.primaryPromptImage = ResourcesSaveScene.Ui<Image>(box, "PromptIcon");
+            ui.primaryPromptText = ResourcesSaveScene.Ui<TextMeshProUGUI>(box, "PromptText");
+            ui.skipPromptText = ResourcesSaveScene.Ui<TextMeshProUGUI>(box, "SkipText");
             var manager = box.AddComponent<TORLERIA_TextSequenceManager>();
             UnityHost.Set(manager, "discussionUI", ui);
             UnityHost.Set(manager, "nextLineInput", Input("<Keyboard>/space", "Suite",
@@ -512,7 +507,7 @@ public class SaveTests : EngineTest
         UnityHost.PersistentDataPath = folder;
         UnityHost.RegisterScene("Level", BuildLevel);
         UnityHost.RegisterScene("Menu", () => { });
-        UnityHost.Build(() => saves = Issue11Scene.GameManager(withSaveManager: true).GetComponent<TORLERIA_SaveManager>());
+        UnityHost.Build(() => saves = ResourcesSaveScene.GameManager(withSaveManager: true).GetComponent<TORLERIA_SaveManager>());
         SceneManager.LoadScene("Level");
         UnityHost.Frame();
     }
@@ -535,7 +530,7 @@ public class SaveTests : EngineTest
     {
         var crate = Saveable("Crate", "crate");
         crate.transform.position = new Vector3(1f, 0f, 0f);
-        Issue11Scene.Resources(crate, Issue11Scene.Resource("hp", 0f, 100f, 100f));
+        ResourcesSaveScene.Resources(crate, ResourcesSaveScene.Resource("hp", 0f, 100f, 100f));
         Scenes.Child(crate, "Lamp");
         UnityHost.Set(Scenes.Child(crate, "Clock").AddComponent<TORLERIA_Timer>(), "playOnStart", true);
         var route = Saveable("Route", "route");
@@ -555,7 +550,7 @@ public class SaveTests : EngineTest
         UnityHost.Set(agent, "motor", motor);
         UnityHost.Set(agent, "playOnStart", true);
         var avatar = AvatarScene.Avatar(role);
-        Issue11Scene.Resources(avatar.gameObject, Issue11Scene.Resource("energy", 0f, 50f, 50f));
+        ResourcesSaveScene.Resources(avatar.gameObject, ResourcesSaveScene.Resource("energy", 0f, 50f, 50f));
         avatar.gameObject.AddComponent<TORLERIA_RespawnAnchor>();
     }
 
@@ -615,7 +610,7 @@ public class SaveTests : EngineTest
         UnityHost.Build(() =>
         {
             var hud = new GameObject("Hud");
-            text = Issue11Scene.Ui<TextMeshProUGUI>(hud, "Text");
+            text = ResourcesSaveScene.Ui<TextMeshProUGUI>(hud, "Text");
             UnityHost.Set(hud.AddComponent<TORLERIA_ResourcesDisplayManager>(), "bindings", new List<TORLERIA_ResourceDisplayBinding>
             {
                 new TORLERIA_ResourceDisplayBinding { targetResources = crate, resourceId = "hp", text = text },
@@ -666,7 +661,7 @@ public class SaveTests : EngineTest
         avatar.gameObject.AddComponent<Rigidbody>().isKinematic = true;
         UnityHost.Build(() =>
         {
-            var desk = Issue11Scene.Volume<TORLERIA_ProximitySensor>(new Vector3(0f, 0f, -10f), Quaternion.identity);
+            var desk = ResourcesSaveScene.Volume<TORLERIA_ProximitySensor>(new Vector3(0f, 0f, -10f), Quaternion.identity);
             desk.gameObject.AddComponent<TORLERIA_RuleExecutor>();
             desk.GetComponent<TORLERIA_Rules>().AddRule(new Rule
             {
