@@ -46,7 +46,7 @@ namespace TORLERIA
 			Vector3 extents = col != null ? col.bounds.extents : Vector3.zero;
 			// Half the height of the bounds measured along up, so a tilted body still probes from
 			// its centre to just below its base.
-			float halfHeight = Mathf.Abs(up.x) * extents.x + Mathf.Abs(up.y) * extents.y + Mathf.Abs(up.z) * extents.z;
+			float halfHeight = HalfExtentAlong(extents, up);
 			float length = halfHeight + (isUsingExtendedSensorRange ? extendedSensorRange : sensorRange);
 			float nearestDistance = float.MaxValue;
 
@@ -64,10 +64,19 @@ namespace TORLERIA
 				groundNormal = hits[i].normal;
 				groundPoint = hits[i].point;
 				groundCollider = hits[i].collider;
-				// How far the collider's lowest point along the ground normal stands off the ground's plane.
-				Vector3 n = groundNormal;
-				groundGap = Vector3.Dot(origin - groundPoint, n) - (Mathf.Abs(n.x) * extents.x + Mathf.Abs(n.y) * extents.y + Mathf.Abs(n.z) * extents.z);
 			}
+
+			if (isGrounded)
+			{
+				// How far the collider's lowest point along the ground normal stands off the ground's plane.
+				groundGap = Vector3.Dot(origin - groundPoint, groundNormal) - HalfExtentAlong(extents, groundNormal);
+			}
+		}
+
+		// Half the size of the bounds with these extents, measured along a unit direction.
+		private static float HalfExtentAlong(Vector3 extents, Vector3 direction)
+		{
+			return Mathf.Abs(direction.x) * extents.x + Mathf.Abs(direction.y) * extents.y + Mathf.Abs(direction.z) * extents.z;
 		}
 
 		public bool IsGrounded()
