@@ -8,8 +8,9 @@ using Xunit;
 static class ModesScene
 {
     /// <summary>A 1x2x1 avatar with its feet at the given point: body, collider, input, mover and T, a camera child
-    /// (orbit camera and visual for the third person, pitch pivot for the FPV). With managed, an avatar manager whose role holds the states "Marche", "Echelle" and "Araignee"
-    /// (all on the Exploration map), the controller's ladder and SpiderG states naming the last two.</summary>
+    /// (orbit camera and visual for the third person, pitch pivot for the FPV). With managed, an avatar manager
+    /// whose role holds the states "Marche", "Echelle" and "Araignee" (all on the Exploration map), the
+    /// controller's ladder and SpiderG states naming the last two.</summary>
     public static T Avatar<T>(Vector3 feet, bool managed = false, System.Action<GameObject> extra = null) where T : TORLERIA_3DWalkerController
     {
         T controller = null;

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-/// <summary>Small scene builder: an avatar as a scene holds it, a ground box, a camera.</summary>
+/// <summary>Small scene builder: an avatar as a scene holds it, a role, a trigger zone, a camera, a SpiderG wall.</summary>
 static class ScrollerTopDownScene
 {
     /// <summary>A test role, whose states are Explore (initial), Climb, Spider and Land.</summary>
