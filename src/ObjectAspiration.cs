@@ -44,7 +44,8 @@ public class ObjectAspiration : MonoBehaviour
 
     void Update()
     {
-        for (int i = 0; i < aspirableObjects.Count; i++)
+        // Backwards, as AspireTransform removes an object from this list once it has shrunk.
+        for (int i = aspirableObjects.Count - 1; i >= 0; i--)
         {
             AspireTransform(aspirableObjects[i]);
         }
@@ -62,8 +63,7 @@ public class ObjectAspiration : MonoBehaviour
         // the 0.01 threshold below ends the pull.
         aspTrs.localScale = Vector3.Lerp(aspTrs.localScale, Vector3.zero, Time.deltaTime * aspirationDuration);
 
-        // Checks only the x axis; the object is removed from the list here, inside the Update loop
-        // over that same list.
+        // Checks only the x axis.
         if(aspTrs.localScale.x < 0.01f)
         {
             aspirableObjects.Remove(aspTrs);

@@ -28,10 +28,10 @@ public class PlayerCamera : MonoBehaviour
 
     private void Awake()
     {
-        // A second copy destroys its GameObject but still goes on to subscribe to input below.
         if (instance != null)
         {
             Destroy(this.gameObject);
+            return;
         }
         else
         {
@@ -45,7 +45,8 @@ public class PlayerCamera : MonoBehaviour
 
     private void OnDestroy()
     {
-        myInputs.Disable();
+        // A copy destroyed in Awake never created its actions.
+        myInputs?.Disable();
     }
 
     void Start()

@@ -22,11 +22,11 @@ public class Portal : MonoBehaviour
 
     private void OnTriggerEnter(Collider other)
     {
-        if(other.CompareTag("Player"))
+        // Until SetTpOut has run the portal leads nowhere.
+        if(other.CompareTag("Player") && tpOut != null)
         {
             TORLERIA_FPVController fpvController = other.GetComponent<TORLERIA_FPVController>();
             
-            // Requires SetTpOut to have run first; tpOut starts null.
             other.transform.position = tpOut.position;
             fpvController.SetMomentum(tpOut.right * fpvController.GetVelocity().magnitude);
             other.transform.rotation = Quaternion.LookRotation(tpOut.right, Vector3.up);

@@ -42,7 +42,7 @@ public class RotateToMouse : MonoBehaviour
         rotation = Quaternion.LookRotation(direction);
         // A Lerp factor of 1 yields the target rotation, so the object snaps to it with no
         // smoothing.
-        obj.transform.localRotation = Quaternion.Lerp(obj.transform.rotation, rotation, 1); 
+        obj.transform.rotation = Quaternion.Lerp(obj.transform.rotation, rotation, 1); 
     }
 
     /// <summary>

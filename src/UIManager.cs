@@ -103,6 +103,7 @@ public class UIManager : MonoBehaviour
         if (instance != null)
         {
             Destroy(gameObject);
+            return;
         }
         else
         {
@@ -121,7 +122,8 @@ public class UIManager : MonoBehaviour
 
     private void OnDestroy()
     {
-        myInputs.Disable();
+        // A copy destroyed in Awake never created its actions.
+        myInputs?.Disable();
     }
 
     void Start()

@@ -150,7 +150,11 @@ public class FirstPersonJobTests : FirstPersonTest
         UnityHost.Build(() =>
         {
             var cam = new GameObject("Main Camera").AddComponent<Camera>();
+            // The turret is a child of a turned player, so its aim is a world rotation.
+            var holder = new GameObject("Player");
+            holder.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             turret = new GameObject("Turret").AddComponent<RotateToMouse>();
+            turret.transform.SetParent(holder.transform, false);
             turret.transform.position = new Vector3(0f, -2f, 0f);
             turret.cam = cam;
             turret.maximumLength = 20f;
