@@ -183,9 +183,13 @@ public class AvatarStateSwitchTests : EngineTest
     [Fact]
     public void AMapSwitchedElsewhereIsFollowedInUpdate()
     {
+        // Entering PeutInteragir asks for Discussion: it runs once the map's transition is over.
+        var seen = new List<string>();
+        avatar.PlayerStateChanged += (from, to) => { seen.Add(to.stateName); if (to.stateName == "PeutInteragir") avatar.SwitchPlayerState("Discussion"); };
         avatar.MyPlayerInput.SwitchCurrentActionMap("PeutInteragir");
         UnityHost.Frame();
-        Assert.Equal("PeutInteragir", avatar.CurrentPlayerStateName);
+        Assert.Equal(new[] { "PeutInteragir", "Discussion" }, seen);
+        Assert.Equal("Discussion", avatar.CurrentPlayerStateName);
     }
 }
 
@@ -406,6 +410,25 @@ public class AvatarRulesTests : EngineTest
         avatar.SwitchPlayerState("Discussion");
         Assert.Equal(1, fired);
     }
+
+    [Fact]
+    public void InA2DGameADirectionalRuleCastsAlongTheAvatarsFacing()
+    {
+        TORLERIA_AvatarManager avatar = null;
+        TORLERIA_InteractiveState ahead = null;
+        UnityHost.Build(() =>
+        {
+            avatar = AvatarScene.Build();
+            ahead = TestScene.Box2D("Devant", new Vector2(3f, 0f), new Vector2(1f, 1f)).gameObject.AddComponent<TORLERIA_InteractiveState>();
+            avatar.gameObject.AddComponent<TORLERIA_AvatarRules>().Rules.Add(new TORLERIA_AvatarRule { avatarStateName = "Discussion", targetSource = TORLERIA_AvatarRuleTargetSource.DirectionalAction, targetState = InteractiveElementStates.Completed });
+        });
+        var config = ScriptableObject.CreateInstance<TORLERIA_GameConfiguration>();
+        UnityHost.Set(config, "gameDimension", TORLERIA_GameDimension.DeuxD);
+        TORLERIA_GameManager.instance.AssignConfiguration(config);
+
+        avatar.SwitchPlayerState("Discussion");
+        Assert.Equal(InteractiveElementStates.Completed, ahead.CurrentState);
+    }
 }
 
 public class InteractiveStateTests : EngineTest
@@ -443,6 +466,15 @@ public class InteractiveStateTests : EngineTest
         UnityHost.Frames(10);
         Assert.Equal(InteractiveElementStates.Idle, element.CurrentState);
         Assert.Equal(6, changes.Count);
+
+        // A zero-delay return to a state with its own timed return: a later change cancels that one too.
+        UnityHost.Set(element, "reactingReturnDelay", 0f);
+        UnityHost.Set(element, "completedReturnDelay", 0.1f);
+        element.PasserEnReacting();
+        Assert.Equal(InteractiveElementStates.Completed, element.CurrentState);
+        element.ApplyState(InteractiveElementStates.None);
+        UnityHost.Frames(10);
+        Assert.Equal(InteractiveElementStates.None, element.CurrentState);
     }
 
     [Fact]
@@ -765,6 +797,16 @@ public class GameStatesTests : EngineTest
         Assert.True(duplicate == null);
         Assert.Null(withSave.GetComponent<TORLERIA_GameManager>());
         Assert.NotNull(withSave.GetComponent<TORLERIA_SaveManager>());
+    }
+
+    [Fact]
+    public void AResourceCopiedAtTheEndGetsANewIdAndTheOriginalKeepsItsOwn()
+    {
+        var config = ScriptableObject.CreateInstance<TORLERIA_GameConfiguration>();
+        var energy = new TORLERIA_GameResourceDefinition { id = "energie", displayName = "Energie" };
+        UnityHost.Set(config, "resources", new List<TORLERIA_GameResourceDefinition> { energy, new TORLERIA_GameResourceDefinition { id = "energie", displayName = "Energie" } });
+        Assert.Same(energy, config.FindResourceById("energie"));
+        Assert.NotEqual("energie", config.Resources[1].id);
     }
 }
 

@@ -382,6 +382,9 @@ namespace TORLERIA
                 string actionMapName = currentActionMap != null ? currentActionMap.name : "[Aucune]";
                 print($"JOUEUR : Etat={stateName} | ActionMap={actionMapName}");
             }
+
+            // A switch requested by this transition's outputs, rules or listeners was queued.
+            ProcessQueuedPlayerStateSwitches();
         }
 
         #endregion
@@ -2215,18 +2218,22 @@ namespace TORLERIA
         /// <returns>Vecteur direction avant normalisation.</returns>
         private static Vector3 ResolvePlayerActionDirection(PlayerAction playerAction, Transform originTransform)
         {
+            // In 2D the forward axis is the depth axis, which has no length on the 2D plane; the
+            // 2D controllers turn the right axis toward their facing, so it stands for forward.
+            Vector3 forward = ShouldUse2DRaycast() ? originTransform.right : originTransform.forward;
+
             if (playerAction.origin == TORLERIA_AvatarRuleOrigin.MainCamera)
             {
                 // The camera origin always aims along the camera's forward vector. The configured
                 // direction is ignored in that case.
-                return originTransform.forward;
+                return forward;
             }
 
             return playerAction.direction switch
             {
                 TORLERIA_AvatarRuleDirection.OriginRight => originTransform.right,
                 TORLERIA_AvatarRuleDirection.OriginUp => originTransform.up,
-                _ => originTransform.forward
+                _ => forward
             };
         }
 
@@ -2256,7 +2263,7 @@ namespace TORLERIA
         {
             // Proximity takes priority over gaze, and gaze over cursor. A null source passes
             // priority to the next one.
-            currentInteractiveElement = proximityInteractiveElement ?? gazeInteractiveElement ?? cursorInteractiveElement;
+            currentInteractiveElement = proximityInteractiveElement != null ? proximityInteractiveElement : gazeInteractiveElement != null ? gazeInteractiveElement : cursorInteractiveElement;
         }
 
         /// <summary>Envoie un état interactif commun à toutes les cibles actuellement connues.</summary>

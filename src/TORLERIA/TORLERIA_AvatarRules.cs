@@ -229,17 +229,21 @@ namespace TORLERIA
 
         private static Vector3 ResolveDirection(TORLERIA_AvatarRule rule, Transform originTransform)
         {
+            // In 2D the forward axis is the depth axis, which has no length on the 2D plane; the
+            // 2D controllers turn the right axis toward their facing, so it stands for forward.
+            Vector3 forward = ShouldUse2DRaycast() ? originTransform.right : originTransform.forward;
+
             // A camera origin always casts forward and ignores the rule's direction setting.
             if (rule.origin == TORLERIA_AvatarRuleOrigin.MainCamera)
             {
-                return originTransform.forward;
+                return forward;
             }
 
             return rule.direction switch
             {
                 TORLERIA_AvatarRuleDirection.OriginRight => originTransform.right,
                 TORLERIA_AvatarRuleDirection.OriginUp => originTransform.up,
-                _ => originTransform.forward
+                _ => forward
             };
         }
 

@@ -44,8 +44,9 @@ namespace TORLERIA
         }
 
         /// <summary>
-        /// The loop runs backwards so RemoveAt does not skip entries. For a duplicate id, the later
-        /// entry keeps it: with [A(x), B(x)], B is seen first and keeps x, and A gets a new GUID.
+        /// The loop runs forwards and steps back after RemoveAt so it does not skip entries. For a
+        /// duplicate id, the earlier entry keeps it: with [A(x), B(x)], A keeps x and B, such as a
+        /// copy the inspector appended, gets a new GUID.
         /// </summary>
         public void SanitizeResources()
         {
@@ -56,12 +57,12 @@ namespace TORLERIA
 
             HashSet<string> usedIds = new HashSet<string>();
 
-            for (int i = resources.Count - 1; i >= 0; i--)
+            for (int i = 0; i < resources.Count; i++)
             {
                 TORLERIA_GameResourceDefinition resource = resources[i];
                 if (resource == null)
                 {
-                    resources.RemoveAt(i);
+                    resources.RemoveAt(i--);
                     continue;
                 }
 

@@ -306,9 +306,16 @@ namespace TORLERIA
             autoReturnTargetState = targetState;
             // Due time is stored beside the coroutine so saves can capture the remaining delay.
             autoReturnDueTime = Time.time + Mathf.Max(0f, delay);
-            autoReturnCoroutine = StartCoroutine(
+            Coroutine coroutine = StartCoroutine(
                 ReturnAfterDelay(Mathf.Max(0f, delay), targetState)
             );
+
+            // A zero delay has already finished inside StartCoroutine; a return that its target
+            // state started there keeps its own handle, so later cancels still stop it.
+            if (delay > 0f)
+            {
+                autoReturnCoroutine = coroutine;
+            }
         }
 
         private void StopAutoReturn()

@@ -161,8 +161,9 @@ namespace TORLERIA
             }
 
             // The initial reference is re-resolved after renames so its id and name always
-            // describe the same existing state, or are both empty.
-            PlayerStateConfiguration initialState = FindState(initialStateId, initialStateName);
+            // describe the same existing state, or are both empty. Its id is matched first, so an
+            // earlier state whose name differs only by case does not take its place.
+            PlayerStateConfiguration initialState = FindState(initialStateId, null) ?? FindState(null, initialStateName);
             string sanitizedInitialId = initialState != null ? initialState.stateId : string.Empty;
             string sanitizedInitialName = initialState != null ? initialState.stateName : string.Empty;
             if (initialStateId != sanitizedInitialId || initialStateName != sanitizedInitialName)

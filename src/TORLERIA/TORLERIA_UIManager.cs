@@ -399,6 +399,9 @@ namespace TORLERIA
 
         private TORLERIA_UIStateConfiguration FindState(string stateId, string stateName)
         {
+            // Names are unique only case-sensitively, so an exact name wins over a name that
+            // differs by case, which is kept as the fallback.
+            TORLERIA_UIStateConfiguration caseInsensitiveMatch = null;
             for (int i = 0; i < uiStates.Count; i++)
             {
                 TORLERIA_UIStateConfiguration candidate = uiStates[i];
@@ -412,13 +415,18 @@ namespace TORLERIA
                     return candidate;
                 }
 
-                if (!string.IsNullOrEmpty(stateName) && string.Equals(candidate.stateName, stateName, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(stateName) && string.Equals(candidate.stateName, stateName, StringComparison.Ordinal))
                 {
                     return candidate;
                 }
+
+                if (caseInsensitiveMatch == null && !string.IsNullOrEmpty(stateName) && string.Equals(candidate.stateName, stateName, StringComparison.OrdinalIgnoreCase))
+                {
+                    caseInsensitiveMatch = candidate;
+                }
             }
 
-            return null;
+            return caseInsensitiveMatch;
         }
 
         private bool SanitizeInitialStateReference()
