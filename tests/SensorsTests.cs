@@ -132,6 +132,25 @@ public class PatrolTests : EngineTest
     }
 
     [Fact]
+    public void APauseOrStopMadeOnReachingAWaypointHolds()
+    {
+        Guard<TORLERIA_RigidbodyPatrolMotor>(0f, TORLERIA_PatrolTraversalMode.Loop, 0f, 2f);
+        var reached = UnityHost.Get<UnityEvent>(Scenes.Find("W1").GetComponent<TORLERIA_PatrolWaypoint>(), "onReached");
+        reached.AddListener(agent.Pause);
+        Assert.True(UnityHost.RunUntil(() => log.Count == 3, 400));
+        Vector3 held = agent.transform.position;
+        UnityHost.Frames(10);
+        Assert.Equal((TORLERIA_PatrolAgentState.Paused, held), (agent.State, agent.transform.position));
+        reached.AddListener(agent.Stop);
+        agent.Play();
+        Assert.True(UnityHost.RunUntil(() => log.Count == 6, 800));
+        held = agent.transform.position;
+        UnityHost.Frames(10);
+        Assert.Equal("started w0 w1 w0 w1 stopped", string.Join(" ", log));
+        Assert.Equal((TORLERIA_PatrolAgentState.Stopped, held), (agent.State, agent.transform.position));
+    }
+
+    [Fact]
     public void NavMeshGuardOffTheMeshDoesNotStart()
     {
         Guard<TORLERIA_NavMeshPatrolMotor>(0f, TORLERIA_PatrolTraversalMode.Loop, 0f, 4f);
@@ -521,6 +540,30 @@ public class SensorsVisionTests : SensorsTest
         UnityHost.Frames(10);
         Assert.Null(guard.CurrentTarget);
         Assert.Equal("detected lost", Log);
+    }
+
+    [Fact]
+    public void AnAvatarStillInsideIsSeenAgainWhenTheSensorIsReEnabled()
+    {
+        avatar.transform.position = new Vector3(0f, 0f, 4f);
+        UnityHost.Frames(2);
+        guard.enabled = false;
+        UnityHost.Frames(2);
+        guard.enabled = true;
+        UnityHost.Frames(2);
+        Assert.Same(avatar, guard.CurrentTarget);
+        Assert.Equal("detected detected", Log);
+    }
+
+    [Fact]
+    public void ADestroyedTargetIsLost()
+    {
+        avatar.transform.position = new Vector3(0f, 0f, 4f);
+        UnityHost.Frames(2);
+        Object.Destroy(avatar.gameObject);
+        UnityHost.Frames(10);
+        Assert.Equal("detected lost", Log);
+        Assert.True(ReferenceEquals(guard.CurrentTarget, null));
     }
 
     [Fact]

@@ -66,11 +66,12 @@ namespace TORLERIA
         }
 
         /// <summary>
-        /// This returns the normal sprite of the first list entry, whatever device it is for.
+        /// This returns the normal sprite of the first list entry, whatever device it is for, or
+        /// null when the list is empty or that entry is missing.
         /// </summary>
         public Sprite GetBasicSprite()
         {
-            return inputIcons[0].buttonIcon;
+            return inputIcons.Count > 0 && inputIcons[0] != null ? inputIcons[0].buttonIcon : null;
         }
     }
 }

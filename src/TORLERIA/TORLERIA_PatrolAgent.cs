@@ -289,18 +289,19 @@ namespace TORLERIA
                 return;
             }
 
-            // Movement stops before onReached fires, so listeners see the agent standing on the
-            // waypoint.
+            // Movement stops and the wait starts before onReached fires, so listeners see the agent
+            // waiting on the waypoint, and a Pause they make resumes the wait.
             motor.StopMovement();
-            waypoint.NotifyReached();
-
             // A waypoint's own wait overrides the agent default only when its flag is set; a wait
             // of zero moves on in the same frame.
             float waitTarget = waypoint.OverridesWaitTime ? waypoint.WaitTime : defaultWaitTime;
-            if (waitTarget > 0f)
+            remainingWaitTime = waitTarget;
+            state = TORLERIA_PatrolAgentState.Waiting;
+            waypoint.NotifyReached();
+
+            // A Stop, Pause or Restart made by a listener is kept.
+            if (waitTarget > 0f || state != TORLERIA_PatrolAgentState.Waiting)
             {
-                remainingWaitTime = waitTarget;
-                state = TORLERIA_PatrolAgentState.Waiting;
                 return;
             }
 

@@ -108,9 +108,13 @@ namespace TORLERIA
 
         private void OnDisable()
         {
-            // State is cleared without invoking onTargetLost, and overlap counts restart from
-            // zero.
-            candidates.Clear();
+            // State is cleared without invoking onTargetLost. Overlap counts restart from zero
+            // only when the volume goes down too, since its overlaps then end without exits and
+            // enter again; otherwise the relay keeps them up to date while the sensor is off.
+            if (visionVolume == null || !visionVolume.enabled || !visionVolume.gameObject.activeInHierarchy)
+            {
+                candidates.Clear();
+            }
             currentTarget = null;
         }
 
@@ -192,6 +196,13 @@ namespace TORLERIA
         private void EvaluateVision()
         {
             RemoveMissingCandidates();
+
+            // A destroyed target has just lost its entry, so it is lost at once, without the grace
+            // delay.
+            if (currentTarget == null)
+            {
+                LoseCurrentTarget();
+            }
 
             if (currentTarget != null && candidates.TryGetValue(currentTarget, out VisionCandidate currentCandidate))
             {
@@ -343,7 +354,8 @@ namespace TORLERIA
 
         private void LoseCurrentTarget()
         {
-            if (currentTarget == null)
+            // ReferenceEquals lets a destroyed target, which compares equal to null, still be lost.
+            if (ReferenceEquals(currentTarget, null))
             {
                 return;
             }
