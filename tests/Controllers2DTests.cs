@@ -272,6 +272,21 @@ public class Controllers2DLadderTests : Controllers2DTest
     }
 
     [Fact]
+    public void WaterOverTheLadderTakesTheClimberOffIt()
+    {
+        Build(TORLERIA_LadderEntryProfile.AuContact);
+        UnityHost.Build(() => Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Water", new Vector2(3f, 4f), new Vector2(4f, 2f), true)));
+        InputStandIn.Set(Right, 1f);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 50));
+        Release(Right);
+        InputStandIn.Set(Up, 1f);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
+        Release(Up);
+        Assert.Equal("Marche", State(player));
+        Assert.Null(player.CurrentLadder2D);
+    }
+
+    [Fact]
     public void AnActionLadderIsGrabbedByTheActionOnly()
     {
         Build(TORLERIA_LadderEntryProfile.ParAction);
@@ -455,5 +470,31 @@ public class Controllers2DTopDownSpiderGTests : Controllers2DTest
         Assert.Equal(start + 1f, player.transform.position.x, 2);
         UnityHost.Frames(3);
         Assert.Equal(TORLERIA_MovementMode.Standard, player.CurrentMovementMode);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AnInterruptedSlideOutGivesTheBodyItsCollidersBack(bool forcedToStandard)
+    {
+        UnityHost.Build(() =>
+        {
+            // A narrow bank, then a pool that the slide reaches; the avatar also has a trigger.
+            Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Water", Vector2.zero, new Vector2(10f, 10f), true));
+            TestScene.Box2D("Shore", new Vector2(5.3f, 0f), new Vector2(0.6f, 10f), true).gameObject.layer = 8;
+            Add<TORLERIA_WaterVolume2D>(TestScene.Box2D("Pool", new Vector2(8f, 0f), new Vector2(4.4f, 10f), true));
+            player = Avatar<TORLERIA_2DTopDownController>(Vector2.zero);
+            TestScene.Box2D("Sensor", Vector2.zero, new Vector2(1f, 1f), true).transform.SetParent(player.transform, true);
+            UnityHost.Set(player, "swimmingExitLayers", (LayerMask)(1 << 8));
+            UnityHost.Set(player, "swimmingExitCinematicStateName", "Sortie");
+            UnityHost.Set(player, "swimmingExitTargetStateName", "Rive");
+        });
+        InputStandIn.Set(Right, 1f);
+        // Forced to Standard as the slide starts, or slid into the pool, which cancels the slide; the bank starts another.
+        Assert.True(UnityHost.RunUntil(() => State(player) == (forcedToStandard ? "Sortie" : "Rive"), 100));
+        if (forcedToStandard) Assert.True(player.TrySetMovementMode(TORLERIA_MovementMode.Standard));
+        Release(Right);
+        Assert.True(player.GetComponent<BoxCollider2D>().enabled);
+        Assert.Equal(RigidbodyType2D.Dynamic, player.GetComponent<Rigidbody2D>().bodyType);
     }
 }

@@ -615,4 +615,37 @@ public class TopDown3DRuleTests : ScrollerTopDownTest
         Assert.Equal("Explore", manager.CurrentPlayerStateName);
         Assert.False(body.isKinematic);
     }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AnInterruptedClimbOutGivesTheBodyItsCollidersBack(bool forcedToStandard)
+    {
+        UnityHost.Build(() =>
+        {
+            TestScene.Box("Ground", new Vector3(0f, -3f, 0f), new Vector3(40f, 1f, 40f));
+            ScrollerTopDownScene.Camera(Quaternion.Euler(90f, 0f, 0f));
+            TestScene.Water(Vector3.zero, new Vector3(40f, 4f, 40f));
+            TestScene.Box("Box", new Vector3(0f, 1.5f, 10f), new Vector3(40f, 3f, 4f)).gameObject.layer = 8;
+            // A pool on the bank, which the climb reaches.
+            TestScene.Water(new Vector3(0f, 4f, 10f), new Vector3(40f, 2f, 4f));
+        });
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DTopDownController>(new Vector3(0f, 3.5f, 0f), role);
+        TestScene.Box("Sensor", new Vector3(0f, 3.5f, 0f), new Vector3(1f, 2f, 1f), true).transform.SetParent(avatar.transform, true);
+        UnityHost.Set(avatar, "swimmingExitLayers", (LayerMask)(1 << 8));
+        UnityHost.Set(avatar, "swimmingExitCinematicStateName", "Climb");
+        UnityHost.Set(avatar, "swimmingExitTargetStateName", "Land");
+        var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
+        var body = avatar.GetComponent<Rigidbody>();
+        var box = avatar.GetComponent<BoxCollider>();
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        Assert.True(UnityHost.RunUntil(() => manager.CurrentPlayerStateName == "Climb", 200));
+        // Forced to Standard as the climb starts, or climbed into the pool, which cancels the climb; the bank starts another.
+        if (forcedToStandard) Assert.True(avatar.TrySetMovementMode(TORLERIA_MovementMode.Standard));
+        UnityHost.Frames(60);
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.True(box.enabled);
+        Assert.False(body.isKinematic);
+    }
 }

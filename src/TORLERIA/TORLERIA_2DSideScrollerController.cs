@@ -1056,11 +1056,16 @@ namespace TORLERIA
                 return true;
             }
 
-            // Water overrides crawling. The player detaches and the surface is blocked for a short
-            // time.
+            // Water overrides crawling and climbing. The player detaches and the surface or ladder
+            // is blocked for a short time.
             if (CurrentMovementMode == TORLERIA_MovementMode.SpiderG)
             {
                 ExitSpiderG(false, true);
+            }
+
+            if (CurrentMovementMode == TORLERIA_MovementMode.Ladder)
+            {
+                ExitLadder(rig.linearVelocity);
             }
 
             swimmingVolume = volume;

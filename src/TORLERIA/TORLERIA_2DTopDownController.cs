@@ -328,8 +328,10 @@ namespace TORLERIA
                 if (CurrentMovementMode == TORLERIA_MovementMode.SpiderG) return ExitSpiderG(false);
                 if (CurrentMovementMode == TORLERIA_MovementMode.Swimming)
                 {
-                    // Forcing Standard drops the volume. Entering the same water again will need a
-                    // fresh EnterSwimmingVolume.
+                    // Forcing Standard drops the volume and gives back a running exit's colliders
+                    // and body type. Entering the same water again will need a fresh
+                    // EnterSwimmingVolume.
+                    CancelSwimmingExitTransition();
                     swimmingVolume = null;
                     swimmingVelocity = Vector2.zero;
                     movementMode = TORLERIA_2DTopDownMovementMode.Standard;
@@ -362,7 +364,7 @@ namespace TORLERIA
             swimmingVelocity = rig.linearVelocity;
             swimmingDashRequested = false;
             swimmingDashUntil = float.NegativeInfinity;
-            swimmingExitTransitionActive = false;
+            CancelSwimmingExitTransition();
             detachedSurfaceVelocity = Vector2.zero;
             movementMode = TORLERIA_2DTopDownMovementMode.Swimming;
             return true;

@@ -551,6 +551,10 @@ namespace TORLERIA
             if (!CanEnterMovementMode(mode))
                 return false;
 
+            // Forcing Standard mid climb-out gives back the colliders the climb disabled.
+            if (mode == TORLERIA_MovementMode.Standard)
+                CancelSwimmingExitTransition();
+
             TORLERIA_3DMovementMode targetMode = mode switch
             {
                 TORLERIA_MovementMode.SpiderG => TORLERIA_3DMovementMode.SpiderG,
@@ -571,7 +575,7 @@ namespace TORLERIA
             swimmingVelocity = Vector3.ProjectOnPlane(GetVelocity(), Vector3.up);
             swimmingDashRequested = false;
             swimmingDashUntil = float.NegativeInfinity;
-            swimmingTransitionState = SwimmingTransitionState.None;
+            CancelSwimmingExitTransition();
             SetMovementMode(TORLERIA_3DMovementMode.Swimming);
             // The result reflects whether the switch actually took effect, not just that it was
             // asked for.
