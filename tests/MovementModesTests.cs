@@ -581,6 +581,21 @@ public class ModesSpiderGTests : EngineTest
     [Fact] public void FirstPersonCrawlsUpAWallAndOverItsEdge() => CrawlsUpAWallAndOverItsEdge<TORLERIA_FPVController>();
 
     [Fact]
+    public void AWideProbeLeavesTheFloorAtItsEdgeNotAtTheWorldOrigin()
+    {
+        // The probe sphere is wider than its height above the face, so past the edge it starts inside the box.
+        var floor = Surface("Floor", new Vector3(10f, -0.5f, 10f), new Vector3(4f, 1f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(new Vector3(10f, 0f, 10f));
+        UnityHost.Set(player, "spiderGSurfaceProbeDistance", 0.3f);
+        UnityHost.Set(player, "spiderGSurfaceProbeRadius", 0.4f);
+        UnityHost.Frames(3);
+        Assert.Same(floor, player.CurrentSpiderGSurface);
+        player.CameraController.transform.rotation = Quaternion.identity;
+        TestScene.Hold("<Keyboard>/w", 20);
+        Assert.True(player.transform.position.z > 11.9f, player.transform.position.ToString());
+    }
+
+    [Fact]
     public void EntryFollowsTheSurfaceProfile()
     {
         // The ground check attaches to a contact surface underfoot (no avatar manager: no state needed).

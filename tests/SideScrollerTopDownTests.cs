@@ -322,6 +322,32 @@ public class Scroller3DJobTests : ScrollerTopDownTest
     }
 
     [Fact]
+    public void ClimbsOutOfTheWaterOnASpiderGWallAndJumpsOffIt()
+    {
+        UnityHost.Build(() =>
+        {
+            TestScene.Box("Ground", new Vector3(0f, -3f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
+            TestScene.Water(new Vector3(0f, 0f, 0f), new Vector3(20f, 4f, 20f));
+            ScrollerTopDownScene.Surface(new Vector3(3f, 3f, 0f), new Vector3(1f, 12f, 4f), TORLERIA_SpiderGEntryProfile.AuContact);
+        });
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 0f, 0f), role);
+        UnityHost.Set(avatar, "spiderGAvatarStateName", "Spider");
+        var body = avatar.GetComponent<Rigidbody>();
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 100));
+
+        // Entered from swimming, the wall is climbed out of the water; the jump still pushes off it.
+        InputStandIn.Set("<Keyboard>/d", 1f);
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.SpiderG, 100));
+        Assert.True(UnityHost.RunUntil(() => body.position.y > 4f, 200));
+        InputStandIn.Release("<Keyboard>/d");
+        TestScene.Hold("<Keyboard>/space", 2);
+        Assert.Equal(TORLERIA_MovementMode.StandardG, avatar.CurrentMovementMode);
+        UnityHost.Frame();
+        Assert.True(avatar.GetVelocity().x < -3f);
+    }
+
+    [Fact]
     public void EntersSpiderGFromTheGroundAndByActionOnTheAimedSurface()
     {
         UnityHost.Build(() =>

@@ -994,7 +994,9 @@ namespace TORLERIA
                 return;
             }
 
-            var x = inputReader.ReadMove().x;
+            var x = IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move)
+                ? inputReader.ReadMove().x
+                : 0f;
             // Without input, facing is kept unless forceWorldUp is set, in which case the current
             // heading is re-levelled to world up.
             if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move) || Mathf.Abs(x) <= 0.001f)
@@ -1320,9 +1322,11 @@ namespace TORLERIA
             global::TORLERIA.TORLERIA_MovementMode targetMode,
             bool applyJumpImpulse)
         {
+            // A target that can't be entered now is refused before detaching, so the fallback
+            // still finds the attachment and keeps the exit velocity and jump impulse.
             if (CurrentMovementMode != global::TORLERIA.TORLERIA_MovementMode.SpiderG
                 || targetMode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
-                || !SupportsMovementMode(targetMode))
+                || !CanEnterMovementMode(targetMode))
             {
                 return false;
             }

@@ -1914,8 +1914,8 @@ namespace TORLERIA
 
         /// <summary>
         /// Adds speed along one direction without cutting speed already above the cap. Example: 3
-        /// m/s up, +2 added, cap 4 gives 4 m/s up; 6 m/s up, +2, cap 4 gives 4, so with a cap this
-        /// can also lower speed that was already over it. A cap of zero or less means no cap.
+        /// m/s up, +2 added, cap 4 gives 4 m/s up; 6 m/s up, +2, cap 4 keeps 6. A cap of zero or
+        /// less means no cap.
         /// Components across the direction are kept as they are.
         /// </summary>
         private static Vector3 AddCappedDirectionalSpeed(
@@ -1929,7 +1929,7 @@ namespace TORLERIA
             direction = direction.sqrMagnitude > 0.0001f ? direction.normalized : Vector3.up;
             float alongDirection = Vector3.Dot(velocity, direction);
             float cappedSpeed = maximumSpeed > 0f
-                ? Mathf.Min(alongDirection + addedSpeed, maximumSpeed)
+                ? Mathf.Min(alongDirection + addedSpeed, Mathf.Max(maximumSpeed, alongDirection))
                 : alongDirection + addedSpeed;
             return velocity + direction * (cappedSpeed - alongDirection);
         }

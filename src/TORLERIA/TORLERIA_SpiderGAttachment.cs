@@ -542,7 +542,9 @@ namespace TORLERIA
             Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
             for (int i = 0; i < hits.Length; i++)
             {
-                if (hits[i].collider == expected)
+                // A sphere that starts inside the collider reports distance 0 with no usable point
+                // or normal; that counts as a miss.
+                if (hits[i].collider == expected && hits[i].distance > 0f)
                 {
                     hit = hits[i];
                     return true;

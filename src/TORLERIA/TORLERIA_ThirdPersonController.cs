@@ -1797,10 +1797,10 @@ namespace TORLERIA
                 // kept.
                 if (cameras[i].name == "FlyingCamera")
                 {
-                    if (flyingCamera is null)
+                    if (flyingCamera == null)
                         flyingCamera = cameras[i];
                 }
-                else if (standardCamera is null)
+                else if (standardCamera == null)
                 {
                     standardCamera = cameras[i];
                 }
@@ -2207,7 +2207,7 @@ namespace TORLERIA
             // Only the component along the direction changes. Sideways velocity is kept untouched.
             var currentSpeed = Vector3.Dot(velocity, direction);
             var targetSpeed = maximumSpeed > 0f
-                ? Mathf.Min(currentSpeed + addedSpeed, maximumSpeed)
+                ? Mathf.Min(currentSpeed + addedSpeed, Mathf.Max(maximumSpeed, currentSpeed))
                 : currentSpeed + addedSpeed;
             return velocity + direction * (targetSpeed - currentSpeed);
         }
