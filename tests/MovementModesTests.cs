@@ -463,6 +463,21 @@ public class ModesLadderTests : EngineTest
         Assert.True(player.transform.position.z > 3.3f, "behind the ladder");
     }
 
+    [Fact]
+    public void ThirdPersonClimbingIntoWaterLeavesTheLadderThroughItsExit()
+    {
+        TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+        var ladder = Ladder(TORLERIA_LadderEntryProfile.AuContact, go => TestScene.Water(new Vector3(0f, 4f, 3f), new Vector3(4f, 3f, 4f)));
+        var player = ModesScene.Avatar<TORLERIA_ThirdPersonController>(Vector3.zero, true);
+        var manager = player.GetComponent<TORLERIA_AvatarManager>();
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        Assert.True(UnityHost.RunUntil(() => player.CurrentLadder == ladder, 100));
+        Assert.True(UnityHost.RunUntil(() => player.MovementMode == TORLERIA_3DMovementMode.Swimming, 200));
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.Null(player.CurrentLadder);
+        Assert.Equal("Marche", manager.CurrentPlayerStateName);
+    }
+
     [Fact] public void ThirdPersonClimbsALadderByContact() => ClimbsByContact<TORLERIA_ThirdPersonController>();
     [Fact] public void FirstPersonClimbsALadderByContact() => ClimbsByContact<TORLERIA_FPVController>();
 }

@@ -290,6 +290,32 @@ public class Scroller3DJobTests : ScrollerTopDownTest
     }
 
     [Fact]
+    public void ClimbingIntoWaterLeavesTheLadderThroughItsExit()
+    {
+        UnityHost.Build(() =>
+        {
+            TestScene.Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            ScrollerTopDownScene.Camera(Quaternion.identity);
+            Ladder(3f, TORLERIA_LadderEntryProfile.AuContact);
+            TestScene.Water(new Vector3(3f, 4f, 0f), new Vector3(4f, 3f, 4f));
+        });
+        var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), role);
+        UnityHost.Set(avatar, "ladderAvatarStateName", "Climb");
+        var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
+        UnityHost.Frames(5);
+
+        InputStandIn.Set("<Keyboard>/d", 1f);
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 100));
+        InputStandIn.Release("<Keyboard>/d");
+        Assert.Equal("Climb", manager.CurrentPlayerStateName);
+        InputStandIn.Set("<Keyboard>/w", 1f);
+        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 200));
+        InputStandIn.Release("<Keyboard>/w");
+        Assert.Null(avatar.CurrentLadder);
+        Assert.Equal("Explore", manager.CurrentPlayerStateName);
+    }
+
+    [Fact]
     public void CrawlsASpiderGWallByContactAndJumpsOffAlongItsNormal()
     {
         UnityHost.Build(() =>

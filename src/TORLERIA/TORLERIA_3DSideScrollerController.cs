@@ -1130,6 +1130,13 @@ namespace TORLERIA
                 return false;
             }
 
+            // Water overrides climbing: the ladder is left through its exit, which restores the
+            // avatar state and blocks it for a short time.
+            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Ladder)
+            {
+                ExitLadder(savedMovementVelocity);
+            }
+
             swimmingVolume = volume;
             swimmingJumpRequested = false;
             SetMovementMode(global::TORLERIA.TORLERIA_3DMovementMode.Swimming);

@@ -948,6 +948,10 @@ namespace TORLERIA
             swimmingAtSurface = descendingOntoSurface
                                 || transform.position.y >= fullSubmersionDepth - swimmingSurfaceTolerance;
             swimmingJumpRequested = false;
+            // Water overrides climbing: the ladder is left through its exit, which restores the
+            // avatar state and blocks it for a short time.
+            if (MovementMode == TORLERIA_3DMovementMode.Ladder)
+                ExitLadder(savedMovementVelocity);
             SetMovementMode(TORLERIA_3DMovementMode.Swimming);
             // Returns whether the switch actually took effect.
             return MovementMode == TORLERIA_3DMovementMode.Swimming;
