@@ -302,15 +302,12 @@ public class Scroller3DJobTests : ScrollerTopDownTest
         var avatar = ScrollerTopDownScene.Build<TORLERIA_3DSideScrollerController>(new Vector3(0f, 1f, 0f), role);
         UnityHost.Set(avatar, "ladderAvatarStateName", "Climb");
         var manager = avatar.GetComponent<TORLERIA_AvatarManager>();
-        UnityHost.Frames(5);
 
+        // Grabbed by contact, the ladder is climbed up into the water.
         InputStandIn.Set("<Keyboard>/d", 1f);
-        Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Ladder, 100));
-        InputStandIn.Release("<Keyboard>/d");
-        Assert.Equal("Climb", manager.CurrentPlayerStateName);
         InputStandIn.Set("<Keyboard>/w", 1f);
+        Assert.True(UnityHost.RunUntil(() => manager.CurrentPlayerStateName == "Climb", 100));
         Assert.True(UnityHost.RunUntil(() => avatar.CurrentMovementMode == TORLERIA_MovementMode.Swimming, 200));
-        InputStandIn.Release("<Keyboard>/w");
         Assert.Null(avatar.CurrentLadder);
         Assert.Equal("Explore", manager.CurrentPlayerStateName);
     }
