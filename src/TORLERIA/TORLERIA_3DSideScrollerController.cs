@@ -999,7 +999,7 @@ namespace TORLERIA
                 : 0f;
             // Without input, facing is kept unless forceWorldUp is set, in which case the current
             // heading is re-levelled to world up.
-            if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move) || Mathf.Abs(x) <= 0.001f)
+            if (Mathf.Abs(x) <= 0.001f)
             {
                 if (!forceWorldUp)
                 {
