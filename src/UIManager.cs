@@ -145,10 +145,10 @@ public class UIManager : MonoBehaviour
     {
     }
 
-    public void DisplayCanRaycast(bool cRay)
+    public void DisplayCanRaycast(bool canRaycast)
     {
         // Shows TRUE or FALSE.
-        debugText.text = cRay.ToString().ToUpper();
+        debugText.text = canRaycast.ToString().ToUpper();
     }
 
     // PAUSE MENU
@@ -199,10 +199,10 @@ public class UIManager : MonoBehaviour
     }
 
     // CAN INTERACT
-    public void ShowCanInteractSection(TORLERIA.TORLERIA_InteractionInput ve3ii)
+    public void ShowCanInteractSection(TORLERIA.TORLERIA_InteractionInput interactionInput)
     {
-        keyNameText.text = ve3ii.DisplayText;
-        keyIconImage.sprite = ve3ii.GetBasicSprite();
+        keyNameText.text = interactionInput.DisplayText;
+        keyIconImage.sprite = interactionInput.GetBasicSprite();
         canInteractSection.SetActive(true);
     }
 
