@@ -82,29 +82,27 @@ public class OrbManager : MonoBehaviour
             if (lastFireTime < 0) { lastFireTime = 0; }
         }
 
-        // Holds a plain distance, not a squared one, so it compares directly with the 30 and 8
-        // thresholds.
-        float minDistanceSqr = float.PositiveInfinity;
+        float nearestDistance = float.PositiveInfinity;
 
         foreach (var element in aspirablesElements)
         {
             // Entries destroyed by aspiration become null and are skipped.
             if (element == null)
                 continue;
-            float distance = Vector3.Distance((transform.position), element.transform.position);
+            float distance = Vector3.Distance(transform.position, element.transform.position);
 
-            minDistanceSqr = Mathf.Min(minDistanceSqr, distance);
+            nearestDistance = Mathf.Min(nearestDistance, distance);
         }
 
         Color newColor;
         
-        // At 30 or more the standard colour shows; closer, it blends from warning to aspirable,
-        // reaching aspirable at 8. At 19 the blend is halfway.
-        if (minDistanceSqr >= 30f)
+        // At maxDistance (30) or more the standard colour shows; closer, it blends from warning
+        // to aspirable, reaching aspirable at minDistance (8). At 19 the blend is halfway.
+        if (nearestDistance >= maxDistance)
             newColor = standardColor;
         else
         {
-            float t = Mathf.InverseLerp(30f, 8f, minDistanceSqr);
+            float t = Mathf.InverseLerp(maxDistance, minDistance, nearestDistance);
             
             newColor = Color.Lerp(warningColor, aspirableColor, t);
         }
