@@ -57,7 +57,7 @@ public class ObjectAspiration : MonoBehaviour
         // distance 5 and a 60 fps frame the step is about 0.1.
         float dist = Vector3.Distance(aspTrs.position, orbTransform.position);
 
-        aspTrs.position = Vector3.MoveTowards(aspTrs.position, orbTransform.position, Time.deltaTime * (aspirationDuration) * dist);
+        aspTrs.position = Vector3.MoveTowards(aspTrs.position, orbTransform.position, Time.deltaTime * aspirationDuration * dist);
 
         // Lerp toward zero by a fixed fraction per frame, so scale decays geometrically and only
         // the 0.01 threshold below ends the pull.

@@ -220,7 +220,7 @@ public class UIManager : MonoBehaviour
         techPropNameText.text = currentTechElement.techProp.propName.ToUpper();
 
         // A genuine element has nothing to reset, so its reset button is disabled.
-        resetButton.interactable = !(currentTechElement.isGenuine);
+        resetButton.interactable = !currentTechElement.isGenuine;
         // All icon slots are hidden first so that slots left over from a longer props list stay
         // hidden. Then the first propsList.Count slots are shown, which needs at least that many
         // children.
