@@ -967,8 +967,7 @@ namespace TORLERIA
             }
 
             // Laisser tomber ne doit pas encore appliquer la gravite du mode quitte cette frame.
-            Vector3 exitVelocity = savedMovementVelocity;
-            ExitLadder(exitVelocity);
+            ExitLadder(savedMovementVelocity);
         }
 
         private void ExitLadder(Vector3 exitVelocity)
@@ -1334,8 +1333,7 @@ namespace TORLERIA
             {
                 // With no usable ladder, it leaves with the last movement velocity instead of
                 // staying stuck in Ladder mode.
-                Vector3 exitVelocity = savedMovementVelocity;
-                ExitLadder(exitVelocity);
+                ExitLadder(savedMovementVelocity);
                 return;
             }
 
