@@ -274,7 +274,7 @@ namespace TORLERIA
 
         [SerializeField][Min(0f)] private float flyingGravityScale;
 
-        [TooltipAttribute("Camera controller utilisee comme reference de deplacement. Si assignee, son pivot camera est utilise pour orienter le mouvement.")]
+        [Tooltip("Camera controller utilisee comme reference de deplacement. Si assignee, son pivot camera est utilise pour orienter le mouvement.")]
         [SerializeField] private TORLERIA_FPVCameraController fpvCameraController;
 
         [SerializeField][HideInInspector] private string spiderGAvatarStateId;
