@@ -1343,7 +1343,7 @@ namespace TORLERIA
             Vector3 currentAnchor = currentLadder.GetAvatarPosition(ladderPosition, ladderSide);
             // Ladder velocity is read from how far the anchor moved since the last step. On the
             // first step after attaching there is no previous anchor, so it counts as zero.
-            Vector3 liveTrackVelocity = hasPreviousLadderAnchor
+            Vector3 ladderVelocity = hasPreviousLadderAnchor
                 ? (currentAnchor - previousLadderAnchor) / Time.fixedDeltaTime
                 : Vector3.zero;
 
@@ -1382,7 +1382,7 @@ namespace TORLERIA
                     ladderPosition = Mathf.Clamp01(nextPosition);
                     // Exit velocity keeps the climb speed and the ladder's own movement, so a
                     // moving ladder does not stop the player dead on release.
-                    Vector3 boundaryExitVelocity = currentLadder.Axis * verticalInput * speed + liveTrackVelocity;
+                    Vector3 boundaryExitVelocity = currentLadder.Axis * verticalInput * speed + ladderVelocity;
                     controlledBody.position = currentLadder.GetAvatarPosition(ladderPosition, ladderSide);
                     ExitLadder(boundaryExitVelocity);
                     return;
@@ -1406,7 +1406,7 @@ namespace TORLERIA
 
             zeroGravityVelocity = controlledBody.linearVelocity;
             savedVelocity = zeroGravityVelocity;
-            savedMovementVelocity = currentLadder.Axis * verticalInput * speed + liveTrackVelocity;
+            savedMovementVelocity = currentLadder.Axis * verticalInput * speed + ladderVelocity;
             // Stores the exact anchor rather than the smoothed body position, so the next step
             // measures only the ladder's own motion.
             previousLadderAnchor = targetPosition;
@@ -1886,12 +1886,12 @@ namespace TORLERIA
                 return;
             }
 
-            Rigidbody surface = CurrentSpiderGSurface != null
+            Rigidbody surfaceBody = CurrentSpiderGSurface != null
                 ? CurrentSpiderGSurface.AttachedBody
                 : null;
             // Only a non-kinematic surface body can take force, and the thrust pushes the surface,
             // not the player.
-            bool attached = surface != null && !surface.isKinematic;
+            bool attached = surfaceBody != null && !surfaceBody.isKinematic;
 
             float thrust = jetpackModifier.EvaluateThrust(
                 attached && IsJetpackInputPressed(),
@@ -1904,7 +1904,7 @@ namespace TORLERIA
                 return;
             }
 
-            surface.AddForceAtPosition(
+            surfaceBody.AddForceAtPosition(
                 transform.up * thrust,
                 transform.position,
                 ForceMode.Force);
