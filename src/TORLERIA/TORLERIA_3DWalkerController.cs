@@ -246,16 +246,16 @@ namespace TORLERIA
 				calculatedVelocity = CalculateMovementVelocity();
 			}
 
-			Vector3 tempMomentum = momentum;
+			Vector3 worldMomentum = momentum;
 
 			if (useLocalMomentum)
 			{
 				// The Vector3 widens to a Vector4 with w of 0, so translation is ignored while
 				// rotation and scale apply.
-				tempMomentum = tr.localToWorldMatrix * tempMomentum;
+				worldMomentum = tr.localToWorldMatrix * worldMomentum;
 			}
 
-			calculatedVelocity += tempMomentum;
+			calculatedVelocity += worldMomentum;
 
 			// The sensor range is extended when grounded or sliding.
 			mover.SetExtendSensorRange(IsGrounded());
@@ -453,14 +453,14 @@ namespace TORLERIA
 			Vector3 upDirection = GetUpDirection();
 			// True only when vertical momentum exceeds 0.001 in length and points along up;
 			// downward motion never counts here.
-			bool isRisingOrFalling = IsRisingOrFalling() && TORLERIA_VectorMath.GetDotProduct(GetMomentum(), upDirection) > 0f;
+			bool isRising = IsRisingOrFalling() && TORLERIA_VectorMath.GetDotProduct(GetMomentum(), upDirection) > 0f;
 			bool isSliding = mover.IsGrounded() && IsGroundTooSteep();
 
 			// Checks run in priority order: upward motion, then loss of ground, then steepness.
 			// Leaving Grounded for any other state converts walking velocity into momentum first.
 			if (currentControllerState == ControllerState.Grounded)
 			{
-				if (isRisingOrFalling)
+				if (isRising)
 				{
 					OnGroundContactLost();
 					return ControllerState.Rising;
@@ -479,7 +479,7 @@ namespace TORLERIA
 			}
 			else if (currentControllerState == ControllerState.Falling)
 			{
-				if (isRisingOrFalling)
+				if (isRising)
 				{
 					return ControllerState.Rising;
 				}
@@ -496,7 +496,7 @@ namespace TORLERIA
 			}
 			else if (currentControllerState == ControllerState.Sliding)
 			{
-				if (isRisingOrFalling)
+				if (isRising)
 				{
 					OnGroundContactLost();
 					return ControllerState.Rising;
@@ -519,7 +519,7 @@ namespace TORLERIA
 			// only a ceiling hit ends it.
 			if (currentControllerState == ControllerState.Rising)
 			{
-				if (!isRisingOrFalling)
+				if (!isRising)
 				{
 					if (mover.IsGrounded() && !isSliding)
 					{
@@ -678,8 +678,8 @@ namespace TORLERIA
 					momentum = TORLERIA_VectorMath.RemoveDotVector(momentum, upDirection);
 				}
 
-				Vector3 slideWarpForce = Vector3.ProjectOnPlane(-upDirection, mover.GetGroundNormal()).normalized;
-				momentum += slideWarpForce * slideGravity * Time.deltaTime;
+				Vector3 downSlopeDirection = Vector3.ProjectOnPlane(-upDirection, mover.GetGroundNormal()).normalized;
+				momentum += downSlopeDirection * slideGravity * Time.deltaTime;
 			}
 
 			// During Jumping, the vertical part is replaced by a constant jumpSpeed each step, so
@@ -832,14 +832,14 @@ namespace TORLERIA
 				return zeroGravityVelocity;
 			}
 
-			Vector3 tempMomentum = momentum;
+			Vector3 worldMomentum = momentum;
 
 			if (useLocalMomentum)
 			{
-				tempMomentum = tr.localToWorldMatrix * tempMomentum;
+				worldMomentum = tr.localToWorldMatrix * worldMomentum;
 			}
 
-			return tempMomentum;
+			return worldMomentum;
 		}
 
 		/// <summary>
