@@ -1138,7 +1138,7 @@ namespace TORLERIA
             if (outDirection.sqrMagnitude <= 0.0001f)
                 outDirection = Vector3.forward;
 
-            Vector3 termination = controlledBody.position +
+            Vector3 rayOrigin = controlledBody.position +
                 outDirection * swimmingExitForwardDistance +
                 Vector3.up * (swimmingExitSearchHeight + 0.05f);
 
@@ -1147,7 +1147,7 @@ namespace TORLERIA
             // 3 below the swimmer's level. If no bank is found on the exit layers, the swimmer
             // stays in the water.
             if (!Physics.Raycast(
-                    termination,
+                    rayOrigin,
                     Vector3.down,
                     out RaycastHit hit,
                     swimmingExitSearchHeight * 2f + 0.1f,
@@ -1186,17 +1186,17 @@ namespace TORLERIA
             float duration = swimmingExitTransitionDuration;
             // A duration of zero or less completes the climb in a single step. SmoothStep eases
             // the move in and out across the 0..1 progress.
-            float elapsed = duration <= 0f
+            float progress = duration <= 0f
                 ? 1f
                 : Mathf.Clamp01((Time.time - swimmingExitTransitionStartTime) / duration);
-            float smoothProgress = Mathf.SmoothStep(0f, 1f, elapsed);
+            float smoothProgress = Mathf.SmoothStep(0f, 1f, progress);
 
             controlledBody.MovePosition(Vector3.Lerp(
                 swimmingExitStartPosition,
                 swimmingExitTargetPosition,
                 smoothProgress));
 
-            if (elapsed < 1f)
+            if (progress < 1f)
                 return;
 
             // The final position is set directly so the body ends exactly on the target rather
