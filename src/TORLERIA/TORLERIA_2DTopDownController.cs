@@ -641,7 +641,7 @@ namespace TORLERIA
         {
             selectedSurface = null;
             selectedCandidate = null;
-            float bestDistance = float.PositiveInfinity;
+            float bestSquaredDistance = float.PositiveInfinity;
             RemoveStaleCandidates();
 
             foreach (KeyValuePair<TORLERIA_SpiderGSurface2D, SpiderGContactCandidate> pair in spiderGContactCandidates)
@@ -650,10 +650,10 @@ namespace TORLERIA
                 if (surface == null || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.ParAction || (surface == blockedSpiderGSurface && Time.time < blockedSpiderGUntil))
                     continue;
                 // Squared distance is enough here, since it is used only for comparison.
-                float distance = (pair.Value.point - rig.position).sqrMagnitude;
-                if (distance >= bestDistance)
+                float squaredDistance = (pair.Value.point - rig.position).sqrMagnitude;
+                if (squaredDistance >= bestSquaredDistance)
                     continue;
-                bestDistance = distance;
+                bestSquaredDistance = squaredDistance;
                 selectedSurface = surface;
                 selectedCandidate = pair.Value;
             }

@@ -826,7 +826,7 @@ namespace TORLERIA
         {
             selectedSurface = null;
             selectedCandidate = null;
-            float closestDistance = float.PositiveInfinity;
+            float closestSquaredDistance = float.PositiveInfinity;
 
             RemoveStaleCandidates();
 
@@ -842,12 +842,12 @@ namespace TORLERIA
 
                 // Squared distance is enough for finding the nearest candidate and avoids a square
                 // root.
-                float distance = (entry.Value.point - transform.position).sqrMagnitude;
+                float squaredDistance = (entry.Value.point - transform.position).sqrMagnitude;
 
-                if (distance >= closestDistance)
+                if (squaredDistance >= closestSquaredDistance)
                     continue;
 
-                closestDistance = distance;
+                closestSquaredDistance = squaredDistance;
                 selectedSurface = entry.Key;
                 selectedCandidate = entry.Value;
             }
