@@ -672,13 +672,13 @@ namespace TORLERIA
             // Candidates expire after 2.5 physics steps, with a floor of 0.05 s. At the default
             // 0.02 s step that is max(0.05, 0.05) = 0.05 s, so a contact must be re-registered
             // about every other step to stay usable.
-            float duration = Mathf.Max(0.05f, Time.fixedDeltaTime * 2.5f);
+            float freshnessWindow = Mathf.Max(0.05f, Time.fixedDeltaTime * 2.5f);
             // Stale keys are gathered first and removed afterwards, because removing from a
             // Dictionary while enumerating it throws.
             List<TORLERIA_SpiderGSurface2D> staleSurfaces = new List<TORLERIA_SpiderGSurface2D>();
             foreach (KeyValuePair<TORLERIA_SpiderGSurface2D, SpiderGContactCandidate> pair in spiderGContactCandidates)
             {
-                if (pair.Key == null || !pair.Key.IsConfigured || Time.time - pair.Value.lastSeenTime > duration)
+                if (pair.Key == null || !pair.Key.IsConfigured || Time.time - pair.Value.lastSeenTime > freshnessWindow)
                     staleSurfaces.Add(pair.Key);
             }
             for (int i = 0; i < staleSurfaces.Count; i++)
