@@ -177,7 +177,7 @@ namespace TORLERIA
             // With a body, every child collider counts as support, including inactive ones (true),
             // so a compound object behaves as one surface.
             if (attachedBody != null) return attachedBody.GetComponentsInChildren<Collider>(true);
-            return surfaceCollider != null ? new[] { surfaceCollider } : System.Array.Empty<Collider>();
+            return surfaceCollider != null ? new[] { surfaceCollider } : Array.Empty<Collider>();
         }
 
         private void OnDrawGizmosSelected()
