@@ -446,7 +446,7 @@ namespace TORLERIA
         private int FindClosestWaypointIndex()
         {
             int closestIndex = 0;
-            float closestDistance = float.PositiveInfinity;
+            float closestSquaredDistance = float.PositiveInfinity;
 
             for (int index = 0; index < path.WaypointCount; index++)
             {
@@ -456,10 +456,10 @@ namespace TORLERIA
                     continue;
                 }
 
-                float distance = (waypoint.Position - motor.Position).sqrMagnitude;
-                if (distance < closestDistance)
+                float squaredDistance = (waypoint.Position - motor.Position).sqrMagnitude;
+                if (squaredDistance < closestSquaredDistance)
                 {
-                    closestDistance = distance;
+                    closestSquaredDistance = squaredDistance;
                     closestIndex = index;
                 }
             }
