@@ -43,11 +43,11 @@ namespace TORLERIA
             currentLookedInteractiveState = foundState;
             // Checked before the switch: when the object being left is the avatar's current
             // spider-G surface, its look-away rule is suppressed.
-            bool usePreviousAsSpiderGSurface = IsCurrentSpiderGSurface(previousState);
+            bool previousIsCurrentSpiderGSurface = IsCurrentSpiderGSurface(previousState);
             avatarManager.SetGazeInteractiveElement(currentLookedInteractiveState);
 
             // Execute transitions
-            if (previousState != null && !usePreviousAsSpiderGSurface)
+            if (previousState != null && !previousIsCurrentSpiderGSurface)
             {
                 TryExecuteTrigger(previousState, TriggerKind.DetourneLeRegard);
             }
