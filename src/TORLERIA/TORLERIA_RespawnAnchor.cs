@@ -8,9 +8,9 @@ namespace TORLERIA
     /// </summary>
     public class TORLERIA_RespawnAnchor : MonoBehaviour
     {
-        private Vector3 startPosition;
-        private Quaternion startRotation;
-        private bool hasStartTransform;
+        private Vector3 respawnPosition;
+        private Quaternion respawnRotation;
+        private bool hasRespawnTransform;
 
         /// <summary>
         /// Start captures the current pose unless a pose was already set, so a checkpoint set in
@@ -18,7 +18,7 @@ namespace TORLERIA
         /// </summary>
         private void Start()
         {
-            if (!hasStartTransform)
+            if (!hasRespawnTransform)
             {
                 CaptureStartTransform();
             }
@@ -26,28 +26,28 @@ namespace TORLERIA
 
         public void CaptureStartTransform()
         {
-            startPosition = transform.position;
-            startRotation = transform.rotation;
-            hasStartTransform = true;
+            respawnPosition = transform.position;
+            respawnRotation = transform.rotation;
+            hasRespawnTransform = true;
         }
 
         public void SetRespawnTransform(Vector3 position, Quaternion rotation)
         {
-            startPosition = position;
-            startRotation = rotation;
-            hasStartTransform = true;
+            respawnPosition = position;
+            respawnRotation = rotation;
+            hasRespawnTransform = true;
         }
 
         public bool TryGetRespawnTransform(out Vector3 position, out Quaternion rotation)
         {
-            position = startPosition;
-            rotation = startRotation;
-            return hasStartTransform;
+            position = respawnPosition;
+            rotation = respawnRotation;
+            return hasRespawnTransform;
         }
 
         public void Respawn()
         {
-            if (!hasStartTransform)
+            if (!hasRespawnTransform)
             {
                 CaptureStartTransform();
             }
@@ -55,7 +55,7 @@ namespace TORLERIA
             // Velocities are cleared so the player does not keep falling or sliding after
             // teleporting.
             ResetPhysicsVelocity();
-            SetTransformSafely(startPosition, startRotation);
+            SetTransformSafely(respawnPosition, respawnRotation);
         }
 
         private void ResetPhysicsVelocity()
