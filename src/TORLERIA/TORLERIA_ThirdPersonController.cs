@@ -211,9 +211,9 @@ namespace TORLERIA
 
         [Header("Flying Camera")]
         [SerializeField]
-        private Unity.Cinemachine.CinemachineCamera standardCamera;
+        private CinemachineCamera standardCamera;
         [SerializeField]
-        private Unity.Cinemachine.CinemachineCamera flyingCamera;
+        private CinemachineCamera flyingCamera;
 
         [Header("Swimming Movement"), SerializeField, Min(0f)]
         private float swimmingSpeed = 5f;
