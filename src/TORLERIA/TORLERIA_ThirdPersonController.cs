@@ -1381,8 +1381,7 @@ namespace TORLERIA
             {
                 // If the ladder vanished or became unconfigured, the character exits with the last
                 // stored climb velocity.
-                var exitVelocity = savedMovementVelocity;
-                ExitLadder(exitVelocity);
+                ExitLadder(savedMovementVelocity);
                 return;
             }
 
