@@ -796,7 +796,7 @@ namespace TORLERIA
             var deltaTime = Time.fixedDeltaTime;
             // The surface line sits swimmingSurfaceImmersionDepth below the top of the volume.
             // Example: a top at y=10 with a depth of 0.8 floats the body at 9.2.
-            var fullSubmersionDepth = swimmingVolume.bounds.max.y - swimmingSurfaceImmersionDepth;
+            var surfaceHeight = swimmingVolume.bounds.max.y - swimmingSurfaceImmersionDepth;
             var input = IsMovementActionEnabled(TORLERIA_MovementAction.Move)
                 ? inputReader.ReadMove()
                 : Vector2.zero;
@@ -831,7 +831,7 @@ namespace TORLERIA
             var cruiseSpeed = swimmingSpeed * (sprintIsPressed ? swimmingSprintMultiplier : 1f);
             if (!swimmingAtSurface
                 && verticalInput > 0f
-                && controlledBody.position.y >= fullSubmersionDepth - swimmingSurfaceTolerance)
+                && controlledBody.position.y >= surfaceHeight - swimmingSurfaceTolerance)
             {
                 swimmingAtSurface = true;
             }
@@ -842,7 +842,7 @@ namespace TORLERIA
                 if (verticalInput > 0f)
                     verticalInput = 0f;
                 var surfacePosition = controlledBody.position;
-                surfacePosition.y = fullSubmersionDepth;
+                surfacePosition.y = surfaceHeight;
                 controlledBody.MovePosition(surfacePosition);
             }
 
@@ -939,14 +939,14 @@ namespace TORLERIA
                 return false;
 
             swimmingVolume = volume;
-            var fullSubmersionDepth = volume.bounds.max.y - swimmingSurfaceImmersionDepth;
+            var surfaceHeight = volume.bounds.max.y - swimmingSurfaceImmersionDepth;
             // Entering from above with little or no upward speed counts as landing on the surface,
             // so the character floats rather than sinking first.
             var descendingOntoSurface = controlledCollider != null
                                         && controlledCollider.bounds.max.y >= volume.bounds.max.y - swimmingSurfaceTolerance
                                         && (controlledBody == null || controlledBody.linearVelocity.y <= 0.01f);
             swimmingAtSurface = descendingOntoSurface
-                                || transform.position.y >= fullSubmersionDepth - swimmingSurfaceTolerance;
+                                || transform.position.y >= surfaceHeight - swimmingSurfaceTolerance;
             swimmingJumpRequested = false;
             // Water overrides climbing: the ladder is left through its exit, which restores the
             // avatar state and blocks it for a short time.
