@@ -351,7 +351,7 @@ namespace TORLERIA
                     }
 
                     // Roots are compared by their engine entity id.
-                    string rootId = ((UnityEngine.Object)root).GetEntityId().ToString();
+                    string rootId = root.GetEntityId().ToString();
                     if (!rootIds.Add(rootId) || root == state.primaryRoot)
                     {
                         state.secondaryRoots.RemoveAt(c);
