@@ -10,7 +10,7 @@ namespace TORLERIA
     [CreateAssetMenu(fileName = "TORLERIA_Discussion", menuName = "TORLERIA/Discussions/Discussion")]
     public class TORLERIA_TextSequence : ScriptableObject
     {
-        [HeaderAttribute("Defaults")]
+        [Header("Defaults")]
         [SerializeField] private TORLERIA_TextDisplayMode defaultDisplayMode = TORLERIA_TextDisplayMode.Progressive;
         /// <summary>
         /// Characters revealed per second of unscaled time; zero or less makes progressive lines
@@ -28,7 +28,7 @@ namespace TORLERIA
         /// </summary>
         [SerializeField] private InputActionReference defaultInputAction;
 
-        [HeaderAttribute("Lines")]
+        [Header("Lines")]
         [SerializeField] private List<TORLERIA_TextSequenceLine> lines = new List<TORLERIA_TextSequenceLine>();
 
         public TORLERIA_TextDisplayMode DefaultDisplayMode => defaultDisplayMode;
