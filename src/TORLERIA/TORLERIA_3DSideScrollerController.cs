@@ -4,37 +4,37 @@ using UnityEngine.InputSystem;
 
 namespace TORLERIA
 {
-    public class TORLERIA_3DSideScrollerController : global::TORLERIA.TORLERIA_3DWalkerController,
-        global::TORLERIA.IVE3_MovementController,
-        global::TORLERIA.IVE3_SwimmingController,
-        global::TORLERIA.IVE3_LadderController,
-        global::TORLERIA.IVE3_SpiderGController
+    public class TORLERIA_3DSideScrollerController : TORLERIA_3DWalkerController,
+        IVE3_MovementController,
+        IVE3_SwimmingController,
+        IVE3_LadderController,
+        IVE3_SpiderGController
     {
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedStandardGActions =
-            global::TORLERIA.TORLERIA_MovementAction.Move
-            | global::TORLERIA.TORLERIA_MovementAction.Sprint
-            | global::TORLERIA.TORLERIA_MovementAction.Jump;
+        const TORLERIA_MovementAction ImplementedStandardGActions =
+            TORLERIA_MovementAction.Move
+            | TORLERIA_MovementAction.Sprint
+            | TORLERIA_MovementAction.Jump;
 
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedZeroGActions =
-            global::TORLERIA.TORLERIA_MovementAction.Move;
+        const TORLERIA_MovementAction ImplementedZeroGActions =
+            TORLERIA_MovementAction.Move;
 
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedFlyingActions =
-            global::TORLERIA.TORLERIA_MovementAction.Booster
-            | global::TORLERIA.TORLERIA_MovementAction.Steer;
+        const TORLERIA_MovementAction ImplementedFlyingActions =
+            TORLERIA_MovementAction.Booster
+            | TORLERIA_MovementAction.Steer;
 
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedSwimmingActions =
-            global::TORLERIA.TORLERIA_MovementAction.Move
-            | global::TORLERIA.TORLERIA_MovementAction.Sprint
-            | global::TORLERIA.TORLERIA_MovementAction.Jump;
+        const TORLERIA_MovementAction ImplementedSwimmingActions =
+            TORLERIA_MovementAction.Move
+            | TORLERIA_MovementAction.Sprint
+            | TORLERIA_MovementAction.Jump;
 
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedSpiderGActions =
-            global::TORLERIA.TORLERIA_MovementAction.Move
-            | global::TORLERIA.TORLERIA_MovementAction.Jump;
+        const TORLERIA_MovementAction ImplementedSpiderGActions =
+            TORLERIA_MovementAction.Move
+            | TORLERIA_MovementAction.Jump;
 
-        const global::TORLERIA.TORLERIA_MovementAction ImplementedLadderActions =
-            global::TORLERIA.TORLERIA_MovementAction.Move
-            | global::TORLERIA.TORLERIA_MovementAction.Sprint
-            | global::TORLERIA.TORLERIA_MovementAction.Jump;
+        const TORLERIA_MovementAction ImplementedLadderActions =
+            TORLERIA_MovementAction.Move
+            | TORLERIA_MovementAction.Sprint
+            | TORLERIA_MovementAction.Jump;
 
         [Header("StandardG Actions"), SerializeField, InspectorName("Move")]
         bool allowMove = true;
@@ -210,7 +210,7 @@ namespace TORLERIA
         [Header("Orientation"), SerializeField, Min(0f), InspectorName("Rotation Speed")]
         float rotationSpeed = 500f;
 
-        global::TORLERIA.TORLERIA_MovementMode initialMovementMode = global::TORLERIA.TORLERIA_MovementMode.StandardG;
+        TORLERIA_MovementMode initialMovementMode = TORLERIA_MovementMode.StandardG;
         Rigidbody controlledBody;
         Transform cachedMovementPlaneCamera;
         Vector3 fallbackMovementPlaneRight = Vector3.right;
@@ -221,7 +221,7 @@ namespace TORLERIA
         Vector3 swimmingVelocity;
         BoxCollider swimmingVolume;
         bool swimmingJumpRequested;
-        global::TORLERIA.TORLERIA_Ladder currentLadder;
+        TORLERIA_Ladder currentLadder;
         float ladderPosition;
         float ladderSide = 1f;
         Vector3 previousLadderAnchor;
@@ -229,62 +229,62 @@ namespace TORLERIA
         bool ladderJumpRequested;
         Vector3 ladderEntryDirection;
         float ladderReentryAllowedTime = float.NegativeInfinity;
-        global::TORLERIA.PlayerStateConfiguration ladderPlayerState;
-        global::TORLERIA.PlayerStateConfiguration ladderReturnPlayerState;
-        global::TORLERIA.TORLERIA_SpiderGAttachment spiderGAttachment;
-        global::TORLERIA.PlayerStateConfiguration spiderGPlayerState;
-        global::TORLERIA.PlayerStateConfiguration spiderGReturnPlayerState;
+        PlayerStateConfiguration ladderPlayerState;
+        PlayerStateConfiguration ladderReturnPlayerState;
+        TORLERIA_SpiderGAttachment spiderGAttachment;
+        PlayerStateConfiguration spiderGPlayerState;
+        PlayerStateConfiguration spiderGReturnPlayerState;
         bool spiderGJumpRequested;
-        global::TORLERIA.TORLERIA_MovementMode spiderGReturnMode = global::TORLERIA.TORLERIA_MovementMode.StandardG;
-        global::TORLERIA.TORLERIA_SpiderGSurface blockedSpiderGSurface;
+        TORLERIA_MovementMode spiderGReturnMode = TORLERIA_MovementMode.StandardG;
+        TORLERIA_SpiderGSurface blockedSpiderGSurface;
         float spiderGReentryAllowedTime = float.NegativeInfinity;
 
-        static readonly global::TORLERIA.TORLERIA_MovementModeCapabilities[] ImplementedModes =
+        static readonly TORLERIA_MovementModeCapabilities[] ImplementedModes =
         {
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.StandardG,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.StandardG,
                 ImplementedStandardGActions),
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.ZeroG,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.ZeroG,
                 ImplementedZeroGActions),
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.Flying,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.Flying,
                 ImplementedFlyingActions),
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.Swimming,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.Swimming,
                 ImplementedSwimmingActions),
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.SpiderG,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.SpiderG,
                 ImplementedSpiderGActions),
-            new global::TORLERIA.TORLERIA_MovementModeCapabilities(
-                global::TORLERIA.TORLERIA_MovementMode.Ladder,
+            new TORLERIA_MovementModeCapabilities(
+                TORLERIA_MovementMode.Ladder,
                 ImplementedLadderActions)
         };
 
-        public global::TORLERIA.TORLERIA_ControllerType ControllerType => global::TORLERIA.TORLERIA_ControllerType.SideScroller3D;
-        public global::TORLERIA.TORLERIA_MovementMode InitialMovementMode => initialMovementMode;
-        public global::TORLERIA.TORLERIA_MovementMode CurrentMovementMode => MovementMode switch
+        public TORLERIA_ControllerType ControllerType => TORLERIA_ControllerType.SideScroller3D;
+        public TORLERIA_MovementMode InitialMovementMode => initialMovementMode;
+        public TORLERIA_MovementMode CurrentMovementMode => MovementMode switch
         {
-            global::TORLERIA.TORLERIA_3DMovementMode.ZeroG => global::TORLERIA.TORLERIA_MovementMode.ZeroG,
-            global::TORLERIA.TORLERIA_3DMovementMode.Flying => global::TORLERIA.TORLERIA_MovementMode.Flying,
-            global::TORLERIA.TORLERIA_3DMovementMode.Swimming => global::TORLERIA.TORLERIA_MovementMode.Swimming,
-            global::TORLERIA.TORLERIA_3DMovementMode.SpiderG => global::TORLERIA.TORLERIA_MovementMode.SpiderG,
-            global::TORLERIA.TORLERIA_3DMovementMode.Ladder => global::TORLERIA.TORLERIA_MovementMode.Ladder,
-            _ => global::TORLERIA.TORLERIA_MovementMode.StandardG
+            TORLERIA_3DMovementMode.ZeroG => TORLERIA_MovementMode.ZeroG,
+            TORLERIA_3DMovementMode.Flying => TORLERIA_MovementMode.Flying,
+            TORLERIA_3DMovementMode.Swimming => TORLERIA_MovementMode.Swimming,
+            TORLERIA_3DMovementMode.SpiderG => TORLERIA_MovementMode.SpiderG,
+            TORLERIA_3DMovementMode.Ladder => TORLERIA_MovementMode.Ladder,
+            _ => TORLERIA_MovementMode.StandardG
         };
 
-        public IReadOnlyList<global::TORLERIA.TORLERIA_MovementModeCapabilities> ImplementedMovementModes => ImplementedModes;
+        public IReadOnlyList<TORLERIA_MovementModeCapabilities> ImplementedMovementModes => ImplementedModes;
         public Transform LadderControllerTransform => transform;
-        public global::TORLERIA.TORLERIA_Ladder CurrentLadder => currentLadder;
+        public TORLERIA_Ladder CurrentLadder => currentLadder;
         public Transform SpiderGControllerTransform => transform;
-        public global::TORLERIA.TORLERIA_SpiderGSurface CurrentSpiderGSurface => spiderGAttachment?.Surface;
+        public TORLERIA_SpiderGSurface CurrentSpiderGSurface => spiderGAttachment?.Surface;
 
         protected override void Setup()
         {
             base.Setup();
 
             controlledBody = GetComponent<Rigidbody>();
-            spiderGAttachment = new global::TORLERIA.TORLERIA_SpiderGAttachment(
+            spiderGAttachment = new TORLERIA_SpiderGAttachment(
                 controlledBody,
                 GetComponentsInChildren<Collider>(true));
             // The initial mode is read after the base setup has chosen the starting mode.
@@ -299,7 +299,7 @@ namespace TORLERIA
             RecalibrerPlanDeDeplacement();
             MovementModeChanged += HandleMovementModeChanged;
 
-            var turnTowardVelocity = GetComponentInChildren<global::TORLERIA.TORLERIA_TurnControllerVisual>(true);
+            var turnTowardVelocity = GetComponentInChildren<TORLERIA_TurnControllerVisual>(true);
             if (turnTowardVelocity != null)
             {
                 // Orientation is handled here, so the child that turns toward velocity is turned
@@ -320,12 +320,12 @@ namespace TORLERIA
         {
             // Modes outside these six fall through to the base update with no plane constraint and
             // no orientation.
-            if (MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.StandardG
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.ZeroG
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.Flying
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.Swimming
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.SpiderG
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.Ladder)
+            if (MovementMode != TORLERIA_3DMovementMode.StandardG
+                && MovementMode != TORLERIA_3DMovementMode.ZeroG
+                && MovementMode != TORLERIA_3DMovementMode.Flying
+                && MovementMode != TORLERIA_3DMovementMode.Swimming
+                && MovementMode != TORLERIA_3DMovementMode.SpiderG
+                && MovementMode != TORLERIA_3DMovementMode.Ladder)
             {
                 base.ControllerUpdate();
                 return;
@@ -343,20 +343,20 @@ namespace TORLERIA
             // Velocity is projected after the second position constraint so the next physics step
             // does not immediately carry the body back off the plane.
             ConstrainVelocityToMovementPlane(planeNormal);
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Flying)
+            if (MovementMode == TORLERIA_3DMovementMode.Flying)
             {
                 OrientFlyingRoot(planeRight);
             }
-            else if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming)
+            else if (MovementMode == TORLERIA_3DMovementMode.Swimming)
             {
                 OrientRootTowardsMovement(planeRight, true);
             }
-            else if (MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.Ladder
-                && MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.SpiderG)
+            else if (MovementMode != TORLERIA_3DMovementMode.Ladder
+                && MovementMode != TORLERIA_3DMovementMode.SpiderG)
             {
                 OrientRootTowardsMovement(
                     planeRight,
-                    MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.ZeroG);
+                    MovementMode == TORLERIA_3DMovementMode.ZeroG);
             }
 
             if (controlledBody != null)
@@ -369,7 +369,7 @@ namespace TORLERIA
 
         protected override Vector3 CalculateZeroGravityMovementDirection()
         {
-            if (inputReader == null || !IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move))
+            if (inputReader == null || !IsMovementActionEnabled(TORLERIA_MovementAction.Move))
             {
                 return Vector3.zero;
             }
@@ -387,27 +387,27 @@ namespace TORLERIA
 
             // Jump presses are caught in Update, where per-frame input is reliable, and used in
             // the next fixed update. Only one mode's request is set each frame.
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming
+            if (MovementMode == TORLERIA_3DMovementMode.Swimming
                 && CanProcessLocalControl
-                && IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Jump)
+                && IsMovementActionEnabled(TORLERIA_MovementAction.Jump)
                 && inputReader.WasJumpPressedThisFrame())
             {
                 swimmingJumpRequested = true;
                 return;
             }
 
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Ladder
+            if (MovementMode == TORLERIA_3DMovementMode.Ladder
                 && CanProcessLocalControl
-                && IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Jump)
+                && IsMovementActionEnabled(TORLERIA_MovementAction.Jump)
                 && inputReader.WasJumpPressedThisFrame())
             {
                 ladderJumpRequested = true;
                 return;
             }
 
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.SpiderG
+            if (MovementMode == TORLERIA_3DMovementMode.SpiderG
                 && CanProcessLocalControl
-                && IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Jump)
+                && IsMovementActionEnabled(TORLERIA_MovementAction.Jump)
                 && inputReader.WasJumpPressedThisFrame())
             {
                 spiderGJumpRequested = true;
@@ -416,7 +416,7 @@ namespace TORLERIA
 
         protected override Vector3 CalculateMovementDirection()
         {
-            if (inputReader == null || !IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move))
+            if (inputReader == null || !IsMovementActionEnabled(TORLERIA_MovementAction.Move))
             {
                 return Vector3.zero;
             }
@@ -510,7 +510,7 @@ namespace TORLERIA
             // With the volume gone, swimming cannot go on, so it drops to StandardG.
             if (swimmingVolume == null)
             {
-                SetMovementMode(global::TORLERIA.TORLERIA_3DMovementMode.StandardG);
+                SetMovementMode(TORLERIA_3DMovementMode.StandardG);
                 return;
             }
 
@@ -529,7 +529,7 @@ namespace TORLERIA
 
             var deltaTime = Time.fixedDeltaTime;
             var planeRight = GetMovementPlaneRight();
-            var x = IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move)
+            var x = IsMovementActionEnabled(TORLERIA_MovementAction.Move)
                 ? inputReader.ReadMove().x
                 : 0f;
             var sprinting = IsSwimmingSprintPressed();
@@ -602,7 +602,7 @@ namespace TORLERIA
                 surfaceHeading = Vector3.ProjectOnPlane(worldRight, surfaceNormal).normalized;
             }
 
-            var horizontalInput = IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move)
+            var horizontalInput = IsMovementActionEnabled(TORLERIA_MovementAction.Move)
                 ? inputReader.ReadMove().x
                 : 0f;
             // Only the sign of input sets direction; its magnitude goes separately as the speed
@@ -683,7 +683,7 @@ namespace TORLERIA
                 ? (previousAvatarPosition - previousLadderAnchor) / Time.fixedDeltaTime
                 : Vector3.zero;
 
-            var vertical = IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move)
+            var vertical = IsMovementActionEnabled(TORLERIA_MovementAction.Move)
                 ? inputReader.ReadMove().y
                 : 0f;
             var speed = ladderSpeed * (IsLadderSprintPressed() ? ladderSprintMultiplier : 1f);
@@ -731,7 +731,7 @@ namespace TORLERIA
             ResetNonStandardMovementInput();
         }
 
-        protected override bool CanUseMovementAction(global::TORLERIA.TORLERIA_MovementAction action)
+        protected override bool CanUseMovementAction(TORLERIA_MovementAction action)
         {
             return IsMovementActionEnabled(action);
         }
@@ -752,34 +752,34 @@ namespace TORLERIA
                 | RigidbodyConstraints.FreezeRotationZ;
         }
 
-        public bool SupportsMovementMode(global::TORLERIA.TORLERIA_MovementMode mode)
+        public bool SupportsMovementMode(TORLERIA_MovementMode mode)
         {
-            return mode == global::TORLERIA.TORLERIA_MovementMode.StandardG
-                || mode == global::TORLERIA.TORLERIA_MovementMode.ZeroG
-                || mode == global::TORLERIA.TORLERIA_MovementMode.Flying
-                || mode == global::TORLERIA.TORLERIA_MovementMode.Swimming
-                || mode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
-                || mode == global::TORLERIA.TORLERIA_MovementMode.Ladder;
+            return mode == TORLERIA_MovementMode.StandardG
+                || mode == TORLERIA_MovementMode.ZeroG
+                || mode == TORLERIA_MovementMode.Flying
+                || mode == TORLERIA_MovementMode.Swimming
+                || mode == TORLERIA_MovementMode.SpiderG
+                || mode == TORLERIA_MovementMode.Ladder;
         }
 
         public bool SupportsMovementAction(
-            global::TORLERIA.TORLERIA_MovementMode mode,
-            global::TORLERIA.TORLERIA_MovementAction action)
+            TORLERIA_MovementMode mode,
+            TORLERIA_MovementAction action)
         {
-            if (action == global::TORLERIA.TORLERIA_MovementAction.None)
+            if (action == TORLERIA_MovementAction.None)
             {
                 return false;
             }
 
             var implementedActions = mode switch
             {
-                global::TORLERIA.TORLERIA_MovementMode.StandardG => ImplementedStandardGActions,
-                global::TORLERIA.TORLERIA_MovementMode.ZeroG => ImplementedZeroGActions,
-                global::TORLERIA.TORLERIA_MovementMode.Flying => ImplementedFlyingActions,
-                global::TORLERIA.TORLERIA_MovementMode.Swimming => ImplementedSwimmingActions,
-                global::TORLERIA.TORLERIA_MovementMode.SpiderG => ImplementedSpiderGActions,
-                global::TORLERIA.TORLERIA_MovementMode.Ladder => ImplementedLadderActions,
-                _ => global::TORLERIA.TORLERIA_MovementAction.None
+                TORLERIA_MovementMode.StandardG => ImplementedStandardGActions,
+                TORLERIA_MovementMode.ZeroG => ImplementedZeroGActions,
+                TORLERIA_MovementMode.Flying => ImplementedFlyingActions,
+                TORLERIA_MovementMode.Swimming => ImplementedSwimmingActions,
+                TORLERIA_MovementMode.SpiderG => ImplementedSpiderGActions,
+                TORLERIA_MovementMode.Ladder => ImplementedLadderActions,
+                _ => TORLERIA_MovementAction.None
             };
 
             // Every bit of the asked action must be implemented, so a combined flag passes only if
@@ -787,7 +787,7 @@ namespace TORLERIA
             return (implementedActions & action) == action;
         }
 
-        public bool IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction action)
+        public bool IsMovementActionEnabled(TORLERIA_MovementAction action)
         {
             // An action counts only when this mode implements it, its inspector toggle is on and
             // the Input System action of the same name exists and is enabled.
@@ -798,30 +798,30 @@ namespace TORLERIA
 
             var capabilityEnabled = action switch
             {
-                global::TORLERIA.TORLERIA_MovementAction.Move => CurrentMovementMode switch
+                TORLERIA_MovementAction.Move => CurrentMovementMode switch
                 {
-                    global::TORLERIA.TORLERIA_MovementMode.ZeroG => allowZeroGMove,
-                    global::TORLERIA.TORLERIA_MovementMode.Swimming => allowSwimmingMove,
-                    global::TORLERIA.TORLERIA_MovementMode.SpiderG => allowSpiderGMove,
-                    global::TORLERIA.TORLERIA_MovementMode.Ladder => allowLadderMove,
+                    TORLERIA_MovementMode.ZeroG => allowZeroGMove,
+                    TORLERIA_MovementMode.Swimming => allowSwimmingMove,
+                    TORLERIA_MovementMode.SpiderG => allowSpiderGMove,
+                    TORLERIA_MovementMode.Ladder => allowLadderMove,
                     _ => allowMove
                 },
-                global::TORLERIA.TORLERIA_MovementAction.Jump => CurrentMovementMode switch
+                TORLERIA_MovementAction.Jump => CurrentMovementMode switch
                 {
-                    global::TORLERIA.TORLERIA_MovementMode.Swimming => allowSwimmingJump,
-                    global::TORLERIA.TORLERIA_MovementMode.SpiderG => allowSpiderGJump,
-                    global::TORLERIA.TORLERIA_MovementMode.Ladder => allowLadderJump,
+                    TORLERIA_MovementMode.Swimming => allowSwimmingJump,
+                    TORLERIA_MovementMode.SpiderG => allowSpiderGJump,
+                    TORLERIA_MovementMode.Ladder => allowLadderJump,
                     _ => allowJump
                 },
-                global::TORLERIA.TORLERIA_MovementAction.Sprint => CurrentMovementMode switch
+                TORLERIA_MovementAction.Sprint => CurrentMovementMode switch
                 {
-                    global::TORLERIA.TORLERIA_MovementMode.StandardG => allowStandardGSprint,
-                    global::TORLERIA.TORLERIA_MovementMode.Ladder => allowLadderSprint,
-                    global::TORLERIA.TORLERIA_MovementMode.Swimming => allowSwimmingSprint,
+                    TORLERIA_MovementMode.StandardG => allowStandardGSprint,
+                    TORLERIA_MovementMode.Ladder => allowLadderSprint,
+                    TORLERIA_MovementMode.Swimming => allowSwimmingSprint,
                     _ => false
                 },
-                global::TORLERIA.TORLERIA_MovementAction.Steer => allowFlyingSteer,
-                global::TORLERIA.TORLERIA_MovementAction.Booster => allowFlyingBooster,
+                TORLERIA_MovementAction.Steer => allowFlyingSteer,
+                TORLERIA_MovementAction.Booster => allowFlyingBooster,
                 _ => false
             };
 
@@ -838,19 +838,19 @@ namespace TORLERIA
         /// Swimming, Ladder and SpiderG need context set up beforehand (a volume, a configured
         /// ladder, an attachment); the other modes need only support.
         /// </summary>
-        public bool CanEnterMovementMode(global::TORLERIA.TORLERIA_MovementMode mode)
+        public bool CanEnterMovementMode(TORLERIA_MovementMode mode)
         {
-            if (mode == global::TORLERIA.TORLERIA_MovementMode.Swimming)
+            if (mode == TORLERIA_MovementMode.Swimming)
             {
                 return swimmingVolume != null;
             }
 
-            if (mode == global::TORLERIA.TORLERIA_MovementMode.Ladder)
+            if (mode == TORLERIA_MovementMode.Ladder)
             {
                 return currentLadder != null && currentLadder.IsConfigured;
             }
 
-            if (mode == global::TORLERIA.TORLERIA_MovementMode.SpiderG)
+            if (mode == TORLERIA_MovementMode.SpiderG)
             {
                 return spiderGAttachment != null && spiderGAttachment.IsAttached;
             }
@@ -858,7 +858,7 @@ namespace TORLERIA
             return SupportsMovementMode(mode);
         }
 
-        public bool TrySetMovementMode(global::TORLERIA.TORLERIA_MovementMode mode)
+        public bool TrySetMovementMode(TORLERIA_MovementMode mode)
         {
             if (!CanEnterMovementMode(mode))
             {
@@ -867,12 +867,12 @@ namespace TORLERIA
 
             var targetMode = mode switch
             {
-                global::TORLERIA.TORLERIA_MovementMode.ZeroG => global::TORLERIA.TORLERIA_3DMovementMode.ZeroG,
-                global::TORLERIA.TORLERIA_MovementMode.Flying => global::TORLERIA.TORLERIA_3DMovementMode.Flying,
-                global::TORLERIA.TORLERIA_MovementMode.Swimming => global::TORLERIA.TORLERIA_3DMovementMode.Swimming,
-                global::TORLERIA.TORLERIA_MovementMode.SpiderG => global::TORLERIA.TORLERIA_3DMovementMode.SpiderG,
-                global::TORLERIA.TORLERIA_MovementMode.Ladder => global::TORLERIA.TORLERIA_3DMovementMode.Ladder,
-                _ => global::TORLERIA.TORLERIA_3DMovementMode.StandardG
+                TORLERIA_MovementMode.ZeroG => TORLERIA_3DMovementMode.ZeroG,
+                TORLERIA_MovementMode.Flying => TORLERIA_3DMovementMode.Flying,
+                TORLERIA_MovementMode.Swimming => TORLERIA_3DMovementMode.Swimming,
+                TORLERIA_MovementMode.SpiderG => TORLERIA_3DMovementMode.SpiderG,
+                TORLERIA_MovementMode.Ladder => TORLERIA_3DMovementMode.Ladder,
+                _ => TORLERIA_3DMovementMode.StandardG
             };
 
             SetMovementMode(targetMode);
@@ -970,11 +970,11 @@ namespace TORLERIA
             var projectedVelocity = Vector3.ProjectOnPlane(controlledBody.linearVelocity, planeNormal);
             controlledBody.linearVelocity = projectedVelocity;
 
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Flying)
+            if (MovementMode == TORLERIA_3DMovementMode.Flying)
             {
                 flyingVelocity = Vector3.ProjectOnPlane(flyingVelocity, planeNormal);
             }
-            else if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming)
+            else if (MovementMode == TORLERIA_3DMovementMode.Swimming)
             {
                 swimmingVelocity = Vector3.ProjectOnPlane(swimmingVelocity, planeNormal);
             }
@@ -994,7 +994,7 @@ namespace TORLERIA
                 return;
             }
 
-            var x = IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Move)
+            var x = IsMovementActionEnabled(TORLERIA_MovementAction.Move)
                 ? inputReader.ReadMove().x
                 : 0f;
             // Without input, facing is kept unless forceWorldUp is set, in which case the current
@@ -1054,57 +1054,57 @@ namespace TORLERIA
 
         bool IsFlyingBoosterPressed()
         {
-            if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Booster))
+            if (!IsMovementActionEnabled(TORLERIA_MovementAction.Booster))
             {
                 return false;
             }
 
-            var action = inputReader.FindAction(global::TORLERIA.TORLERIA_MovementAction.Booster.ToString());
+            var action = inputReader.FindAction(TORLERIA_MovementAction.Booster.ToString());
             return action != null && action.IsPressed();
         }
 
         bool IsStandardGSprintPressed()
         {
-            if (CurrentMovementMode != global::TORLERIA.TORLERIA_MovementMode.StandardG
-                || !IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Sprint))
+            if (CurrentMovementMode != TORLERIA_MovementMode.StandardG
+                || !IsMovementActionEnabled(TORLERIA_MovementAction.Sprint))
             {
                 return false;
             }
 
-            var action = inputReader.FindAction(global::TORLERIA.TORLERIA_MovementAction.Sprint.ToString());
+            var action = inputReader.FindAction(TORLERIA_MovementAction.Sprint.ToString());
             return action != null && action.IsPressed();
         }
 
         Vector2 ReadFlyingSteer()
         {
-            if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Steer))
+            if (!IsMovementActionEnabled(TORLERIA_MovementAction.Steer))
             {
                 return Vector2.zero;
             }
 
-            var action = inputReader.FindAction(global::TORLERIA.TORLERIA_MovementAction.Steer.ToString());
+            var action = inputReader.FindAction(TORLERIA_MovementAction.Steer.ToString());
             return action != null ? action.ReadValue<Vector2>() : Vector2.zero;
         }
 
         bool IsSwimmingSprintPressed()
         {
-            if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Sprint))
+            if (!IsMovementActionEnabled(TORLERIA_MovementAction.Sprint))
             {
                 return false;
             }
 
-            var action = inputReader.FindAction(global::TORLERIA.TORLERIA_MovementAction.Sprint.ToString());
+            var action = inputReader.FindAction(TORLERIA_MovementAction.Sprint.ToString());
             return action != null && action.IsPressed();
         }
 
         bool IsLadderSprintPressed()
         {
-            if (!IsMovementActionEnabled(global::TORLERIA.TORLERIA_MovementAction.Sprint))
+            if (!IsMovementActionEnabled(TORLERIA_MovementAction.Sprint))
             {
                 return false;
             }
 
-            var action = inputReader.FindAction(global::TORLERIA.TORLERIA_MovementAction.Sprint.ToString());
+            var action = inputReader.FindAction(TORLERIA_MovementAction.Sprint.ToString());
             return action != null && action.IsPressed();
         }
 
@@ -1132,16 +1132,16 @@ namespace TORLERIA
 
             // Water overrides climbing: the ladder is left through its exit, which restores the
             // avatar state and blocks it for a short time.
-            if (MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Ladder)
+            if (MovementMode == TORLERIA_3DMovementMode.Ladder)
             {
                 ExitLadder(savedMovementVelocity);
             }
 
             swimmingVolume = volume;
             swimmingJumpRequested = false;
-            SetMovementMode(global::TORLERIA.TORLERIA_3DMovementMode.Swimming);
+            SetMovementMode(TORLERIA_3DMovementMode.Swimming);
             // Returns whether the mode change actually took effect.
-            return MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming;
+            return MovementMode == TORLERIA_3DMovementMode.Swimming;
         }
 
         public void ExitSwimmingVolume(BoxCollider volume)
@@ -1153,14 +1153,14 @@ namespace TORLERIA
 
             // Only resets the mode and carries the swim velocity when still swimming; leaving the
             // volume from another mode just forgets it.
-            var exitingMode = MovementMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming;
+            var exitingMode = MovementMode == TORLERIA_3DMovementMode.Swimming;
             var exitVelocity = swimmingVelocity;
             swimmingVolume = null;
             swimmingJumpRequested = false;
 
             if (exitingMode)
             {
-                SetMovementMode(global::TORLERIA.TORLERIA_3DMovementMode.StandardG);
+                SetMovementMode(TORLERIA_3DMovementMode.StandardG);
                 SetMomentum(exitVelocity);
                 mover.SetVelocity(exitVelocity);
                 savedVelocity = exitVelocity;
@@ -1169,34 +1169,34 @@ namespace TORLERIA
         }
 
         public void ConfigureSpiderGStateReturn(
-            global::TORLERIA.PlayerStateConfiguration spiderGState,
-            global::TORLERIA.PlayerStateConfiguration returnState)
+            PlayerStateConfiguration spiderGState,
+            PlayerStateConfiguration returnState)
         {
             spiderGPlayerState = spiderGState;
             spiderGReturnPlayerState = returnState;
         }
 
-        public bool CanAttachToSpiderG(global::TORLERIA.TORLERIA_SpiderGSurface surface)
+        public bool CanAttachToSpiderG(TORLERIA_SpiderGSurface surface)
         {
             Ray ray;
 
-            return CurrentMovementMode != global::TORLERIA.TORLERIA_MovementMode.SpiderG
+            return CurrentMovementMode != TORLERIA_MovementMode.SpiderG
                 && surface != null
-                && surface.EntryProfile == global::TORLERIA.TORLERIA_SpiderGEntryProfile.ParAction
+                && surface.EntryProfile == TORLERIA_SpiderGEntryProfile.ParAction
                 && !IsSpiderGSurfaceTemporarilyBlocked(surface)
                 && TryGetSpiderGAttachmentRay(out ray)
                 && surface.Raycast(ray, spiderGAttachmentDistance, out var _);
         }
 
-        public bool TryEnterSpiderG(global::TORLERIA.TORLERIA_SpiderGSurface surface)
+        public bool TryEnterSpiderG(TORLERIA_SpiderGSurface surface)
         {
             Ray ray;
 
             if (controlledBody == null
                 || spiderGAttachment == null
                 || surface == null
-                || surface.EntryProfile != global::TORLERIA.TORLERIA_SpiderGEntryProfile.ParAction
-                || CurrentMovementMode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
+                || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.ParAction
+                || CurrentMovementMode == TORLERIA_MovementMode.SpiderG
                 || IsSpiderGSurfaceTemporarilyBlocked(surface)
                 || !TryGetSpiderGAttachmentRay(out ray))
             {
@@ -1220,7 +1220,7 @@ namespace TORLERIA
 
             // If the mode switch is refused the attachment is undone so the attachment and the
             // mode never disagree.
-            if (!TrySetMovementMode(global::TORLERIA.TORLERIA_MovementMode.SpiderG))
+            if (!TrySetMovementMode(TORLERIA_MovementMode.SpiderG))
             {
                 spiderGAttachment.Detach(false);
                 return false;
@@ -1230,21 +1230,21 @@ namespace TORLERIA
         }
 
         public bool TryEnterSpiderGFromContact(
-            global::TORLERIA.TORLERIA_SpiderGSurface surface,
+            TORLERIA_SpiderGSurface surface,
             Vector3 contactPoint,
             Vector3 contactNormal)
         {
             if (controlledBody == null
                 || spiderGAttachment == null
                 || surface == null
-                || surface.EntryProfile != global::TORLERIA.TORLERIA_SpiderGEntryProfile.AuContact
-                || CurrentMovementMode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
+                || surface.EntryProfile != TORLERIA_SpiderGEntryProfile.AuContact
+                || CurrentMovementMode == TORLERIA_MovementMode.SpiderG
                 || IsSpiderGSurfaceTemporarilyBlocked(surface))
             {
                 return false;
             }
 
-            var spiderGState = global::TORLERIA.TORLERIA_LadderControllerUtility.FindAvatarState(
+            var spiderGState = TORLERIA_LadderControllerUtility.FindAvatarState(
                 playerManager,
                 spiderGAvatarStateId,
                 spiderGAvatarStateName);
@@ -1274,7 +1274,7 @@ namespace TORLERIA
 
             spiderGReturnMode = previousMode;
 
-            if (!TrySetMovementMode(global::TORLERIA.TORLERIA_MovementMode.SpiderG))
+            if (!TrySetMovementMode(TORLERIA_MovementMode.SpiderG))
             {
                 spiderGAttachment.Detach(false);
                 return false;
@@ -1321,18 +1321,18 @@ namespace TORLERIA
             // left), falls back to StandardG so SpiderG is never left stuck.
             if (!ExitSpiderGToMode(spiderGReturnMode, applyJumpImpulse))
             {
-                ExitSpiderGToMode(global::TORLERIA.TORLERIA_MovementMode.StandardG, applyJumpImpulse);
+                ExitSpiderGToMode(TORLERIA_MovementMode.StandardG, applyJumpImpulse);
             }
         }
 
         bool ExitSpiderGToMode(
-            global::TORLERIA.TORLERIA_MovementMode targetMode,
+            TORLERIA_MovementMode targetMode,
             bool applyJumpImpulse)
         {
             // A target that can't be entered now is refused before detaching, so the fallback
             // still finds the attachment and keeps the exit velocity and jump impulse.
-            if (CurrentMovementMode != global::TORLERIA.TORLERIA_MovementMode.SpiderG
-                || targetMode == global::TORLERIA.TORLERIA_MovementMode.SpiderG
+            if (CurrentMovementMode != TORLERIA_MovementMode.SpiderG
+                || targetMode == TORLERIA_MovementMode.SpiderG
                 || !CanEnterMovementMode(targetMode))
             {
                 return false;
@@ -1406,7 +1406,7 @@ namespace TORLERIA
             spiderGReturnPlayerState = null;
         }
 
-        bool IsSpiderGSurfaceTemporarilyBlocked(global::TORLERIA.TORLERIA_SpiderGSurface surface)
+        bool IsSpiderGSurfaceTemporarilyBlocked(TORLERIA_SpiderGSurface surface)
         {
             // Once the delay has passed the block is cleared for every surface; before that only
             // the surface that was left is refused.
@@ -1419,10 +1419,10 @@ namespace TORLERIA
             return surface != null && surface == blockedSpiderGSurface;
         }
 
-        public bool TryEnterLadder(global::TORLERIA.TORLERIA_Ladder ladder)
+        public bool TryEnterLadder(TORLERIA_Ladder ladder)
         {
             if (ladder == null
-                || ladder.EntryProfile != global::TORLERIA.TORLERIA_LadderEntryProfile.ParAction
+                || ladder.EntryProfile != TORLERIA_LadderEntryProfile.ParAction
                 || Time.time < ladderReentryAllowedTime)
             {
                 return false;
@@ -1431,16 +1431,16 @@ namespace TORLERIA
             return TryAttachToLadder(ladder);
         }
 
-        public bool TryEnterLadderFromContact(global::TORLERIA.TORLERIA_Ladder ladder)
+        public bool TryEnterLadderFromContact(TORLERIA_Ladder ladder)
         {
             if (ladder == null
-                || ladder.EntryProfile != global::TORLERIA.TORLERIA_LadderEntryProfile.AuContact
+                || ladder.EntryProfile != TORLERIA_LadderEntryProfile.AuContact
                 || Time.time < ladderReentryAllowedTime)
             {
                 return false;
             }
 
-            var ladderState = global::TORLERIA.TORLERIA_LadderControllerUtility.FindAvatarState(
+            var ladderState = TORLERIA_LadderControllerUtility.FindAvatarState(
                 playerManager,
                 ladderAvatarStateId,
                 ladderAvatarStateName);
@@ -1469,14 +1469,14 @@ namespace TORLERIA
             return true;
         }
         public void ConfigureLadderStateReturn(
-            global::TORLERIA.PlayerStateConfiguration ladderState,
-            global::TORLERIA.PlayerStateConfiguration returnState)
+            PlayerStateConfiguration ladderState,
+            PlayerStateConfiguration returnState)
         {
             ladderPlayerState = ladderState;
             ladderReturnPlayerState = returnState;
         }
 
-        bool TryAttachToLadder(global::TORLERIA.TORLERIA_Ladder ladder, bool fromContact = false)
+        bool TryAttachToLadder(TORLERIA_Ladder ladder, bool fromContact = false)
         {
             if (ladder == null)
             {
@@ -1509,7 +1509,7 @@ namespace TORLERIA
 
             // On a refused mode switch the ladder fields are cleared so CurrentLadder does not
             // report a ladder that is not being climbed.
-            if (!TrySetMovementMode(global::TORLERIA.TORLERIA_MovementMode.Ladder))
+            if (!TrySetMovementMode(TORLERIA_MovementMode.Ladder))
             {
                 ClearLadderContext();
                 return false;
@@ -1548,7 +1548,7 @@ namespace TORLERIA
         {
             // Exit still proceeds when a ladder is held but the mode already changed, so the
             // ladder context and player state get cleared.
-            if (MovementMode != global::TORLERIA.TORLERIA_3DMovementMode.Ladder && currentLadder == null)
+            if (MovementMode != TORLERIA_3DMovementMode.Ladder && currentLadder == null)
             {
                 return;
             }
@@ -1557,7 +1557,7 @@ namespace TORLERIA
             // after a jump or end exit.
             ladderReentryAllowedTime = Time.time + ladderReentryDelay;
             ClearLadderContext();
-            SetMovementMode(global::TORLERIA.TORLERIA_3DMovementMode.StandardG);
+            SetMovementMode(TORLERIA_3DMovementMode.StandardG);
             SetMomentum(exitVelocity);
             mover.SetVelocity(exitVelocity);
             RestorePlayerStateAfterLadder();
@@ -1598,8 +1598,8 @@ namespace TORLERIA
         }
 
         void HandleMovementModeChanged(
-            global::TORLERIA.TORLERIA_3DMovementMode previousMode,
-            global::TORLERIA.TORLERIA_3DMovementMode currentMode)
+            TORLERIA_3DMovementMode previousMode,
+            TORLERIA_3DMovementMode currentMode)
         {
             if (previousMode == currentMode)
             {
@@ -1608,7 +1608,7 @@ namespace TORLERIA
 
             if (controlledBody != null)
             {
-                if (currentMode == global::TORLERIA.TORLERIA_3DMovementMode.SpiderG)
+                if (currentMode == TORLERIA_3DMovementMode.SpiderG)
                 {
                     // SpiderG drives the body kinematically and needs free rotation to align with
                     // walls, so every constraint is lifted; leaving SpiderG restores physics and
@@ -1616,14 +1616,14 @@ namespace TORLERIA
                     controlledBody.isKinematic = true;
                     controlledBody.constraints = RigidbodyConstraints.None;
                 }
-                else if (previousMode == global::TORLERIA.TORLERIA_3DMovementMode.SpiderG)
+                else if (previousMode == TORLERIA_3DMovementMode.SpiderG)
                 {
                     controlledBody.isKinematic = false;
                     ConfigureRigidbody();
                 }
             }
 
-            if (currentMode == global::TORLERIA.TORLERIA_3DMovementMode.Flying)
+            if (currentMode == TORLERIA_3DMovementMode.Flying)
             {
                 var planeRight = GetMovementPlaneRight();
                 flyingVelocity = Vector3.ProjectOnPlane(
@@ -1637,27 +1637,27 @@ namespace TORLERIA
                     ? Mathf.Sign(facingSign)
                     : 1f;
             }
-            else if (previousMode == global::TORLERIA.TORLERIA_3DMovementMode.Flying)
+            else if (previousMode == TORLERIA_3DMovementMode.Flying)
             {
                 // Leftover flight or swim velocity is dropped on exit so a later entry starts from
                 // the body's real velocity.
                 flyingVelocity = Vector3.zero;
             }
 
-            if (currentMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming)
+            if (currentMode == TORLERIA_3DMovementMode.Swimming)
             {
                 var planeRight = GetMovementPlaneRight();
                 swimmingVelocity = Vector3.ProjectOnPlane(
                     controlledBody != null ? controlledBody.linearVelocity : savedVelocity,
                     GetMovementPlaneNormal(planeRight));
             }
-            else if (previousMode == global::TORLERIA.TORLERIA_3DMovementMode.Swimming)
+            else if (previousMode == TORLERIA_3DMovementMode.Swimming)
             {
                 swimmingVelocity = Vector3.zero;
             }
 
             // A SpiderG jump request left pending is dropped when leaving that mode.
-            if (currentMode != global::TORLERIA.TORLERIA_3DMovementMode.SpiderG)
+            if (currentMode != TORLERIA_3DMovementMode.SpiderG)
             {
                 spiderGJumpRequested = false;
             }
