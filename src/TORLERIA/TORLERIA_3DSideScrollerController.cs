@@ -583,11 +583,11 @@ namespace TORLERIA
 
             var surfaceNormal = spiderGAttachment.GetSurfaceNormal();
             var worldRight = GetMovementPlaneRight();
-            var directionalInput = GetMovementPlaneNormal(worldRight);
+            var planeNormal = GetMovementPlaneNormal(worldRight);
             // The along-surface heading is perpendicular to the surface normal and the plane
             // normal, so movement stays in the side-scroll plane. It is flipped to point screen
             // right so positive input always means the same direction.
-            var surfaceHeading = Vector3.Cross(surfaceNormal, directionalInput).normalized;
+            var surfaceHeading = Vector3.Cross(surfaceNormal, planeNormal).normalized;
 
             if (surfaceHeading.sqrMagnitude > 0.0001f
                 && Vector3.Dot(surfaceHeading, worldRight) < 0f)
@@ -1153,12 +1153,12 @@ namespace TORLERIA
 
             // Only resets the mode and carries the swim velocity when still swimming; leaving the
             // volume from another mode just forgets it.
-            var exitingMode = MovementMode == TORLERIA_3DMovementMode.Swimming;
+            var wasSwimming = MovementMode == TORLERIA_3DMovementMode.Swimming;
             var exitVelocity = swimmingVelocity;
             swimmingVolume = null;
             swimmingJumpRequested = false;
 
-            if (exitingMode)
+            if (wasSwimming)
             {
                 SetMovementMode(TORLERIA_3DMovementMode.StandardG);
                 SetMomentum(exitVelocity);
