@@ -465,12 +465,12 @@ namespace TORLERIA
             }
 
             bool booster = IsFlyingBoosterPressed();
-            float speed = booster ? flyingBoosterSpeedMultiplier : 1f;
-            float rate = booster ? flyingBoosterAccelerationMultiplier : 1f;
+            float speedMultiplier = booster ? flyingBoosterSpeedMultiplier : 1f;
+            float accelerationMultiplier = booster ? flyingBoosterAccelerationMultiplier : 1f;
             float deltaTime = Time.fixedDeltaTime;
-            float targetX = move.x * flyingHorizontalSpeed * speed;
+            float targetX = move.x * flyingHorizontalSpeed * speedMultiplier;
             float responseX = Mathf.Abs(move.x) > 0.001f
-                ? flyingAcceleration * rate
+                ? flyingAcceleration * accelerationMultiplier
                 : flyingDeceleration;
 
             flyingVelocity.x = Mathf.MoveTowards(
@@ -487,13 +487,13 @@ namespace TORLERIA
                 flyingVelocity.y = Mathf.Clamp(
                     flyingVelocity.y,
                     -flyingMaximumFallSpeed,
-                    flyingVerticalSpeed * speed);
+                    flyingVerticalSpeed * speedMultiplier);
             }
             else
             {
-                float targetY = move.y * flyingVerticalSpeed * speed;
+                float targetY = move.y * flyingVerticalSpeed * speedMultiplier;
                 float responseY = Mathf.Abs(move.y) > 0.001f
-                    ? flyingAcceleration * rate
+                    ? flyingAcceleration * accelerationMultiplier
                     : flyingDeceleration;
 
                 flyingVelocity.y = Mathf.MoveTowards(
