@@ -76,17 +76,17 @@ namespace TORLERIA
             // The tangent is the normal turned 90 degrees anticlockwise; input is projected on it,
             // so input along the normal does nothing.
             Vector2 tangent = new Vector2(-normal.y, normal.x).normalized;
-            float horizontal = Mathf.Clamp(Vector2.Dot(movementInput, tangent), -1f, 1f);
+            float tangentInput = Mathf.Clamp(Vector2.Dot(movementInput, tangent), -1f, 1f);
             relativeVelocity = Vector2.zero;
 
-            if (Mathf.Abs(horizontal) > 0.0001f && deltaTime > 0f)
+            if (Mathf.Abs(tangentInput) > 0.0001f && deltaTime > 0f)
             {
                 Vector2 previousPoint = point;
-                float distance = Mathf.Max(0f, speed) * deltaTime * horizontal;
+                float distance = Mathf.Max(0f, speed) * deltaTime * tangentInput;
                 if (TryFindConnectedPoint(
                         point,
                         normal,
-                        tangent * Mathf.Sign(horizontal),
+                        tangent * Mathf.Sign(tangentInput),
                         Mathf.Abs(distance),
                         probeDistance,
                         out Vector2 nextPoint,
@@ -104,10 +104,10 @@ namespace TORLERIA
             }
 
             targetPosition = point + normal * Mathf.Max(0f, surfaceOffset);
-            Vector2 up = -normal;
+            Vector2 intoSurface = -normal;
             // The angle points the body's +x axis into the surface; e.g. a normal of (0, 1) gives
             // -90 degrees.
-            targetAngle = Mathf.Atan2(up.y, up.x) * Mathf.Rad2Deg;
+            targetAngle = Mathf.Atan2(intoSurface.y, intoSurface.x) * Mathf.Rad2Deg;
             return true;
         }
 
