@@ -114,8 +114,8 @@ namespace TORLERIA
                 // The offset from the contact to the controller points away from the surface, so a
                 // normal facing into the surface is flipped to face the avatar before the face
                 // check.
-                Vector3 visualUp = spiderG.SpiderGControllerTransform.position - contact.point;
-                if (Vector3.Dot(contactNormal, visualUp) < 0f)
+                Vector3 contactToController = spiderG.SpiderGControllerTransform.position - contact.point;
+                if (Vector3.Dot(contactNormal, contactToController) < 0f)
                     contactNormal = -contactNormal;
                 if (!IsNormalAllowed(contactNormal))
                     continue;

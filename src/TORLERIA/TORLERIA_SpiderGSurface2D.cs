@@ -105,8 +105,8 @@ namespace TORLERIA
                 Vector2 contactNormal = contact.normal.normalized;
                 // As in 3D, the normal is flipped to point from the surface toward the controller
                 // before the face check.
-                Vector2 visualUp = (Vector2)spiderG.SpiderGControllerTransform.position - contact.point;
-                if (Vector2.Dot(contactNormal, visualUp) < 0f)
+                Vector2 contactToController = (Vector2)spiderG.SpiderGControllerTransform.position - contact.point;
+                if (Vector2.Dot(contactNormal, contactToController) < 0f)
                     contactNormal = -contactNormal;
                 if (!IsNormalAllowed(contactNormal))
                     continue;
